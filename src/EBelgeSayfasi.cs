@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
-using static ALMERO.Arayuz.Ui;
+using CY.Arayuz;
+using CY.Veri;
+using static CY.Arayuz.Ui;
 
 namespace RaldaRix;
 

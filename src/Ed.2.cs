@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ALMERO.Veri;
-using ALMERO.Arayuz;
+using CY.Veri;
+using CY.Arayuz;
 
 namespace RaldaRix
 {

@@ -1,9 +1,7 @@
 using CY.Arayuz;
-using CY.Arayuz.Bilesen;
 using CY.Veri;
 using Csc = CY.Veri.Cevir;
 using Tr = CY.Veri.Tr;
-using static CY.Arayuz.Arac;
 using System.Windows.Controls;
 
 namespace RaldaRix;

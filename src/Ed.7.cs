@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ALMERO.Veri;
+using CY.Veri;
 
 namespace RaldaRix;
 

@@ -1,8 +1,8 @@
 namespace RaldaRix;
 
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 public static partial class Ed
 {

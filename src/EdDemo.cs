@@ -1,5 +1,5 @@
 using System.Globalization;
-using ALMERO.Veri;
+using CY.Veri;
 
 namespace RaldaRix;
 

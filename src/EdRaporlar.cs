@@ -2,9 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 namespace RaldaRix
 {

@@ -1,5 +1,5 @@
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 using System.Linq;
 
 namespace RaldaRix;
