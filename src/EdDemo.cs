@@ -745,7 +745,7 @@ public static class EdDemo
                     if (kalan > 0) Ed.Okut(app, s, u.Metin("kod")!, adet: kalan);
                 }
             }
-            if (tamamla) Ed.SevkTamamla(app, s, irsaliye: "A-" + c.Irsaliye++.ToString(Inv));
+            if (tamamla) Ed.SevkTamamla(app, s, false, "A-" + c.Irsaliye++.ToString(Inv));
             return s;
         });
     }
@@ -783,7 +783,7 @@ public static class EdDemo
                 var donus = kalem.Tam("planlanan_adet") - f.bozuk - f.eksik - f.temiz;
                 Ed.DonusGir(app, kalem.Id, donus, f.bozuk, f.eksik);
             }
-            if (tamamla) Ed.SevkTamamla(app, s);
+            if (tamamla) Ed.SevkTamamla(app, s, false);
             return s;
         });
     }

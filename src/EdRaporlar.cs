@@ -439,7 +439,7 @@ namespace RaldaRix
             {
                 // Option orders are checked without counting other options. All other statuses
                 // include options.
-                var eksik = Ed.EksikListesi(app, k, k.Id, app.Kalemler("kiralama", k.Id), opsiyonlarDahil: k.Metin("durum") != "opsiyon");
+                var eksik = Ed.EksikListesi(app, k, k.Id, app.Kalemler("kiralama", k.Id), yalnizKesin: k.Metin("durum") == "opsiyon");
                 // Only orders with at least one short line are listed.
                 if (eksik.Count > 0) gereken.Add((k, eksik));
             }

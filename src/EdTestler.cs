@@ -346,7 +346,7 @@ public static class EdTestler
             var sevk = Ed.SevkOlustur(app, k, "depo_cikis");
             app.Dogrula(Ed.Okut(app, sevk, app.Bul("urun", u).Metin("kod"), 12).Basarili, "Kod + adetle okutulmalı.");
             // Completing an outbound shipment without a waybill number must fail.
-            app.Dogrula(Engellendi(() => Ed.SevkTamamla(app, sevk)), "İrsaliye no olmadan çıkış tamamlanamaz.");
+            app.Dogrula(Engellendi(() => Ed.SevkTamamla(app, sevk, false)), "İrsaliye no olmadan çıkış tamamlanamaz.");
             Ed.SevkTamamla(app, sevk, false, "IRS-480");
             app.Dogrula(app.Bul("kiralama", k).Metin("durum") == "sevk_edildi", "Tüm çıkışlar tamamlanınca kiralama 'sevk edildi' olmalı.");
             app.Dogrula(app.Kalemler("kiralama", k).Single().Tam("cikan_adet") == 12, "Kalemde çıkan adet 12 olmalı.");
@@ -368,7 +368,7 @@ public static class EdTestler
             // 7 sound, 2 damaged and 1 dirty leave 12 − 10 = 2 units unaccounted for. Those 2 are
             // expected as the loss record and the loss-suspect block.
             Ed.DonusGir(app, kalem.Id, 7, 2, 1);
-            Ed.SevkTamamla(app, sevk);
+            Ed.SevkTamamla(app, sevk, false);
             var kayitlar = app.Listele("hasar_kayip", new Kosul { ["kiralama_id"] = k });
             app.Dogrula(kayitlar.Any(x => x.Metin("tur") == "kayip" && x.Tam("adet") == 2 && x.Metin("durum") == "tespit"), "2 adet kayıp kaydı (tespit) açılmalı.");
             app.Dogrula(kayitlar.Any(x => x.Metin("tur") == "hasar" && x.Tam("adet") == 2 && !Cevir.Bos(x["bakim_id"])), "2 adet hasar kaydı ve onarım iş emri açılmalı.");

@@ -175,7 +175,7 @@ public sealed class RaldaRixSektoru : ArayuzSektoru
         d.KaydetSonra("tahsilat", (k, eski, app, _) => Ed.TahsilatYansit(app, k, eski));
         // After delete the payment is mirrored once more with no previous state, which takes its
         // effect back out of the balances.
-        d.SilSonra("tahsilat", (k, app) => Ed.TahsilatYansit(app, k));
+        d.SilSonra("tahsilat", (k, app) => Ed.TahsilatYansit(app, k, null));
         d.SatirRengi("tahsilat", (k, _) => k.Metin("yon") == "cikis" ? "turuncu" : null);
 
         // ===== İşlem adları =====
