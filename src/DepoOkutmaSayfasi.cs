@@ -317,6 +317,9 @@ public static class DepoOkutmaSayfasi
                 // refreshes after every scan, so they match the last refresh.
                 long bekleyen = kalemler.Sum(s => s.Tam("planlanan_adet")),
                     okunan = kalemler.Sum(s => s.Tam("okutulan_adet"));
+                // Ed.SevkTamamla checks each line, so a short line needs the confirmation even
+                // when another line's surplus makes up the total.
+                bool eksikVar = kalemler.Any(s => s.Tam("okutulan_adet") < s.Tam("planlanan_adet"));
                 if (!Ileti.Sor(donus
                     ? "Dönüş sevki tamamlansın mı? Kayıp, hasarlı ve kirli adetler için kayıt ve iş emirleri açılır."
                     : "Çıkış sevki tamamlansın mı? (" + okunan + " / " + bekleyen + " okutuldu)",
@@ -325,11 +328,11 @@ public static class DepoOkutmaSayfasi
                     return;
                 }
                 // A shortage needs a second explicit confirmation. Declining stops completion.
-                // Returns and full or surplus outgoing counts skip this and pass false.
-                bool eksikOnay = !donus && okunan < bekleyen
+                // Returns and outgoing counts with no short line skip this and pass false.
+                bool eksikOnay = !donus && eksikVar
                     && Ileti.Sor("Okutulan adet planın altında. Eksik sevk olarak tamamlansın mı? "
                         + "(Fark notuna yazılır.)", "Eksik sevk", "Eksik sevk onayı");
-                if (!donus && okunan < bekleyen && !eksikOnay)
+                if (!donus && eksikVar && !eksikOnay)
                 {
                     return;
                 }

@@ -109,7 +109,7 @@ public static class EdArayuz
 
         var komutlar = Dugmeler(
             app.Kimlik.Izin("teklif", "yaz")
-                ? Ui.Buton("Hızlı teklif", "ana", "hesap", () => Gezgin.Sayfa("hizli-teklif", new { MusteriId = id })) : null!,
+                ? Ui.Buton("Hızlı teklif", "ana", "hesap", () => Gezgin.Sayfa("hizli-teklif", new { musteri = id })) : null!,
             Ui.Buton("Cari ekstre", "ikincil", "belge", () => Gezgin.Yazdir("musteri", id, "cari-ekstre")),
             k.Metin("telefon").Length > 0
                 ? Ui.Buton("WhatsApp", "hayalet", "whatsapp",
@@ -230,7 +230,7 @@ public static class EdArayuz
         }
 
         var komutlar = Dugmeler(
-            Ui.Buton("Müsaitlik takvimi", "ikincil", "takvim", () => Gezgin.Sayfa("musaitlik", new { UrunId = id })),
+            Ui.Buton("Müsaitlik takvimi", "ikincil", "takvim", () => Gezgin.Sayfa("musaitlik", new { urun = id })),
             // Birim etiketleri yalnız kayıtlı birimi olan ürün için çıkar.
             app.Db.DegerTam("SELECT COUNT(*) FROM `ekipman_birim` WHERE `urun_id` = ?", id) > 0
                 ? Ui.Buton("Birim etiketleri", "hayalet", "etiket", () => Gezgin.Yazdir("urun", id, "urun-etiketleri")) : null!);
@@ -460,14 +460,14 @@ public static class EdArayuz
                 {
                     long yeniSevk = 0;
                     if (Dene(app, () => yeniSevk = Ed.SevkOlustur(app, id, "depo_cikis"), "sevk"))
-                        Gezgin.Sayfa("depo-okutma", new { SevkId = yeniSevk });
+                        Gezgin.Sayfa("depo-okutma", new { sevk = yeniSevk });
                 }));
             if (durum is "sevk_edildi" or "sahada" or "donus_bekleniyor")
                 komutlar.Add(Ui.Buton("Dönüş sevki", "ikincil", "geri", () =>
                 {
                     long yeniSevk = 0;
                     if (Dene(app, () => yeniSevk = Ed.SevkOlustur(app, id, "depo_donus"), "sevk"))
-                        Gezgin.Sayfa("depo-okutma", new { SevkId = yeniSevk });
+                        Gezgin.Sayfa("depo-okutma", new { sevk = yeniSevk });
                 }));
         }
         if (Ed.KesinDurumlar.Contains(durum)&& app.Kimlik.Izin("gorev_plani", "yaz")
@@ -480,7 +480,7 @@ public static class EdArayuz
             () => Gezgin.Yazdir("kiralama", id, "sozlesme")));
         if (fiyatGorur && app.Kimlik.Izin("tahsilat", "yaz") && durum is not ("iptal" or "kapandi"))
             komutlar.Add(Ui.Buton("Tahsilat", "hayalet", "cuzdan",
-                () => Gezgin.YeniKayit("tahsilat", new { KiralamaId = id, MusteriId = k["musteri_id"], Tur = "kapora", Tutar = k.Ondalik("kapora_tutari") })));
+                () => Gezgin.YeniKayit("tahsilat", new { KiralamaId = id, CariId = k["musteri_id"], Tur = "kapora", Tutar = k.Ondalik("kapora_tutari") })));
         // Because && binds tighter than or inside this pattern, the permission check applies only
         // to "hazirlaniyor"; option and confirmed rentals show the cancel button whatever
         // yazabilir is.
@@ -625,7 +625,7 @@ public static class EdArayuz
         }
         var okutma = k.Metin("durum") is not ("tamamlandi" or "iptal") &&
                      k.Metin("tur") is ("depo_cikis" or "depo_donus")
-            ? Ui.Buton("Okutma ekranı", "ana", "etiket", () => Gezgin.Sayfa("depo-okutma", new { SevkId = id })) : null!;
+            ? Ui.Buton("Okutma ekranı", "ana", "etiket", () => Gezgin.Sayfa("depo-okutma", new { sevk = id })) : null!;
 
         return Ui.Bolum("Sevk özeti", Ui.Dikey(10,
             kapasiteUyari, kartlar,
@@ -691,7 +691,7 @@ public static class EdArayuz
             ? Ui.Buton("Tahsilat", "hayalet", "cuzdan",
                 () => Gezgin.YeniKayit("tahsilat", new
                 {
-                    HasarKayipId = id, KiralamaId = k["kiralama_id"], MusteriId = k["musteri_id"],
+                    HasarKayipId = id, KiralamaId = k["kiralama_id"], CariId = k["musteri_id"],
                     Tur = "hasar_kayip_bedeli",
                     Tutar = Ed.Yuvarla(k.Ondalik("musteri_bedeli") * (1 + kdv / 100), 2) - tahsil,
                 })) : null!;
@@ -734,7 +734,7 @@ public static class EdArayuz
                     ? Ui.Buton("Lidere WhatsApp", "hayalet", "whatsapp",
                         () => Ileti.Baglanti(Ed.WhatsApp(lider.Metin("telefon"), metin))) : null!,
                 Ui.Buton("Operasyon planı", "hayalet", "saat",
-                    () => Gezgin.Sayfa("operasyon-plani", new { Tarih = Ed.Gun(k["baslangic"]) }))));
+                    () => Gezgin.Sayfa("operasyon-plani", new { gun = Ed.Gun(k["baslangic"]) }))));
 
         return Ui.Bolum("Saha bilgisi", kart);
     }
@@ -815,7 +815,7 @@ public static class EdArayuz
                 Ui.IkiSatir(g.Metin("gorev_no") + " · " + app.Goster("gorev_plani", "tur", g["tur"]),
                     Ed.Ad(app, "mekan", g["mekan_id"])), Tr.TarihSaatBicim(g["baslangic"]),
             }), i => Gezgin.Ac("gorev_plani", gorevler[i].Id), "Yaklaşan görev yok."),
-            Dugmeler(Ui.Buton("Saha ekranı", "hayalet", "telefon", () => Gezgin.Sayfa("saha", new { PersonelId = id })))));
+            Dugmeler(Ui.Buton("Saha ekranı", "hayalet", "telefon", () => Gezgin.Sayfa("saha", new { personel = id })))));
     }
 
     // ---------------------------------------------------- panolar ---------
@@ -847,7 +847,7 @@ public static class EdArayuz
             Cevir.Metin(s["plan_tarih_saat"]).Length >= 16 ? Cevir.Metin(s["plan_tarih_saat"])[11..16] : "—",
             Tr.SayiBicim(s["okut"], 0) + " / " + Tr.SayiBicim(s["plan"], 0),
             Ui.SecimRozeti(app, "sevk", "durum", s["durum"]),
-        }), i => Gezgin.Sayfa("depo-okutma", new { SevkId = sevkler[i].Id }),
+        }), i => Gezgin.Sayfa("depo-okutma", new { sevk = sevkler[i].Id }),
             "Bugün çıkış ya da dönüş sevki yok.");
     }
 
@@ -940,7 +940,7 @@ public static class EdArayuz
         ], liste.Select(x => (IEnumerable<object?>)new object?[]
         {
             x.Ad, Tr.TarihBicim(x.M.EnDarGun), Ui.Rozet(Tr.SayiBicim(-x.M.Musait, 0), "kirmizi", false),
-        }), i => Gezgin.Sayfa("musaitlik", new { UrunId = liste[i].Urun, Baslangic = liste[i].M.EnDarGun }),
+        }), i => Gezgin.Sayfa("musaitlik", new { urun = liste[i].Urun, bas = liste[i].M.EnDarGun }),
             "30 gün içinde stok açığı yok (opsiyonlar dahil).");
     }
 

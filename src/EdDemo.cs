@@ -781,7 +781,7 @@ public static class EdDemo
                 // example, 220 planned with (0, 30, 4) gives 186 returned, 30 missing and 4 held
                 // back.
                 var donus = kalem.Tam("planlanan_adet") - f.bozuk - f.eksik - f.temiz;
-                Ed.DonusGir(app, kalem.Id, donus, f.bozuk, f.eksik);
+                Ed.DonusGir(app, kalem.Id, donus, f.bozuk, f.temiz);
             }
             if (tamamla) Ed.SevkTamamla(app, s);
             return s;

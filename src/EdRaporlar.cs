@@ -429,7 +429,7 @@ namespace RaldaRix
                 s.kesin.Musait < 0 ? Ui.Rozet("Eksik " + -s.kesin.Musait, "kirmizi")
                 : s.dahil.Musait < 0 ? Ui.Rozet("Opsiyonla eksik " + -s.dahil.Musait, "sari")
                 : Ui.Rozet("Yeterli", "yesil"),
-            }), acki: i => Gezgin.Sayfa("musaitlik", new { urun = satirlar[i].u.Id, tarih = satirlar[i].dahil.EnDarGun }),
+            }), acki: i => Gezgin.Sayfa("musaitlik", new { urun = satirlar[i].u.Id, gun = satirlar[i].dahil.EnDarGun }),
             yoksa: "Önümüzdeki dönemde blok yok.");
 
             // Alt kiralama gereken siparişler: stoğu yetmeyen kalemi olanlar.

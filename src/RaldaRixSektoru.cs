@@ -332,14 +332,14 @@ public sealed class RaldaRixSektoru : ArayuzSektoru
         if (sandalye != null)
         {
             yield return new EkranSenaryosu("sayfa-musaitlik-sorgu", "s:musaitlik",
-                new { soru = "400 tiffany sandalye " + Tr.TarihBicim(Tr.TarihEkle(Tr.Bugun(), 9)) });
+                new { q = "400 tiffany sandalye " + Tr.TarihBicim(Tr.TarihEkle(Tr.Bugun(), 9)) });
             yield return new EkranSenaryosu("sayfa-musaitlik-hucre", "s:musaitlik",
                 new { urun = sandalye.Id, gun = Tr.TarihEkle(Tr.Bugun(), 9) });
         }
         var set = app.Listele("set_paket", null, "id ASC", 1).FirstOrDefault();
         if (set != null) yield return new EkranSenaryosu("sayfa-musaitlik-set", "s:musaitlik", new { set = set.Id });
 
-        yield return new EkranSenaryosu("sayfa-hizli-teklif-hesap", "s:hizli-teklif", new { deneme = 1 });
+        yield return new EkranSenaryosu("sayfa-hizli-teklif-hesap", "s:hizli-teklif", new { ornek = 1 });
 
         var cikisSevk = app.Listele("sevk", new Kosul { ["tur"] = "depo_cikis", ["durum"] = new[] { "planlandi", "hazirlaniyor" } }, "plan_tarih_saat ASC", 1).FirstOrDefault();
         if (cikisSevk != null) yield return new EkranSenaryosu("sayfa-depo-okutma-cikis", "s:depo-okutma", new { sevk = cikisSevk.Id });
@@ -354,7 +354,7 @@ public sealed class RaldaRixSektoru : ArayuzSektoru
         yield return new EkranSenaryosu("sayfa-operasyon-plani-hafta", "s:operasyon-plani", new { gorunum = "hafta" });
         // The lead is checked again because the ekip_lideri_id != null filter may not remove every
         // empty value.
-        if (gorev != null && !Cevir.Bos(gorev["ekip_lideri_id"])) yield return new EkranSenaryosu("sayfa-saha-lider", "s:saha", new { lider = gorev.Tam("ekip_lideri_id") });
+        if (gorev != null && !Cevir.Bos(gorev["ekip_lideri_id"])) yield return new EkranSenaryosu("sayfa-saha-lider", "s:saha", new { personel = gorev.Tam("ekip_lideri_id") });
 
         var donusSiparis = app.Listele("kiralama", new Kosul { ["durum"] = "donus_tamam" }, "etkinlik_bas DESC", 1).FirstOrDefault();
         if (donusSiparis != null) yield return new EkranSenaryosu("sayfa-kapanis-kiralama", "s:kiralama-kapanis", new { kiralama = donusSiparis.Id });
