@@ -66,8 +66,8 @@ public sealed class Db
         catch
         {
             derinlik--;
-            Sorgu("ROLLBACK TO " + ad);
-            Sorgu("RELEASE " + ad);
+            try { Sorgu("ROLLBACK TO " + ad); Sorgu("RELEASE " + ad); }
+            catch (SqliteException) { } // SQLite already rolled the whole transaction back
             throw;
         }
     }

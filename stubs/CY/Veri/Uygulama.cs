@@ -139,7 +139,13 @@ public sealed partial class Uygulama
             Varsayilanlar(tablo, k);
         }
         if (kalemler != null)
-            foreach (var s in kalemler.Where(s => s.Id <= 0)) Varsayilanlar(kt, s);
+        {
+            // A line with an id is its stored row under the sent fields; a line without one gets the defaults.
+            var kayitli = id > 0 ? Db.Oku($"SELECT * FROM `{kt}` WHERE `{fk}` = ?", [id], 0).ToDictionary(s => s.Id) : new();
+            foreach (var s in kalemler)
+                if (s.Id > 0 && kayitli.TryGetValue(s.Id, out var es)) { foreach (var (a, d) in es) if (!s.ContainsKey(a)) s[a] = d; }
+                else Varsayilanlar(kt, s);
+        }
 
         if (Davranis.KaydetOnceler.TryGetValue(tablo, out var onceler))
             foreach (var fn in onceler) k = fn(k, eski, this, kalemler);
