@@ -61,7 +61,7 @@ Uyari("Program e-Fatura / e-İrsaliye göndermez: veriler entegratör portalına
                 SecimRozeti(app, "kiralama", "e_belge_durumu", k["e_belge_durumu"]), islem });
         }
         var grid = Tablo(new[] { new TabloSutunu("Kiralama / alıcı", false, "2*"), new TabloSutunu("Matrah", true), new TabloSutunu("KDV", true), new TabloSutunu("Hasar (KDV'li)", true), new TabloSutunu("Durum", false), new TabloSutunu("İşlem", false) },
-            satirlar, acIndex: i => Gezgin.Ac("kiralama", liste[i].Id), bosMesaj: "Faturası hazırlanacak kiralama yok.");
+            satirlar, acki: i => Gezgin.Ac("kiralama", liste[i].Id), yoksa: "Faturası hazırlanacak kiralama yok.");
         var excel = Buton("Fatura satırlarını Excel'e aktar", "ana", "excel", () =>
             FaturaExcel(app, liste.Where(k => k.Metin("e_belge_durumu") == "aktarima_hazir").ToList()));
         return Ui.Kart(Dikey(10, grid, excel), "e-Fatura / e-Arşiv hazırlığı", null, liste.Count + " kiralama");
@@ -177,7 +177,7 @@ Uyari("Program e-Fatura / e-İrsaliye göndermez: veriler entegratör portalına
                 yaz ? Yatay(6, s.Metin("e_irsaliye_durumu") == "aktarima_hazir" ? Buton("Aktarıldı", "hayalet", "gonder", () => SevkDurum(app, b, id, "aktarildi")) : null,
                     Buton("Onaylandı", "hayalet", "onay", () => SevkDurum(app, b, id, "onaylandi"))) : null };
         }).ToList();
-        var grid = Tablo(new[] { new TabloSutunu("Sevk / alıcı", false, "2*"), new TabloSutunu("Sevk tarihi"), new TabloSutunu("Alanlar"), new TabloSutunu("Durum"), new TabloSutunu("İşlem") }, satirlar, acIndex: i => Gezgin.Ac("sevk", liste[i].Id), bosMesaj: "Aktarıma hazır irsaliye yok (Ayarlar › e-Belge › «e-İrsaliye kullanıcısıyız» açıkken çıkış sevkleri buraya gelir).");
+        var grid = Tablo(new[] { new TabloSutunu("Sevk / alıcı", false, "2*"), new TabloSutunu("Sevk tarihi"), new TabloSutunu("Alanlar"), new TabloSutunu("Durum"), new TabloSutunu("İşlem") }, satirlar, acki: i => Gezgin.Ac("sevk", liste[i].Id), yoksa: "Aktarıma hazır irsaliye yok (Ayarlar › e-Belge › «e-İrsaliye kullanıcısıyız» açıkken çıkış sevkleri buraya gelir).");
         var excel = Buton("İrsaliye verisini Excel'e aktar", "ana", "excel", () =>
         {
             // Only ready-for-transfer shipments are exported. Already transferred ones are

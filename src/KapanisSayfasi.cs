@@ -36,14 +36,14 @@ public static class KapanisSayfasi
             Ui.IkiSatir((k.Id == kid ? "▶ " : "") + k.Metin("kiralama_no") + " · " + k.Metin("etkinlik_adi"),
                 Ed.Ad(app, "musteri", k["musteri_id"])),
             Ui.SecimRozeti(app, "kiralama", "durum", k["durum"]),
-        }), seciliSatir: null, secildi: i =>
+        }), acki: i =>
         {
             // Parameters are cleared first so a leftover value from the previous selection cannot
             // override the new rental.
             b.Parametreler.Clear();
             b.Parametreler["kiralama"] = liste[i].Id.ToString(Ed.Inv);
             b.Yenile();
-        }, bosMetin: "Dönüşü tamamlanan kiralama yok.");
+        }, yoksa: "Dönüşü tamamlanan kiralama yok.");
 
         var kr = kid == 0 ? null : app.Bul("kiralama", kid);
         if (kr == null)
@@ -198,7 +198,7 @@ public static class KapanisSayfasi
             Ui.IkiSatir(a.Metin("alt_kiralama_no"), Ed.Ad(app, "musteri", a["tedarikci_id"])),
             Tr.TarihSaatBicim(a["iade_tarihi"]), Ui.SecimRozeti(app, "alt_kiralama", "durum", a["durum"]),
             Ed.FiyatGorur(app) ? Ed.Para(a["kalan_borc"]) : "—",
-        }), secildi: i => Gezgin.Ac("alt_kiralama", liste[i].Id), bosMetin: "Bu siparişte alt kiralama yok.");
+        }), acki: i => Gezgin.Ac("alt_kiralama", liste[i].Id), yoksa: "Bu siparişte alt kiralama yok.");
         return Ui.Kart(tablo, "Alt kiralama iadesi ve tedarikçi borcu");
     }
 

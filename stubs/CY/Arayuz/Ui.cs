@@ -261,7 +261,7 @@ public static partial class Ui
     /// <summary>Badge for an option field: the option's label, coloured by the option's place in the list.</summary>
     public static UIElement SecimRozeti(Uygulama app, string tablo, string alan, object? deger)
     {
-        var anahtar = Convert.ToString(deger, CultureInfo.InvariantCulture) ?? "";
+        var anahtar = Cevir.Metin(deger);
         var sira = app.Varlik(tablo).Alan(alan).Secenekler.Select(kv => kv.Key).ToList().IndexOf(anahtar);
         return Rozet(anahtar.Length == 0 ? "—" : app.Goster(tablo, alan, deger),
             sira < 0 ? "gri" : DilimRengi(sira));
