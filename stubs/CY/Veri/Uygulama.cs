@@ -149,6 +149,7 @@ public sealed partial class Uygulama
 
         if (Davranis.KaydetOnceler.TryGetValue(tablo, out var onceler))
             foreach (var fn in onceler) k = fn(k, eski, this, kalemler);
+        if (eski != null) k["id"] = id;
 
         if (eski == null) id = SatirEkle(tablo, k);
         else SatirGuncelle(tablo, k, kayit, eski);
