@@ -85,7 +85,7 @@ public sealed partial class Uygulama
 
     public string GorunumAdi(string tablo, long id)
     {
-        var k = Bul(tablo, id);
+        var k = Db.Satir($"SELECT * FROM `{tablo}` WHERE `id` = ?", id);
         if (k == null) return string.Empty;
         var sablon = sema.Tablolar.GetValueOrDefault(tablo)?.AdSablonu;
         var ad = sablon == null ? "" : Regex.Replace(SablonRegex().Replace(sablon, m => k.Metin(m.Groups[1].Value)), @"\s+", " ").Trim(' ', '-', '·', ',');
