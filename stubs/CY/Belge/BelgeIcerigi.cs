@@ -1,5 +1,6 @@
 // Stand-in for the missing CY framework: document content (blocks written as HTML), text markup and its parts.
 using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Text;
 using CY.Veri;

@@ -1,4 +1,5 @@
 // Stand-in for the missing CY framework: the document writer, one self-contained HTML file per document.
+using System.IO;
 using System.Text;
 using CY.Veri;
 
