@@ -1,7 +1,6 @@
 // Stand-in for the missing CY framework: document content (blocks written as HTML), text markup and its parts.
 using System.Globalization;
 using System.IO;
-using System.Net;
 using System.Text;
 using CY.Veri;
 using QRCoder;
@@ -31,13 +30,15 @@ public static class BelgeBicim
             if (c == '\\' && i + 1 < m.Length && m[i + 1] is '\\' or '*') sb.Append(m[++i]);
             else if (c == '*' && i + 1 < m.Length && m[i + 1] == '*') { sb.Append(kalin ? "</b>" : "<b>"); kalin = !kalin; i++; }
             else if (c == '\n') sb.Append("<br>");
-            else if (c != '\r') sb.Append(WebUtility.HtmlEncode(c.ToString()));
+            else if (c != '\r') sb.Append(Kod(c));
         }
         if (kalin) sb.Append("</b>");
         return sb.ToString();
     }
 
-    internal static string Duz(string? metin) => WebUtility.HtmlEncode(metin ?? "").Replace("\n", "<br>");
+    internal static string Duz(string? metin) => string.Concat((metin ?? "").Where(c => c != '\r').Select(c => c == '\n' ? "<br>" : Kod(c)));
+
+    private static string Kod(char c) => c switch { '&' => "&amp;", '<' => "&lt;", '>' => "&gt;", '"' => "&quot;", _ => c.ToString() };
 }
 
 public class BelgeIcerigi
@@ -50,7 +51,7 @@ public class BelgeIcerigi
     private static string H(Hiza h) => h switch { Hiza.Sag => "right", Hiza.Orta => "center", Hiza.IkiYana => "justify", _ => "left" };
 
     public void Paragraf(string metin, Hiza hiza = Hiza.Sol, bool kucuk = false, float? punto = null) =>
-        Govde.Append($"<p class=\"{(kucuk ? "kucuk" : "")}\" style=\"text-align:{H(hiza)}{(punto is { } p ? ";font-size:" + F(p) + "pt" : "")}\">{M(metin)}</p>\n");
+        Govde.Append($"<p{(kucuk ? " class=\"kucuk\"" : "")} style=\"text-align:{H(hiza)}{(punto is { } p ? ";font-size:" + F(p) + "pt" : "")}\">{M(metin)}</p>\n");
 
     public void Bolum(string baslik) => Govde.Append($"<h2>{D(baslik)}</h2>\n");
 
@@ -146,8 +147,11 @@ public class BelgeIcerigi
         var m = veri.ModuleMatrix;
         var yol = new StringBuilder();
         for (int y = 0; y < m.Count; y++)
-            for (int x = 0; x < m[y].Length; x++)
-                if (m[y][x]) yol.Append($"M{x} {y}h1v1h-1z");
+            for (int x = 0, n; x < m[y].Length; x += n + 1)
+            {
+                for (n = 0; x + n < m[y].Length && m[y][x + n]; n++) { }
+                if (n > 0) yol.Append($"M{x} {y}h{n}v1h-{n}z");
+            }
         Govde.Append($"<div style=\"text-align:{H(hiza)}\"><svg class=\"karekod\" viewBox=\"0 0 {m.Count} {m.Count}\" width=\"{F(boyut)}pt\" height=\"{F(boyut)}pt\" shape-rendering=\"crispEdges\"><title>{D(icerik)}</title><path d=\"{yol}\"/></svg></div>\n");
     }
 

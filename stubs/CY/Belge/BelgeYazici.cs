@@ -49,7 +49,7 @@ public sealed class BelgeYazici : BelgeIcerigi
         {
             A("firma_adi") is { Length: > 0 } ad ? "<b>" + ad + "</b>" : "",
             A("firma_adres"),
-            string.Join(" · ", new[] { A("firma_telefon"), A("firma_eposta") }.Where(x => x.Length > 0)),
+            string.Join(" · ", new[] { A("firma_telefon") is { Length: > 0 } tel ? "Tel: " + Tr.TelefonBicim(tel) : "", A("firma_eposta") }.Where(x => x.Length > 0)),
             string.Join(" · ", new[] { A("firma_vergi_dairesi") is { Length: > 0 } vd ? vd + " V.D." : "", A("firma_vergi_no") is { Length: > 0 } vn ? "VKN " + vn : "" }.Where(x => x.Length > 0)),
         }.Where(x => x.Length > 0);
         string baslik = BelgeBicim.Duz(belge.Baslik);
