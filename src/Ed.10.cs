@@ -228,7 +228,9 @@ public static partial class Ed
             {
                 var urun = app.Bul("urun", q.Tam("urun_id"));
                 if (urun == null) continue;
-                string temizlikBitis = GunEkle(bugun, (int)Math.Max(1, urun.Tam("temizlik_gun")));
+                // Both work orders are planned to end after the product's cleaning days (at least one);
+                // staff re-plan them as needed.
+                string planBitis = GunEkle(bugun, (int)Math.Max(1, urun.Tam("temizlik_gun")));
                 if (q.Tam("hasarli_adet") > 0)
                 {
                     long hasar = app.Kaydet("hasar_kayip", new Kayit
@@ -239,7 +241,7 @@ public static partial class Ed
                     long bakim = app.Kaydet("bakim", new Kayit
                     {
                         ["tur"] = "hasar_onarim", ["urun_id"] = urun.Id, ["adet"] = q.Tam("hasarli_adet"), ["kiralama_id"] = kid, ["hasar_kayip_id"] = hasar,
-                        ["baslangic"] = bugun, ["durum"] = "bekliyor", ["aciklama"] = not + ": onarım",
+                        ["baslangic"] = bugun, ["planlanan_bitis"] = planBitis, ["durum"] = "bekliyor", ["aciklama"] = not + ": onarım",
                     });
                     app.Db.Guncelle("hasar_kayip", new Kayit { ["bakim_id"] = bakim }, hasar);
                 }
@@ -249,7 +251,7 @@ public static partial class Ed
                     app.Kaydet("bakim", new Kayit
                     {
                         ["tur"] = "temizlik_yikama", ["urun_id"] = urun.Id, ["adet"] = q.Tam("kirli_adet"), ["kiralama_id"] = kid,
-                        ["baslangic"] = bugun, ["planlanan_bitis"] = temizlikBitis, ["durum"] = "bekliyor", ["aciklama"] = not + ": temizlik",
+                        ["baslangic"] = bugun, ["planlanan_bitis"] = planBitis, ["durum"] = "bekliyor", ["aciklama"] = not + ": temizlik",
                     });
                 }
 
