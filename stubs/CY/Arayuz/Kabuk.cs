@@ -80,7 +80,9 @@ public static class Kabuk
 
     static Uygulama? Giris(ArayuzSektoru sektor, string veriYolu)
     {
-        var app = Baslat.Ac(sektor, veriYolu);
+        var d = new Davranis();
+        sektor.Davranislar(d);
+        var app = new Uygulama(veriYolu, d);
         var m = sektor.Marka;
         var w = new Window
         {
