@@ -312,21 +312,28 @@ internal sealed class AnaPencere : Window
         if (guncel is { } g) gecmis.Push(g);
         guncel = (ciz, sayfa);
         Ciz();
+        govde.ScrollToTop();
     }
 
     void Geri()
     {
         guncel = gecmis.Pop();
         Ciz();
+        govde.ScrollToTop();
     }
 
     void Ciz()
     {
         Mouse.OverrideCursor = Cursors.Wait;
-        try { govde.Content = Kabuk.Cerceve(guncel!.Value.Ciz(), gecmis.Count > 0 ? Geri : null); }
+        try
+        {
+            var s = guncel!.Value.Ciz();
+            // A list scrolls itself (and so keeps its header in view); everything else scrolls in the window.
+            govde.VerticalScrollBarVisibility = s.Icerik is DataGrid ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
+            govde.Content = Kabuk.Cerceve(s, gecmis.Count > 0 ? Geri : null);
+        }
         catch (Exception e) { govde.Content = Kabuk.Cerceve(new Sahne("Gösterilemedi", null, [], Kabuk.Yazi(e.Message)), gecmis.Count > 0 ? Geri : null); }
         finally { Mouse.OverrideCursor = null; }
-        govde.ScrollToTop();
     }
 
     /// <summary>Records changed: lists, records and the dashboard are drawn again once the current action ends
