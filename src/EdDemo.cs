@@ -745,7 +745,7 @@ public static class EdDemo
                     if (kalan > 0) Ed.Okut(app, s, u.Metin("kod")!, adet: kalan);
                 }
             }
-            if (tamamla) Ed.SevkTamamla(app, s, false, "A-" + c.Irsaliye++.ToString(Inv));
+            if (tamamla) Ed.SevkTamamla(app, s, true, "A-" + c.Irsaliye++.ToString(Inv));
             return s;
         });
     }
