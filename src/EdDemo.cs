@@ -718,12 +718,12 @@ public static class EdDemo
                 var u = app.Bul("urun", kalem.Tam("urun_id"))!;
                 // Serial-tracked products are scanned unit by unit. The first `adet` in-depot
                 // single units are taken in barcode order, so when fewer are in the depot, fewer
-                // get scanned. A unit due for maintenance is confirmed, as the scan page asks.
+                // get scanned.
                 var adet = (long)Math.Floor(kalem.Tam("planlanan_adet") * oran);
                 if (u.Metin("takip_tipi") == "seri_no")
                     foreach (var barkod in KolonMetin(app, "SELECT `barkod` FROM `ekipman_birim` WHERE `urun_id` = ? " +
                         "AND `durum` = 'depoda' AND `birim_tipi` = 'tekil' ORDER BY `barkod` LIMIT " + adet, u.Id))
-                        Ed.Okut(app, s, barkod, onay: true);
+                        Ed.Okut(app, s, barkod);
                 else if (adet > 0)
                 {
                     // kısmi çıkışta önce dolu konteynerler okutulur
