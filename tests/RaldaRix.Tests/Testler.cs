@@ -1,0 +1,185 @@
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RaldaRix.Tests;
+
+static class Sektor
+{
+    public static Davranis Kayitlar()
+    {
+        var d = new Davranis();
+        new RaldaRixSektoru().Davranislar(d);
+        return d;
+    }
+
+    /// <summary>Runs the start with args and returns its exit code and what it printed.</summary>
+    public static (int Kod, string[] Satirlar) Calistir(params string[] args)
+    {
+        var eski = Console.Out;
+        var yaz = new StringWriter();
+        Console.SetOut(yaz);
+        try { return (Baslat.Calistir(new RaldaRixSektoru(), args), yaz.ToString().Split('\n', StringSplitOptions.TrimEntries)); }
+        finally { Console.SetOut(eski); }
+    }
+}
+
+/// <summary>The start's --test verb, run once: the sector's tests in order on a fresh demo database.</summary>
+public sealed class TestKosusu
+{
+    public (int Kod, string[] Satirlar) Sonuc { get; } = Sektor.Calistir("--test");
+}
+
+public class SektorTestleri(TestKosusu kosu) : IClassFixture<TestKosusu>
+{
+    public static TheoryData<string> Adlar() => new(Sektor.Kayitlar().Testler.Select(t => t.Ad));
+
+    [Theory, MemberData(nameof(Adlar))]
+    public void Gecer(string ad)
+    {
+        if (kosu.Sonuc.Satirlar.Contains("ok    " + ad)) return;
+        Assert.Fail(kosu.Sonuc.Satirlar.FirstOrDefault(s => s.StartsWith("FAIL  " + ad + " — ", StringComparison.Ordinal)) ?? "Çalışmadı: " + ad);
+    }
+}
+
+/// <summary>A demo database loaded through the start's --demo verb.</summary>
+public sealed class DemoVeri : IDisposable
+{
+    public string Yol { get; } = Path.Combine(Path.GetTempPath(), "RaldaRix-xunit-" + Guid.NewGuid().ToString("N") + ".db");
+    public int Kod { get; }
+    public Uygulama App { get; }
+
+    public DemoVeri()
+    {
+        Kod = Sektor.Calistir("--veri", Yol, "--demo").Kod;
+        App = Baslat.Ac(new RaldaRixSektoru(), Yol);
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        File.Delete(Yol);
+    }
+}
+
+public class DemoTestleri(DemoVeri demo) : IClassFixture<DemoVeri>
+{
+    Uygulama App => demo.App;
+
+    [Fact]
+    public void DemoYuklenir()
+    {
+        Assert.Equal(0, demo.Kod);
+        Assert.Equal(new[] { "depo", "muhasebe", "operasyon", "saha_ekip", "satis", "yonetici" },
+            App.Db.Kolon("SELECT DISTINCT rol FROM sistem_kullanici ORDER BY rol").Select(Cevir.Metin));
+        foreach (var t in new[] { "personel", "arac", "urun", "ekipman_birim", "set_paket", "musteri", "mekan", "teklif", "bakim", "sevk", "tahsilat" })
+            Assert.True(App.Say(t) > 0, t);
+        var durumlar = App.Db.Kolon("SELECT DISTINCT durum FROM kiralama").Select(Cevir.Metin).ToList();
+        Assert.Subset(durumlar.ToHashSet(), new HashSet<string> { "opsiyon", "kesin", "sevk_edildi", "donus_tamam", "kapandi", "iptal" });
+        Assert.Equal("Ege Organizasyon Ekipmanları", App.Ayar("firma_adi", "")?.ToString());
+    }
+
+    [Fact]
+    public void SorguUrunAdetVeDonemiCozer()
+    {
+        var s = MusaitlikSayfasi.SorguCoz(App, "400 tiffany sandalye 14-15 haziran");
+        var bugun = Saat.Bugun;
+        var yil = bugun.Month < 6 || (bugun.Month == 6 && bugun.Day <= 14) ? bugun.Year : bugun.Year + 1;
+        Assert.Null(s.Hata);
+        Assert.Equal(400, s.Adet);
+        Assert.Equal("SND-TIF", s.Urun?.Metin("kod"));
+        Assert.Null(s.Set);
+        Assert.Equal((yil + "-06-14", yil + "-06-15"), (s.Bas, s.Bit));
+    }
+
+    [Fact]
+    public void BosSorguHataVerir()
+    {
+        var s = MusaitlikSayfasi.SorguCoz(App, "  ");
+        Assert.Equal(("Sorgu boş.", 0L, Tr.Bugun(), Tr.Bugun()), (s.Hata, s.Adet, s.Bas, s.Bit));
+        Assert.Null(s.Urun);
+    }
+
+    [Fact]
+    public void FaturaSatirlariKiraVeHasarBedeliniTasir()
+    {
+        var k = App.Listele("kiralama", new Kosul { ["durum"] = "kapandi" }, "id ASC")
+            .First(x => App.Say("hasar_kayip", new Kosul { ["kiralama_id"] = x.Id, ["musteriye_yansit"] = 1 }) > 0);
+        var hasarlar = App.Listele("hasar_kayip", new Kosul { ["kiralama_id"] = k.Id, ["musteriye_yansit"] = 1, ["durum not in"] = new[] { "vazgecildi", "bulundu_iptal" } });
+        var satirlar = EBelgeSayfasi.FaturaSatirlari(App, new[] { k });
+        var kalem = App.Kalemler("kiralama", k.Id).Count;
+        Assert.Equal(kalem + hasarlar.Count, satirlar.Count);
+        Assert.All(satirlar, s => Assert.Equal(k.Metin("kiralama_no"), s[8]));
+        // Rental lines carry the discounted subtotal and its VAT (to the kuruş per line).
+        var kira = satirlar.Take(kalem).ToList();
+        Assert.InRange(kira.Sum(s => (decimal)s[16]!) - (k.Ondalik("ara_toplam") - k.Ondalik("iskonto_tutari")), -0.01m * kalem, 0.01m * kalem);
+        Assert.InRange(kira.Sum(s => (decimal)s[15]!) - k.Ondalik("kdv_tutari"), -0.01m * kalem, 0.01m * kalem);
+        Assert.Equal(hasarlar.Sum(h => h.Ondalik("musteri_bedeli")), satirlar.Skip(kalem).Sum(s => (decimal)s[16]!));
+    }
+
+    [Fact]
+    public void KategoriKullanimiKiralananGunleriOranlar()
+    {
+        var oranlar = EdRaporlar.KategoriKullanim(App, Ed.GunOnce(90), Tr.Bugun());
+        Assert.NotEmpty(oranlar);
+        Assert.Contains(oranlar, o => o.Kategori == App.Goster("urun", "kategori", "sandalye"));
+        Assert.All(oranlar, o => Assert.True(o.KiralananAdetGun > 0 && o.KullanilabilirAdetGun >= o.KiralananAdetGun, o.Kategori));
+        Assert.Equal(oranlar.OrderByDescending(o => o.Oran).Select(o => o.Kategori), oranlar.Select(o => o.Kategori));
+    }
+
+    [Fact]
+    public void SatinAlmaOnerisiEsikteCikar()
+    {
+        // A demo sub-rental's product gets a further sub-rental that brings its 12-month payments
+        // exactly to the threshold (purchase cost × largest quantity × ratio).
+        var alt = App.Listele("alt_kiralama", new Kosul { ["durum"] = "kapandi" }, "id ASC").First();
+        var kalem = App.Kalemler("alt_kiralama", alt.Id).Single();
+        var (urun, adet, gunluk) = (kalem.Tam("urun_id"), kalem.Tam("adet"), kalem.Ondalik("gunluk_maliyet"));
+        var esik = App.Bul("urun", urun)!.Ondalik("alis_maliyeti") * adet * Ed.AyarD(App, "oneri_orani", 0.5m);
+        Assert.DoesNotContain(EdRaporlar.SatinAlmaOnerileri(App), o => o.Urun == urun);
+        var gun = (long)((esik - kalem.Ondalik("tutar")) / (adet * gunluk));
+        Assert.Equal(esik, kalem.Ondalik("tutar") + adet * gun * gunluk);
+        App.Kaydet("alt_kiralama", new Kayit { ["tedarikci_id"] = alt["tedarikci_id"], ["teslim_alma"] = alt["teslim_alma"], ["iade_tarihi"] = alt["iade_tarihi"], ["durum"] = "onaylandi" },
+            null, new[] { new Kayit { ["urun_id"] = urun, ["adet"] = adet, ["gun"] = gun, ["gunluk_maliyet"] = gunluk } });
+        var oneri = Assert.Single(EdRaporlar.SatinAlmaOnerileri(App), o => o.Urun == urun);
+        Assert.Equal((esik, esik, adet), (oneri.Odenen12Ay, oneri.Esik, oneri.EnCokAdet));
+    }
+
+    public static TheoryData<string> Sablonlar() => new(Sektor.Kayitlar().BelgeYazicilar.Keys);
+
+    /// <summary>Data of the record itself that its document prints.</summary>
+    static string Beklenen(string sablon, Kayit k, Uygulama app) => sablon switch
+    {
+        "teklif" => k.Metin("teklif_no"),
+        "kamu-teklif-cetveli" or "dogrudan-temin-mektubu" => k.Metin("etkinlik_adi"),
+        "sozlesme" or "proforma" => k.Metin("kiralama_no"),
+        "toplama-listesi" or "sevk-irsaliyesi" or "teslim-tutanagi" or "donus-tutanagi" => k.Metin("sevk_no"),
+        "hasar-bildirim" => k.Metin("kayit_no"),
+        "makbuz" => k.Metin("islem_no"),
+        "teminat-iade" => app.Bul("kiralama", k.Tam("kiralama_id"))!.Metin("kiralama_no"),
+        "is-emri" => k.Metin("gorev_no"),
+        "ekipman-etiketi" or "ekipman-gecmisi" => k.Metin("barkod"),
+        "urun-etiketleri" => k.Metin("ad"),
+        "cari-ekstre" => k.Metin("unvan"),
+        "alt-kiralama-formu" => Ed.Ad(app, "urun", app.Kalemler("alt_kiralama", k.Id)[0]["urun_id"]),
+        "bakim-formu" => k.Metin("bakim_no"),
+        _ => throw new ArgumentException(sablon),
+    };
+
+    [Theory, MemberData(nameof(Sablonlar))]
+    public void BelgeKaydinKendiVerisiniTasir(string sablon)
+    {
+        var kosul = App.Davranis.BelgeKosullari.GetValueOrDefault(sablon);
+        var k = App.Listele(App.Belgeler[sablon].Tablo, null, "id ASC")
+            .First(x => (kosul == null || kosul(x, App)) && (sablon != "teminat-iade" || !Cevir.Bos(x["kiralama_id"]))
+                && (sablon != "alt-kiralama-formu" || App.Kalemler("alt_kiralama", x.Id).Count > 0));
+        var html = System.Net.WebUtility.HtmlDecode(File.ReadAllText(BelgeYazici.Dosya(App, sablon, k.Id)));
+        var beklenen = Beklenen(sablon, k, App);
+        Assert.False(string.IsNullOrEmpty(beklenen));
+        Assert.Contains(beklenen, html);
+    }
+}
