@@ -344,7 +344,7 @@ public static partial class Ed
             var tahmin = KurulumSuresi(app, kr, tur, bas, Math.Max(1, kisiler.Count));
             k["tahmini_sure_saat"] = tahmin.SureSaat;
             if (tahmin.Yetismez)
-                uyarilar.Add($"{(tur == "sokum" ? "Söküm süresine" : "Kurulum etkinliğe")} yetişmeyebilir ({Tr.SayiBicim(tahmin.SureSaat, 1)} saat); önerilen ekip {tahmin.OnerilenEkip} kişi");
+                uyarilar.Add($"{(tur == "sokum" ? "Söküm bitiş saatine" : "Kurulum etkinliğe")} yetişmeyebilir ({Tr.SayiBicim(tahmin.SureSaat, 1)} saat); önerilen ekip {tahmin.OnerilenEkip} kişi");
         }
         if (ZamanOku(k["gercek_baslangic"]) is { } gb && ZamanOku(k["gercek_bitis"]) is { } gs && gs > gb)
             k["mesai_saat"] = Yuvarla((decimal)(gs - gb).TotalHours, 2);
