@@ -56,9 +56,7 @@ public sealed class BelgeYazici : BelgeIcerigi
         var html = $"<!DOCTYPE html>\n<html lang=\"tr\">\n<head>\n<meta charset=\"utf-8\">\n<title>{baslik}</title>\n<style>\n{Stil}\n</style>\n</head>\n<body>\n"
             + $"<header><div class=\"firma\">{string.Join("<br>", firma)}</div><div class=\"tarih\">{Tr.TarihBicim(Tr.Bugun())}</div></header>\n"
             + $"<h1>{baslik}</h1>\n{b.Govde}</body>\n</html>\n";
-        var klasor = Path.Combine(Path.GetTempPath(), "cy-belgeler");
-        Directory.CreateDirectory(klasor);
-        var yol = Path.Combine(klasor, sablon + "-" + id + ".html");
+        var yol = Path.Combine(Directory.CreateTempSubdirectory("cy-belge-").FullName, sablon + "-" + id + ".html");
         File.WriteAllText(yol, html, new UTF8Encoding(false));
         return yol;
     }
