@@ -79,7 +79,7 @@ public class DemoTestleri(DemoVeri demo) : IClassFixture<DemoVeri>
         foreach (var t in new[] { "personel", "arac", "urun", "ekipman_birim", "set_paket", "musteri", "mekan", "teklif", "bakim", "sevk", "tahsilat" })
             Assert.True(App.Say(t) > 0, t);
         var durumlar = App.Db.Kolon("SELECT DISTINCT durum FROM kiralama").Select(Cevir.Metin).ToList();
-        Assert.Subset(durumlar.ToHashSet(), new HashSet<string> { "opsiyon", "kesin", "sevk_edildi", "donus_tamam", "kapandi", "iptal" });
+        Assert.Subset(durumlar.ToHashSet(), new HashSet<string> { "opsiyon", "kesin", "hazirlaniyor", "sevk_edildi", "sahada", "donus_tamam", "kapandi", "iptal" });
         Assert.Equal("Ege Organizasyon Ekipmanları", App.Ayar("firma_adi", "")?.ToString());
     }
 
