@@ -80,9 +80,7 @@ public static class Kabuk
 
     static Uygulama? Giris(ArayuzSektoru sektor, string veriYolu)
     {
-        var d = new Davranis();
-        sektor.Davranislar(d);
-        var app = new Uygulama(veriYolu, d);
+        var app = Baslat.Ac(sektor, veriYolu);
         var m = sektor.Marka;
         var w = new Window
         {
