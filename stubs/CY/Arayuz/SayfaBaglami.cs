@@ -16,7 +16,7 @@ public sealed class SayfaBaglami
     public SayfaBaglami(object? parametreler = null)
     {
         foreach (var (ad, deger) in Ozellikler(parametreler))
-            Parametreler[ad] = Convert.ToString(deger, CultureInfo.InvariantCulture);
+            Parametreler[ad] = deger is null ? null : Convert.ToString(deger, CultureInfo.InvariantCulture);
     }
 
     public string? Al(string ad, string? varsayilan = null)
