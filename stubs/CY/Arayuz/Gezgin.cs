@@ -73,9 +73,11 @@ public static class Ileti
             Title = baslik, SizeToContent = SizeToContent.WidthAndHeight, MaxWidth = 520, ResizeMode = ResizeMode.NoResize,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = Gezgin.Pencere,
         };
-        var evetB = new Button { Content = evet, IsDefault = true, Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(0, 0, 8, 0) };
-        var hayirB = new Button { Content = hayir, IsCancel = true, Padding = new Thickness(14, 4, 14, 4) };
-        evetB.Click += (_, _) => w.DialogResult = true;
+        var evetB = Ui.Buton(evet, "ana", "onay", () => w.DialogResult = true);
+        var hayirB = Ui.Buton(hayir, "hayalet", "kapat", () => { });
+        evetB.IsDefault = true;
+        evetB.Margin = new Thickness(0, 0, 8, 0);
+        hayirB.IsCancel = true;
         var dugmeler = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { evetB, hayirB } };
         w.Content = new StackPanel
         {

@@ -117,7 +117,7 @@ public static class Kabuk
         if (app.Davranis.Demolar.Count > 0)
         {
             Button demo = null!;
-            demo = Dugme("Demo verisini yükle: " + sektor.DemoFirmaAdi, () =>
+            demo = Dugme("Demo verisini yükle: " + sektor.DemoFirmaAdi, "ikincil", "kutu", () =>
             {
                 Mouse.OverrideCursor = Cursors.Wait;
                 try
@@ -134,7 +134,7 @@ public static class Kabuk
         }
         y.Children.Add(Yazi("Kullanıcı", ust: 18));
         y.Children.Add(kullanici);
-        var gir = Dugme("Giriş", () =>
+        var gir = Dugme("Giriş", "ana", "onay", () =>
         {
             if (kullanici.SelectedItem is not ComboBoxItem { Tag: Kayit u }) return;
             var ad = firma.Text.Trim();
@@ -166,7 +166,7 @@ public static class Kabuk
         ust.Children.Add(aks);
         if (geri != null)
         {
-            var g = Dugme("←", geri);
+            var g = Dugme("Geri", "hayalet", "geri", geri);
             g.Margin = new Thickness(0, 0, 12, 0);
             g.VerticalAlignment = VerticalAlignment.Center;
             DockPanel.SetDock(g, Dock.Left);
@@ -186,12 +186,7 @@ public static class Kabuk
     /// <summary>"hizli-teklif" → "Hizli teklif": the menu label of a page or report code.</summary>
     internal static string Etiket(string kod) => kod.Length == 0 ? kod : char.ToUpperInvariant(kod[0]) + kod[1..].Replace('-', ' ');
 
-    internal static Button Dugme(string metin, Action tikla)
-    {
-        var b = new Button { Content = metin, Padding = new Thickness(12, 4, 12, 4) };
-        b.Click += (_, _) => tikla();
-        return b;
-    }
+    internal static Button Dugme(string metin, string stil, string ikon, Action tikla) => Ui.Buton(metin, stil, ikon, tikla);
 
     internal static TextBlock Yazi(string? metin, bool soluk = false, double ust = 0)
     {
@@ -256,23 +251,21 @@ internal sealed class AnaPencere : Window
         var menu = new StackPanel { Margin = new Thickness(10) };
         menu.Children.Add(new TextBlock { Text = sektor.Marka.Ad, FontSize = 20, FontWeight = FontWeights.Bold, Foreground = Kabuk.Firca(sektor.Marka.Renk), Margin = new Thickness(6, 4, 0, 8) });
         void Baslik(string s) => menu.Children.Add(new TextBlock { Text = s, FontWeight = FontWeights.Bold, Opacity = 0.7, Margin = new Thickness(6, 14, 0, 4) });
-        void Oge(string s, Action ac)
+        void Oge(string s, string ikon, Action ac)
         {
-            var b = Kabuk.Dugme(s, ac);
-            b.HorizontalContentAlignment = HorizontalAlignment.Left;
-            b.Background = Brushes.Transparent;
-            b.BorderThickness = new Thickness(0);
+            var b = Kabuk.Dugme(s, "hayalet", ikon, ac);
+            b.HorizontalAlignment = HorizontalAlignment.Left;
             menu.Children.Add(b);
         }
-        Oge("Pano", PanoAc);
+        Oge("Pano", "grafik", PanoAc);
         Baslik("Sayfalar");
-        foreach (var kod in app.Davranis.Sayfalar.Keys) Oge(Kabuk.Etiket(kod), () => SayfaAc(kod, false, new SayfaBaglami()));
+        foreach (var kod in app.Davranis.Sayfalar.Keys) Oge(Kabuk.Etiket(kod), "katman", () => SayfaAc(kod, false, new SayfaBaglami()));
         Baslik("Raporlar");
-        foreach (var kod in app.Davranis.Raporlar.Keys) Oge(Kabuk.Etiket(kod), () => SayfaAc(kod, true, new SayfaBaglami()));
+        foreach (var kod in app.Davranis.Raporlar.Keys) Oge(Kabuk.Etiket(kod), "artis", () => SayfaAc(kod, true, new SayfaBaglami()));
         Baslik("Kayıtlar");
         var kalemTablolari = app.Tablolar.Select(t => app.Varlik(t).KalemTablosu).ToHashSet();
         foreach (var t in app.Tablolar.Where(t => !kalemTablolari.Contains(t) && !t.StartsWith("sistem_")))
-            Oge(app.Varlik(t).Etiket, () => ListeAc(t, null));
+            Oge(app.Varlik(t).Etiket, "liste", () => ListeAc(t, null));
 
         var izgara = new Grid();
         izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(230) });
@@ -405,7 +398,7 @@ internal sealed class AnaPencere : Window
         grid.MouseDoubleClick += (_, _) => { if (grid.SelectedItem is ListeSatiri s) KayitAc(tablo, s.Id); };
 
         var aks = new List<UIElement>();
-        if (App.Kimlik.Izin(tablo, "yaz")) aks.Add(Kabuk.Dugme("Yeni", () => Gezgin.YeniKayit(tablo, new { })));
+        if (App.Kimlik.Izin(tablo, "yaz")) aks.Add(Kabuk.Dugme("Yeni", "ana", "ekle", () => Gezgin.YeniKayit(tablo, new { })));
         return new Sahne(v.Etiket, kayitlar.Count + " kayıt" + (kayitlar.Count == 500 ? " (son 500)" : ""), aks, grid);
     }, false);
 
@@ -416,16 +409,16 @@ internal sealed class AnaPencere : Window
         var d = App.Davranis;
         var aks = new List<UIElement>();
         if (App.Kimlik.Izin(tablo, "yaz"))
-            aks.Add(Kabuk.Dugme("Düzenle", () => Gezgin.Duzenle(tablo, id)));
+            aks.Add(Kabuk.Dugme("Düzenle", "ikincil", "duzenle", () => Gezgin.Duzenle(tablo, id)));
         for (var i = 0; i < v.Islemler.Count; i++)
         {
             var (ad, sayfa) = v.Islemler[i];
             if (sayfa == null || d.IslemKosullari.TryGetValue((tablo, i), out var kosul) && !kosul(k, App)) continue;
-            aks.Add(Kabuk.Dugme(ad, () => SayfaAc(sayfa, false, new SayfaBaglami { Varlik = tablo, Id = id })));
+            aks.Add(Kabuk.Dugme(ad, "ana", "ileri", () => SayfaAc(sayfa, false, new SayfaBaglami { Varlik = tablo, Id = id })));
         }
         foreach (var (sablon, belge) in App.Belgeler)
             if (belge.Tablo == tablo && (!d.BelgeKosullari.TryGetValue(sablon, out var bk) || bk(k, App)))
-                aks.Add(Kabuk.Dugme(belge.Baslik, () => Gezgin.Yazdir(tablo, id, sablon)));
+                aks.Add(Kabuk.Dugme(belge.Baslik, "hayalet", "belge", () => Gezgin.Yazdir(tablo, id, sablon)));
 
         var govde = new StackPanel();
         if (d.DetayEkler.TryGetValue(tablo, out var detay) && detay(k, App) is UIElement ek)
@@ -439,9 +432,7 @@ internal sealed class AnaPencere : Window
             UIElement hucre = Kabuk.Yazi(deger);
             if (a.Tip == "ref" && a.Tablo is { } rt && k.Tam(a.Ad) is > 0 and var rid)
             {
-                var bag = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run(deger));
-                bag.Click += (_, _) => KayitAc(rt, rid);
-                hucre = new TextBlock(bag) { Margin = new Thickness(0, 0, 0, 2) };
+                hucre = Ui.Baglanti(deger, () => KayitAc(rt, rid));
             }
             var satir = alanlar.RowDefinitions.Count;
             alanlar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -497,7 +488,7 @@ internal static class KayitFormu
             Width = 640, Height = 720, Owner = Gezgin.Pencere, WindowStartupLocation = WindowStartupLocation.CenterOwner,
         };
         long? sonuc = null;
-        var kaydet = Kabuk.Dugme("Kaydet", () =>
+        var kaydet = Kabuk.Dugme("Kaydet", "ana", "kaydet", () =>
         {
             // Only fields that differ from the stored record are written.
             if (KayitIslemleri.Dene(app, () =>
@@ -513,7 +504,7 @@ internal static class KayitFormu
             }
         });
         kaydet.IsDefault = true;
-        var vazgec = Kabuk.Dugme("Vazgeç", () => { });
+        var vazgec = Kabuk.Dugme("Vazgeç", "hayalet", "kapat", () => { });
         vazgec.IsCancel = true;
         vazgec.Margin = new Thickness(8, 0, 0, 0);
         var alt = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(20, 8, 20, 16), Children = { kaydet, vazgec } };
