@@ -430,10 +430,7 @@ internal sealed class AnaPencere : Window
         {
             var deger = Kabuk.Goster(App, tablo, a, k[a.Ad]);
             UIElement hucre = Kabuk.Yazi(deger);
-            if (a.Tip == "ref" && a.Tablo is { } rt && k.Tam(a.Ad) is > 0 and var rid)
-            {
-                hucre = Ui.Baglanti(deger, () => KayitAc(rt, rid));
-            }
+            if (a.Tip == "ref" && a.Tablo is { } rt && k.Tam(a.Ad) is > 0 and var rid) hucre = Ui.Baglanti(deger, () => KayitAc(rt, rid));
             var satir = alanlar.RowDefinitions.Count;
             alanlar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var etiket = Kabuk.Yazi(a.Etiket, soluk: true);
