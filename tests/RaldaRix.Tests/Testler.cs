@@ -84,6 +84,17 @@ public class DemoTestleri(DemoVeri demo) : IClassFixture<DemoVeri>
     }
 
     [Fact]
+    public void DemoDonusuEksikleriKayipAyrilanlariTemizlikSayar()
+    {
+        // "18 cloths missing, and of the covers 30 missing with 4 held back" (EdDemo, Ayşe & Kerem).
+        var kid = App.Db.DegerTam("SELECT id FROM kiralama WHERE etkinlik_adi = ?", "Ayşe & Kerem kır düğünü");
+        long Adet(string tablo, string tur, string kod) => App.Db.DegerTam(
+            "SELECT COALESCE(SUM(t.adet),0) FROM " + tablo + " t JOIN urun u ON u.id = t.urun_id WHERE t.kiralama_id = ? AND t.tur = ? AND u.kod = ?", kid, tur, kod);
+        Assert.Equal((18L, 30L), (Adet("hasar_kayip", "kayip", "ORT-SAT"), Adet("hasar_kayip", "kayip", "KLF-LYC")));
+        Assert.Equal((4L, 0L), (Adet("bakim", "temizlik_yikama", "KLF-LYC"), Adet("bakim", "temizlik_yikama", "ORT-SAT")));
+    }
+
+    [Fact]
     public void SorguUrunAdetVeDonemiCozer()
     {
         var s = MusaitlikSayfasi.SorguCoz(App, "400 tiffany sandalye 14-15 haziran");
