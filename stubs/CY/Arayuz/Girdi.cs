@@ -38,16 +38,16 @@ public abstract class GirdiAlani : StackPanel
 
     protected void Bildir() => Degisti?.Invoke(this, EventArgs.Empty);
 
-    // The input with a grey hint over it while it is empty.
-    protected static UIElement YerTutuculu(TextBox kutu, string? yerTutucu)
+    // The input (a text box or an editable drop-down) with a grey hint over it while its text is empty.
+    protected static UIElement YerTutuculu(Control kutu, Func<string> metin, string? yerTutucu)
     {
         if (string.IsNullOrEmpty(yerTutucu)) return kutu;
         var ipucu = Ui.Yazi(yerTutucu, true, 13, false, true);
         ipucu.IsHitTestVisible = false;
         ipucu.Margin = new Thickness(8, 0, 8, 0);
         ipucu.VerticalAlignment = VerticalAlignment.Center;
-        void Guncelle() => ipucu.Visibility = kutu.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
-        kutu.TextChanged += (_, _) => Guncelle();
+        void Guncelle() => ipucu.Visibility = metin().Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        kutu.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => Guncelle()));
         Guncelle();
         return new Grid { Children = { kutu, ipucu } };
     }
@@ -67,7 +67,7 @@ public sealed class MetinAlani : GirdiAlani
     {
         Kutu = YeniKutu(deger);
         Kutu.TextChanged += (_, _) => Bildir();
-        Children.Add(YerTutuculu(Kutu, yerTutucu));
+        Children.Add(YerTutuculu(Kutu, () => Kutu.Text, yerTutucu));
     }
 }
 
@@ -137,25 +137,33 @@ public sealed class SecimAlani : GirdiAlani
         kutu = new ComboBox { ItemsSource = liste, ItemTemplate = Sablon(), Padding = new Thickness(6, 4, 6, 4) };
         kutu.SelectedItem = liste.FirstOrDefault(o => o.Deger == (secili ?? (bos != null ? "" : null)));
         kutu.SelectionChanged += (_, _) => Bildir();
-        if (aramali) Aranir(liste, yerTutucu);
-        Children.Add(kutu);
+        if (aramali) Aranir(liste);
+        Children.Add(YerTutuculu(kutu, () => kutu.Text, yerTutucu));
     }
 
     public string? SeciliDeger => (kutu.SelectedItem as SecimOgesi)?.Deger;
 
     // Typing filters the list to the options whose text or second line contains what was typed.
-    void Aranir(List<SecimOgesi> liste, string? yerTutucu)
+    void Aranir(List<SecimOgesi> liste)
     {
         kutu.IsEditable = true;
         kutu.IsTextSearchEnabled = false;
         kutu.StaysOpenOnEdit = true;
         TextSearch.SetTextPath(kutu, nameof(SecimOgesi.Metin));
         var gorunum = CollectionViewSource.GetDefaultView(liste);
-        kutu.ToolTip = yerTutucu;
-        kutu.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) =>
+        kutu.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, e) =>
         {
-            var aranan = kutu.Text.Trim();
             if (kutu.SelectedItem is SecimOgesi s && s.Metin == kutu.Text) { gorunum.Filter = null; return; }
+            // Typing over the chosen option drops the choice but keeps what was typed: left selected, the
+            // option would be filtered out below, and losing it that way clears the box mid-word.
+            if (kutu.SelectedItem != null && e.OriginalSource is TextBox t)
+            {
+                var (yazilan, imlec) = (t.Text, t.CaretIndex);
+                kutu.SelectedItem = null;
+                t.Text = yazilan;
+                t.CaretIndex = imlec;
+            }
+            var aranan = kutu.Text.Trim();
             gorunum.Filter = o => o is SecimOgesi s2 && (s2.Metin.Contains(aranan, StringComparison.CurrentCultureIgnoreCase)
                 || (s2.Aciklama ?? "").Contains(aranan, StringComparison.CurrentCultureIgnoreCase));
             if (kutu.IsKeyboardFocusWithin) kutu.IsDropDownOpen = true;

@@ -395,7 +395,11 @@ internal sealed class AnaPencere : Window
             else if (r == "gri") e.Row.SetResourceReference(BackgroundProperty, "CardAltBrush");
             else e.Row.Background = Tema.Firca(Tema.Acik(Tema.Renk(r), 0.2));
         };
-        grid.MouseDoubleClick += (_, _) => { if (grid.SelectedItem is ListeSatiri s) KayitAc(tablo, s.Id); };
+        // Only a double click on a row opens it (not one on the header, the scroll bar or below the rows).
+        grid.MouseDoubleClick += (_, e) =>
+        {
+            if (ItemsControl.ContainerFromElement(grid, e.OriginalSource as DependencyObject) is DataGridRow { Item: ListeSatiri s }) KayitAc(tablo, s.Id);
+        };
 
         var aks = new List<UIElement>();
         if (App.Kimlik.Izin(tablo, "yaz")) aks.Add(Kabuk.Dugme("Yeni", "ana", "ekle", () => Gezgin.YeniKayit(tablo, new { })));

@@ -148,11 +148,23 @@ public static partial class Ui
         return g;
     }
 
-    public static UIElement YatayKaydirici(UIElement icerik) => new ScrollViewer
+    // Not focusable: a click inside would focus it and bring it into view, scrolling the page under the
+    // pointer before the click lands. The wheel goes on to the page's scroll instead of stopping here.
+    public static UIElement YatayKaydirici(UIElement icerik)
     {
-        Content = icerik, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
-        VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
-    };
+        var s = new ScrollViewer
+        {
+            Content = icerik, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, Focusable = false,
+        };
+        s.PreviewMouseWheel += (_, e) =>
+        {
+            if (VisualTreeHelper.GetParent(s) is not UIElement ust) return;
+            e.Handled = true;
+            ust.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent });
+        };
+        return s;
+    }
 
     public static UIElement GenisTablo(UIElement tablo, double enAzGenislik) =>
         YatayKaydirici(new Border { MinWidth = enAzGenislik, Child = tablo });
