@@ -550,6 +550,7 @@ internal static class KayitFormu
             "tam" or "bool" or "ref" => long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var l) ? l : throw new Hata(a.Etiket + ": tam sayı girin."),
             "ondalik" => decimal.TryParse(s.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out var m) ? m : throw new Hata(a.Etiket + ": sayı girin."),
             "tarih" => Alan.TarihCoz(s) ?? throw new Hata(a.Etiket + ": tarihi gg.aa.yyyy ya da yyyy-aa-gg yazın."),
+            "tarihsaat" => Cevir.Tarih(s)?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? throw new Hata(a.Etiket + ": tarih ve saati gg.aa.yyyy ss:dd ya da yyyy-aa-gg ss:dd yazın."),
             _ => s,
         };
     }
