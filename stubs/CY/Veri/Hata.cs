@@ -8,9 +8,7 @@ public class Hata : Exception
 
 public class DogrulamaHatasi : Hata
 {
-    public string Alan { get; }
-
-    public DogrulamaHatasi(string alan, string mesaj) : base(mesaj) => Alan = alan;
+    public DogrulamaHatasi(string alan, string mesaj) : base(mesaj) { }
 }
 
 public sealed class KaydetSecenek
