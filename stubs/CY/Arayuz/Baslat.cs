@@ -45,7 +45,7 @@ public static class Baslat
 
         veri ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), sektor.Marka.AsciiAd, sektor.Marka.AsciiAd + ".db");
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(veri))!);
-        if (!demo && sablon == null && !OperatingSystem.IsWindows())
+        if ((klasor != null || !demo && sablon == null) && !OperatingSystem.IsWindows())
         {
             Console.Error.WriteLine("Pencere ve ekran görüntüleri yalnız Windows'ta çalışır. " + Kullanim);
             return 2;

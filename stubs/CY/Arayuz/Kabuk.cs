@@ -208,7 +208,7 @@ public static class Kabuk
             "bool" => Cevir.Tam(v) != 0 ? "Evet" : "Hayır",
             "ref" when a.Tablo != null && Cevir.Tam(v) > 0 => app.GorunumAdi(a.Tablo, Cevir.Tam(v)),
             "ondalik" => Cevir.Ondalik(v).ToString("#,0.##", CultureInfo.GetCultureInfo("tr-TR")),
-            _ => Cevir.Metin(v),
+            _ => app.Goster(tablo, a.Ad, v),
         };
     }
 
@@ -264,7 +264,7 @@ internal sealed class AnaPencere : Window
         foreach (var kod in app.Davranis.Raporlar.Keys) Oge(Kabuk.Etiket(kod), "artis", () => SayfaAc(kod, true, new SayfaBaglami()));
         Baslik("Kayıtlar");
         var kalemTablolari = app.Tablolar.Select(t => app.Varlik(t).KalemTablosu).ToHashSet();
-        foreach (var t in app.Tablolar.Where(t => !kalemTablolari.Contains(t) && !t.StartsWith("sistem_")))
+        foreach (var t in app.Tablolar.Where(t => !kalemTablolari.Contains(t) && (!t.StartsWith("sistem_") || t == "sistem_kayit")))
             Oge(app.Varlik(t).Etiket, "liste", () => ListeAc(t, null));
 
         var izgara = new Grid();

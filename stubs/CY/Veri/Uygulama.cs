@@ -78,6 +78,8 @@ public sealed partial class Uygulama
     public string Goster(string tablo, string alan, object? deger)
     {
         var m = Cevir.Metin(deger);
+        // The audit log's action codes are labelled by what the sector registers with IslemAdi.
+        if (tablo == "sistem_kayit" && alan == "islem") return Davranis.IslemAdlari.GetValueOrDefault(m, m);
         if (!sema.Tablolar.TryGetValue(tablo, out var v)) return m;
         foreach (var (a, e) in v.Alan(alan).Secenekler) if (a == m) return e;
         return m;
