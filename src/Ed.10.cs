@@ -8,14 +8,13 @@ namespace RaldaRix;
 /// </summary>
 public static partial class Ed
 {
-    /// <summary>The booking blocks a rental writes for itself; its loss, repair and sub-rental blocks are other sources.</summary>
+    /// <summary>Kiralamanın kendisi için yazdığı rezervasyon blokları; kayıp, onarım ve alt kiralama blokları ayrı kaynaklardır.</summary>
     static readonly string[] KiralamaKaynaklari = { "kiralama_opsiyon", "kiralama_kesin" };
 
     /// <summary>
-    /// Availability over [bas, bit]: usable stock less the active blocks that take stock, plus the
-    /// active blocks that add stock, on the narrowest day. Firm-only mode leaves option blocks out;
-    /// haricKiralama leaves out only that rental's own booking blocks, never its sub-rental, loss or
-    /// repair blocks.
+    /// [bas, bit] içinde en dar gündeki müsaitlik: kullanılabilir stok − stok düşen aktif bloklar + stok ekleyen aktif bloklar.
+    /// Yalnız kesin kipinde opsiyon blokları sayılmaz; haricKiralama yalnızca o kiralamanın kendi rezervasyon bloklarını
+    /// dışarıda bırakır, alt kiralama, kayıp ya da onarım bloklarını asla.
     /// </summary>
     public static MusaitlikSonucu Musait(Uygulama app, long urunId, string bas, string bit, bool kesinMi = false, long haricKiralama = 0)
     {
@@ -52,14 +51,14 @@ public static partial class Ed
         return (gunun.Where(b => b.Yon != "ekleyen").Sum(b => b.Adet), gunun.Where(b => b.Yon == "ekleyen").Sum(b => b.Adet));
     }
 
-    /// <summary>Active blocks of a product overlapping [bas, bit], both directions and every source.</summary>
+    /// <summary>Ürünün [bas, bit] ile kesişen aktif blokları; iki yön ve tüm kaynaklar.</summary>
     public static List<Blok> Bloklar(Uygulama app, long urunId, string bas, string bit)
         => app.Db.Satirlar("SELECT * FROM `stok_blok` WHERE `urun_id` = ? AND `aktif` = 1 AND `baslangic` <= ? AND `bitis` >= ? ORDER BY `baslangic`, `id`", urunId, bit, bas)
             .Select(r => new Blok(r.Id, r.Metin("kaynak_turu"), r.Metin("yon"), r.Metin("baslangic"), r.Metin("bitis"), r.Tam("adet"),
                 r.Tam("kiralama_id"), r.Tam("bakim_id"), r.Tam("alt_kiralama_id"), r.Tam("hasar_kayip_id")))
             .ToList();
 
-    /// <summary>One cell per given day: availability with options and firm-only, and whether maintenance or an option covers it.</summary>
+    /// <summary>Verilen her gün için bir hücre: opsiyonlu ve yalnız kesin müsaitlik, günü bakım ya da opsiyon kaplıyor mu.</summary>
     public static List<GunHucresi> GunlukMusait(Uygulama app, long urunId, IEnumerable<string> gunler)
     {
         var liste = gunler.Select(g => Gun(g)).ToList();
@@ -78,10 +77,7 @@ public static partial class Ed
         }).ToList();
     }
 
-    /// <summary>
-    /// Set availability: each component gives free units / units per set; the set is limited by its
-    /// scarcest mandatory component (all components when none is mandatory).
-    /// </summary>
+    /// <summary>Set müsaitliği: her bileşen boş adet / set başına adet verir; seti en kıt zorunlu bileşen sınırlar (zorunlu yoksa tüm bileşenler).</summary>
     public static SetMusaitlikSonucu SetMusait(Uygulama app, long setId, string bas, string bit, bool kesinMi = false, long haricKiralama = 0)
     {
         var bilesenler = app.Kalemler("set_paket", setId).Where(b => b.Tam("urun_id") > 0).Select(b =>
@@ -95,9 +91,8 @@ public static partial class Ed
     }
 
     /// <summary>
-    /// Days a document holds a product: warehouse departure less the product's preparation days to
-    /// warehouse return plus its cleaning days. Quotes and drafts have no plan fields, so the
-    /// defaults from their setup and teardown times are used, then the event days, then today.
+    /// Belgenin ürünü tuttuğu günler: depo çıkışı eksi ürünün hazırlık günlerinden depo dönüşü artı temizlik günlerine.
+    /// Teklif ve taslakta plan alanı yoktur; kurulum/söküm saatlerinden varsayılanlar, sonra etkinlik günleri, sonra bugün alınır.
     /// </summary>
     public static (string Bas, string Bit) BlokDonemi(Uygulama app, Kayit belge, Kayit? urun = null)
     {
@@ -110,16 +105,13 @@ public static partial class Ed
         return (GunEkle(cikis, -(int)(urun?.Tam("hazirlik_gun") ?? 0)), GunEkle(donus, (int)(urun?.Tam("temizlik_gun") ?? 0)));
     }
 
-    /// <summary>Default warehouse departure: setup start less the travel time to the venue.</summary>
+    /// <summary>Varsayılan depo çıkışı: kurulum başlangıcı eksi mekana yol süresi.</summary>
     public static string VarsayilanCikis(Uygulama app, Kayit k) => SaatEkle(k["kurulum_bas"], -YolSaati(app, k));
 
-    /// <summary>Default warehouse return: teardown end plus the travel time back from the venue.</summary>
+    /// <summary>Varsayılan depo dönüşü: söküm bitişi artı mekandan dönüş yol süresi.</summary>
     public static string VarsayilanDonus(Uygulama app, Kayit k) => SaatEkle(k["sokum_bit"], YolSaati(app, k));
 
-    /// <summary>
-    /// Venue distance at the average road speed, rounded up to half an hour and at least one hour;
-    /// with no venue it is one hour. For example, 85 km at 60 km/h gives 1.5 hours.
-    /// </summary>
+    /// <summary>Ortalama yol hızıyla mekan mesafesi, yarım saate yukarı yuvarlanır, en az bir saat; mekan yoksa bir saat. Örn. 60 km/sa ile 85 km 1.5 saat.</summary>
     static double YolSaati(Uygulama app, Kayit k)
     {
         decimal km = Bul(app, "mekan", k["mekan_id"])?.Ondalik("depodan_mesafe_km") ?? 0;
@@ -127,9 +119,8 @@ public static partial class Ed
     }
 
     /// <summary>
-    /// Rebuilds a rental's own booking blocks from its saved lines: option blocks while it is an
-    /// option, firm blocks in the firm statuses. Returned, closed and cancelled rentals keep their
-    /// blocks but inactive, because the utilisation reports read them afterwards.
+    /// Kiralamanın kendi rezervasyon bloklarını kayıtlı kalemlerinden yeniden kurar: opsiyondayken opsiyon, kesin durumlarda
+    /// kesin blok. Dönen, kapanan ve iptal kiralamaların blokları silinmez, pasifleşir; kullanım raporları sonradan okur.
     /// </summary>
     public static void KiralamaBloklari(Uygulama app, long kiralamaId)
     {
@@ -157,10 +148,7 @@ public static partial class Ed
         }
     }
 
-    /// <summary>
-    /// Writes one active block. Dates are stored as days; an empty start is today, an empty end is
-    /// the start, and the open end stays as it is. Blocks without a product or quantity are skipped.
-    /// </summary>
+    /// <summary>Tek aktif blok yazar: tarihler gün olarak; boş başlangıç bugün, boş bitiş başlangıç, açık bitiş olduğu gibi. Ürünsüz ya da adetsiz blok atlanır.</summary>
     public static void BlokEkle(Uygulama app, Kayit blok)
     {
         if (blok.Tam("urun_id") <= 0 || blok.Tam("adet") <= 0) return;
@@ -176,7 +164,7 @@ public static partial class Ed
             Bag("kiralama_id"), Bag("bakim_id"), Bag("alt_kiralama_id"), Bag("hasar_kayip_id"), bas, bit, blok.Tam("adet"), Metin(blok["aciklama"]));
     }
 
-    /// <summary>Deletes the blocks linked through one of the link columns, optionally of one source only.</summary>
+    /// <summary>Bağ sütunlarından biriyle bağlı blokları siler; istenirse yalnızca tek kaynağınkileri.</summary>
     public static void BloklariSil(Uygulama app, string alan, long id, string? kaynak = null)
     {
         // The field name is joined into the SQL text, so only letters, digits and underscore are
@@ -186,14 +174,11 @@ public static partial class Ed
         else app.Db.Sorgu("DELETE FROM `stok_blok` WHERE `" + alan + "` = ? AND `kaynak_turu` = ?", id, kaynak);
     }
 
-    /// <summary>Product id → units the lines need, sets opened into their components.</summary>
+    /// <summary>Ürün id → kalemlerin gerektirdiği adet; setler bileşenlerine açılır.</summary>
     public static Dictionary<long, long> UrunIhtiyaci(Uygulama app, IEnumerable<Kayit> kalemler)
         => Bilesenler(app, kalemler).GroupBy(b => b.Urun).ToDictionary(g => g.Key, g => g.Sum(b => b.Adet));
 
-    /// <summary>
-    /// Product and sub-rental lines as they are, set lines as line quantity × component quantity per
-    /// component; service lines give nothing.
-    /// </summary>
+    /// <summary>Ürün ve alt kiralama kalemleri olduğu gibi, set kalemleri bileşen başına kalem adedi × bileşen adedi; hizmet kalemleri hiçbir şey vermez.</summary>
     public static List<Bilesen> Bilesenler(Uygulama app, IEnumerable<Kayit> kalemler)
     {
         var liste = new List<Bilesen>();
@@ -210,10 +195,8 @@ public static partial class Ed
     }
 
     /// <summary>
-    /// Depot return shipment completed: damaged units open a damage record and a repair work order,
-    /// dirty units a cleaning work order, missing units a loss record (whose hook opens the
-    /// loss-suspicion block); scanned serial units go back to the depot; with no other return open
-    /// the rental moves to donus_tamam.
+    /// Depo dönüş sevki tamamlandı: hasarlılar hasar kaydı ve onarım iş emri, kirliler temizlik iş emri, eksikler kayıp kaydı
+    /// (kancası kayıp şüphesi bloğunu açar) açar; okutulan seri birimler depoya döner; açık başka dönüş yoksa kiralama donus_tamam olur.
     /// </summary>
     static void DonusIsle(Uygulama app, Kayit sevk)
     {
@@ -236,7 +219,7 @@ public static partial class Ed
                     long hasar = app.Kaydet("hasar_kayip", new Kayit
                     {
                         ["kiralama_id"] = kid, ["urun_id"] = urun.Id, ["tur"] = "hasar", ["adet"] = q.Tam("hasarli_adet"), ["durum"] = "tespit",
-                        ["tespit_tarihi"] = Tr.Simdi(), ["bedel_yontemi"] = "onarim_maliyeti", ["musteriye_yansit"] = 1, ["aciklama"] = not + ": hasarlı",
+                        ["tespit_tarihi"] = Tr.Simdi(), ["tespit_yeri"] = "depo_donus", ["bedel_yontemi"] = "onarim_maliyeti", ["musteriye_yansit"] = 1, ["aciklama"] = not + ": hasarlı",
                     });
                     long bakim = app.Kaydet("bakim", new Kayit
                     {
@@ -260,7 +243,7 @@ public static partial class Ed
                     app.Kaydet("hasar_kayip", new Kayit
                     {
                         ["kiralama_id"] = kid, ["urun_id"] = urun.Id, ["tur"] = "kayip", ["adet"] = q.Tam("kayip_adet"), ["durum"] = "tespit",
-                        ["tespit_tarihi"] = Tr.Simdi(), ["bedel_yontemi"] = "yenileme_bedeli", ["musteriye_yansit"] = 1, ["aciklama"] = not + ": dönmedi",
+                        ["tespit_tarihi"] = Tr.Simdi(), ["tespit_yeri"] = "depo_donus", ["bedel_yontemi"] = "yenileme_bedeli", ["musteriye_yansit"] = 1, ["aciklama"] = not + ": dönmedi",
                     });
                 }
 
@@ -280,11 +263,11 @@ public static partial class Ed
             DurumIlerlet(app, kid, "donus_tamam", "dönüş sevkleri tamamlandı");
     }
 
-    /// <summary>Serial single units that went out on the rental and are still on site.</summary>
+    /// <summary>Kiralamayla çıkıp hâlâ sahada olan seri tekil birimler.</summary>
     public static List<Kayit> KayipAdaylari(Uygulama app, long kiralamaId)
         => app.Db.Satirlar("SELECT * FROM `ekipman_birim` WHERE `son_kiralama_id` = ? AND `durum` = 'sahada' AND `birim_tipi` = 'tekil' ORDER BY `id`", kiralamaId);
 
-    /// <summary>Cancels the options whose expiry has passed; KiralamaSonra then deactivates their blocks. Returns how many.</summary>
+    /// <summary>Süresi geçen opsiyonları iptal eder; bloklarını ardından KiralamaSonra pasifleştirir. İptal sayısını döndürür.</summary>
     public static int OpsiyonlariDusur(Uygulama app)
     {
         int sayi = 0;
@@ -303,9 +286,8 @@ public static partial class Ed
     }
 
     /// <summary>
-    /// Time-based housekeeping run before pages read availability: lapsed options are cancelled,
-    /// and open work orders past their planned end keep blocking until tomorrow, as BakimSonra does
-    /// when they are saved. Quotes are not expired here; the user marks them.
+    /// Sayfalar müsaitliği okumadan önceki zamanlı işler: süresi dolan opsiyonlar iptal edilir; planlanan bitişi geçen açık iş emirleri,
+    /// BakimSonra'nın kayıtta yaptığı gibi, yarına kadar bloklamayı sürdürür. Teklifler burada düşmez; kullanıcı işaretler.
     /// </summary>
     public static void ZamanliIsler(Uygulama app)
     {

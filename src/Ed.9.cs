@@ -24,7 +24,7 @@ public static partial class Ed
     public static readonly string[] KalemHesapAlanlari = { "aciklama", "gun", "birim_gunluk_fiyat", "gun_carpani", "iskonto_orani", "kdv_orani", "tutar" };
 
     // ---------- Sistem kaydı ----------
-    /// <summary>True while a system-run write is in progress on this thread (nested calls count).</summary>
+    /// <summary>Bu iş parçacığında sistem kaydı sürerken true (iç içe çağrılar sayılır).</summary>
     public static bool Sistem => _bayrak != null && _bayrak.TryGetValue("sistem", out var n) && n > 0;
 
     public static void SistemOlarak(Action islem)
@@ -35,7 +35,7 @@ public static partial class Ed
         finally { _bayrak["sistem"]--; }
     }
 
-    /// <summary>A normal save with its hooks, run in system mode so the user-facing rules are skipped.</summary>
+    /// <summary>Kancalarıyla normal kayıt; kullanıcı kuralları atlansın diye sistem kipinde çalışır.</summary>
     public static long SistemKaydet(Uygulama app, string tablo, long id, Kayit veri)
     {
         long sonuc = 0;
@@ -44,17 +44,17 @@ public static partial class Ed
     }
 
     // ---------- Kayıt, ayar, rol ----------
-    /// <summary>The record, or null when the id is empty, zero or not a number.</summary>
+    /// <summary>Kayıt; id boş, sıfır ya da sayı değilse null.</summary>
     public static Kayit? Bul(Uygulama app, string tablo, object? id)
     {
         long n = Cevir.Bos(id) ? 0 : Cevir.Tam(id);
         return n > 0 ? app.Bul(tablo, n) : null;
     }
 
-    /// <summary>Display name of the record; empty when the id is empty or the record is missing.</summary>
+    /// <summary>Kaydın görünen adı; id boşsa ya da kayıt yoksa boş.</summary>
     public static string Ad(Uygulama app, string tablo, object? id) => Bul(app, tablo, id) is { } k ? app.GorunumAdi(tablo, k.Id) : "";
 
-    /// <summary>Sector settings are stored under "sektor_" + key; a missing or unreadable value gives the default.</summary>
+    /// <summary>Sektör ayarları "sektor_" + anahtar altında tutulur; eksik ya da okunamayan değer varsayılanı verir.</summary>
     public static decimal AyarD(Uygulama app, string anahtar, decimal varsayilan)
         => decimal.TryParse(Metin(app.Ayar("sektor_" + anahtar, null)).Replace(',', '.'), NumberStyles.Number, Inv, out var d) ? d : varsayilan;
 
@@ -68,15 +68,15 @@ public static partial class Ed
 
     public static bool RolMu(Uygulama app, string rol) => app.Kimlik.Kullanici?.Metin("rol") == rol;
 
-    /// <summary>A manager, or no signed-in user (demo load, background jobs).</summary>
+    /// <summary>Yönetici ya da oturum açmış kullanıcı yok (demo yükleme, arka plan işleri).</summary>
     public static bool Yetkili(Uygulama app) => app.Kimlik.Kullanici == null || app.Kimlik.Yonetici;
 
-    /// <summary>Warehouse and field crews do not see amounts.</summary>
+    /// <summary>Depo ve saha ekibi tutarları görmez.</summary>
     public static bool FiyatGorur(Uygulama app) => !RolMu(app, "depo") && !RolMu(app, "saha_ekip");
 
     public static bool MaliyetGorur(Uygulama app) => Yetkili(app) || RolMu(app, "muhasebe");
 
-    /// <summary>The staff card linked to the signed-in user, 0 when there is none.</summary>
+    /// <summary>Oturumdaki kullanıcıya bağlı personel kartı; yoksa 0.</summary>
     public static long OturumPersoneli(Uygulama app) => app.Kimlik.Kullanici is { } u
         ? app.Db.DegerTam("SELECT `id` FROM `personel` WHERE `kullanici_id` = ? ORDER BY `id` LIMIT 1", u.Id) : 0;
 
@@ -85,7 +85,7 @@ public static partial class Ed
 
     public static string Para(object? tutar) => Tr.ParaBicim(SayiOku(tutar), "₺");
 
-    /// <summary>Compact money for tiles: 1.250.000 gives "1,25 Mn ₺", 85.000 gives "85 B ₺".</summary>
+    /// <summary>Kutucuklar için kısa para: 1.250.000 → "1,25 Mn ₺", 85.000 → "85 B ₺".</summary>
     public static string KisaPara(decimal tutar) => Math.Abs(tutar) >= 1_000_000 ? Tr.SayiBicim(Yuvarla(tutar / 1_000_000, 2), 2) + " Mn ₺"
         : Math.Abs(tutar) >= 1_000 ? Tr.SayiBicim(Yuvarla(tutar / 1_000, 0), 0) + " B ₺" : Para(tutar);
 
@@ -99,7 +99,7 @@ public static partial class Ed
 
     public static decimal Yuvarla(decimal deger, int basamak) => Math.Round(deger, basamak, MidpointRounding.AwayFromZero);
 
-    /// <summary>wa.me link; a Turkish number written as 05… or 5… gets the 90 country code.</summary>
+    /// <summary>wa.me bağlantısı; 05… ya da 5… diye yazılan Türk numarasına 90 ülke kodu eklenir.</summary>
     public static string WhatsApp(string telefon, string metin)
     {
         string no = new string(Metin(telefon).Where(char.IsDigit).ToArray());
@@ -118,7 +118,7 @@ public static partial class Ed
     };
 
     // ---------- Tarih ----------
-    /// <summary>The yyyy-MM-dd part of a date or timestamp, or "" when it is empty or unreadable.</summary>
+    /// <summary>Tarih ya da zaman damgasının yyyy-MM-dd kısmı; boş ya da okunamazsa "".</summary>
     public static string Gun(object? deger)
     {
         if (deger is DateTime t) return t.ToString("yyyy-MM-dd", Inv);
@@ -138,7 +138,7 @@ public static partial class Ed
 
     public static string GunOnce(int gun) => GunEkle(Tr.Bugun(), -gun);
 
-    /// <summary>Plain ordinal comparison; both values must share the same sortable format.</summary>
+    /// <summary>Düz ordinal karşılaştırma; iki değer de aynı sıralanabilir biçimde olmalı.</summary>
     public static bool Once(string a, string b) => string.CompareOrdinal(a, b) < 0;
 
     static DateTime? ZamanOku(object? v)
@@ -148,11 +148,11 @@ public static partial class Ed
             ? d : null;
     }
 
-    /// <summary>Timestamp plus hours as yyyy-MM-dd HH:mm:ss; empty or unreadable input gives "".</summary>
+    /// <summary>Zaman damgası artı saat, yyyy-MM-dd HH:mm:ss olarak; boş ya da okunamayan girdi "" verir.</summary>
     public static string SaatEkle(object? tarihSaat, double saat)
         => ZamanOku(tarihSaat) is { } t ? t.AddHours(saat).ToString("yyyy-MM-dd HH:mm:ss", Inv) : "";
 
-    /// <summary>A typed time such as "9", "9:30", "09.30" or "0930" as HH:mm; null when it is not a time.</summary>
+    /// <summary>"9", "9:30", "09.30" ya da "0930" gibi yazılan saat HH:mm olarak; saat değilse null.</summary>
     public static string? SaatCoz(string? metin)
     {
         string s = Metin(metin).Replace('.', ':');
@@ -161,7 +161,7 @@ public static partial class Ed
             && sa <= 23 && dk <= 59 ? $"{sa:00}:{dk:00}" : null;
     }
 
-    /// <summary>Monday of the week containing the day.</summary>
+    /// <summary>Günün içinde olduğu haftanın pazartesisi.</summary>
     public static string HaftaBasi(string gun)
     {
         string g = Gun(gun);
@@ -170,7 +170,7 @@ public static partial class Ed
         return d.AddDays(-(((int)d.DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd", Inv);
     }
 
-    /// <summary>The earlier (or later) of two values in the same format; an empty one yields the other.</summary>
+    /// <summary>Aynı biçimdeki iki değerden erken (ya da geç) olanı; biri boşsa diğeri.</summary>
     public static string En(string a, string b, bool enErken = true)
     {
         if (string.IsNullOrEmpty(a)) return b;
@@ -180,8 +180,8 @@ public static partial class Ed
 
     // ---------- Fiyat ve toplamlar ----------
     /// <summary>
-    /// First day full, each extra day at ekGunOrani %, a week capped at haftalikCarpan days; the days
-    /// after whole weeks start again with a full day. With 50 and 3: 3 days 2.0, 7 days 3.0, 10 days 5.0.
+    /// İlk gün tam, her ek gün %ekGunOrani; hafta en çok haftalikCarpan gün sayılır, tam haftalardan
+    /// sonraki günler yine tam günle başlar. 50 ve 3 ile: 3 gün 2.0, 7 gün 3.0, 10 gün 5.0.
     /// </summary>
     public static decimal GunCarpani(long gun, decimal ekGunOrani, decimal haftalikCarpan)
     {
@@ -192,7 +192,7 @@ public static partial class Ed
 
     public static decimal GunCarpani(Uygulama app, long gun) => GunCarpani(gun, AyarD(app, "ek_gun_orani", 50), AyarD(app, "haftalik_carpan", 3));
 
-    /// <summary>Event days from start to end inclusive (setup and teardown not counted), at least 1.</summary>
+    /// <summary>Başlangıçtan bitişe dahil etkinlik günleri (kurulum ve söküm sayılmaz), en az 1.</summary>
     public static long KiraGun(Uygulama app, Kayit belge)
     {
         string bas = Gun(belge["etkinlik_bas"]), bit = Gun(belge["etkinlik_bit"]);
@@ -202,11 +202,9 @@ public static partial class Ed
     }
 
     /// <summary>
-    /// Priced copy of a line. A price, discount or VAT rate given on the line is kept; otherwise the
-    /// product price (agency price for agency customers), the set price, the customer discount and
-    /// the product or setting VAT apply. Product and set lines follow the document's rental days;
-    /// service lines keep their own (1 by default). Product lines never go below the product's
-    /// minimum rental charge.
+    /// Kalemin fiyatlanmış kopyası. Kalemdeki fiyat, iskonto ve KDV korunur; yoksa ürün fiyatı (ajans müşterisine
+    /// ajans fiyatı), set fiyatı, müşteri iskontosu, ürün ya da ayar KDV'si uygulanır. Ürün ve set kalemleri belgenin
+    /// kira gününü, hizmet kalemleri kendi gününü (varsayılan 1) alır; ürün kalemi asgari kira bedelinin altına düşmez.
     /// </summary>
     public static Kayit KalemHazirla(Uygulama app, Kayit kalem, Kayit? musteri, long gun)
     {
@@ -237,10 +235,7 @@ public static partial class Ed
         return s;
     }
 
-    /// <summary>
-    /// Writes back only the listed fields whose value really changed (numbers compared by value),
-    /// straight to the table so the save hooks do not run again.
-    /// </summary>
+    /// <summary>Yalnızca gerçekten değişen alanları (sayılar değerce karşılaştırılır) doğrudan tabloya yazar; kaydet kancaları yeniden çalışmaz.</summary>
     public static void KalemYaz(Uygulama app, string tablo, Kayit ham, Kayit veri, IEnumerable<string> alanlar)
     {
         var fark = new Kayit();
@@ -257,9 +252,8 @@ public static partial class Ed
     }
 
     /// <summary>
-    /// Line total before the general discount, and VAT after it, rounded once on the total. With
-    /// GenelToplam this matches the schema formulas: iskonto_tutari = round(ara × oran / 100, 2) and
-    /// genel_toplam = ara_toplam − iskonto_tutari + kdv_tutari.
+    /// Genel iskonto öncesi kalem toplamı ve iskonto sonrası KDV, toplamda bir kez yuvarlanır. GenelToplam ile birlikte
+    /// şema formüllerine uyar: iskonto_tutari = round(ara × oran / 100, 2), genel_toplam = ara_toplam − iskonto_tutari + kdv_tutari.
     /// </summary>
     public static (decimal Ara, decimal Kdv) Toplamlar(IEnumerable<Kayit> kalemler, decimal genelIskontoOrani)
     {
@@ -270,7 +264,7 @@ public static partial class Ed
 
     public static decimal GenelToplam(decimal ara, decimal genelIskontoOrani, decimal kdv) => Yuvarla(ara - Yuvarla(ara * genelIskontoOrani / 100, 2) + kdv, 2);
 
-    /// <summary>Daily set price: the fixed price in fixed mode, otherwise the calculated one (recomputed when not stored).</summary>
+    /// <summary>Günlük set fiyatı: sabit modda sabit fiyat, değilse hesaplanan (kayıtlı değilse yeniden hesaplanır).</summary>
     public static decimal SetFiyati(Uygulama app, Kayit set)
     {
         if (set.Metin("fiyat_modu") == "sabit" && set.Ondalik("set_gunluk_fiyat") > 0) return set.Ondalik("set_gunluk_fiyat");
@@ -278,15 +272,14 @@ public static partial class Ed
             : SetHesaplananFiyat(app, app.Kalemler("set_paket", set.Id), set.Ondalik("set_iskonto_orani"));
     }
 
-    /// <summary>Sum of component daily prices less the set discount: (50 + 4 × 20) × 0.9 = 117.</summary>
+    /// <summary>Bileşen günlük fiyatları toplamından set iskontosu düşülür: (50 + 4 × 20) × 0.9 = 117.</summary>
     public static decimal SetHesaplananFiyat(Uygulama app, IEnumerable<Kayit> bilesenler, decimal iskontoOrani)
         => Yuvarla(bilesenler.Sum(b => b.Tam("adet") * (Bul(app, "urun", b["urun_id"])?.Ondalik("gunluk_fiyat") ?? 0)) * (1 - iskontoOrani / 100), 2);
 
     // ---------- Görev planı ----------
     /// <summary>
-    /// Work minutes from the setup (or teardown) minutes of every product unit, crew-hours through
-    /// the efficiency factor, and whether that fits before the deadline: 2 hours before the event
-    /// for setup, the teardown end for teardown. The suggested crew fits the work into that window.
+    /// Ürün adetlerinin kurulum (ya da söküm) dakikalarından iş dakikası, verim katsayısıyla kişi-saat ve son saate
+    /// yetişip yetişmediği: kurulumda etkinlikten 2 saat önce, sökümde söküm bitişi. Önerilen ekip işi bu aralığa sığdırır.
     /// </summary>
     public static KurulumTahmini KurulumSuresi(Uygulama app, Kayit kr, string tur, string baslangic, long ekip)
     {
@@ -303,9 +296,9 @@ public static partial class Ed
     }
 
     /// <summary>
-    /// Task save rules: end after start, venue from the rental, vehicles with expired inspection or
-    /// insurance refused, vehicle and staff clashes refused unless a manager forces the assignment
-    /// (then noted in uyarilar), crew size, setup estimate with its warning, and worked hours.
+    /// Görev kaydet kuralları: bitiş başlangıçtan sonra, mekan kiralamadan, muayenesi ya da sigortası bitmiş araç reddedilir,
+    /// araç/personel çakışması yönetici zorla atamadıkça reddedilir (atarsa uyarilar'a yazılır), ekip sayısı, uyarısıyla
+    /// kurulum tahmini ve mesai saati.
     /// </summary>
     public static Kayit GorevOnce(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
@@ -352,7 +345,7 @@ public static partial class Ed
         return k;
     }
 
-    /// <summary>Logs a new forced assignment, and carries a finished task's end odometer to the vehicle.</summary>
+    /// <summary>Yeni zorla atamayı kayda geçirir; tamamlanan görevin bitiş km'sini araca taşır.</summary>
     public static void GorevSonra(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
         static string Zorla(Kayit? x) => x?.Metin("uyarilar").Split('\n').FirstOrDefault(s => s.StartsWith("Zorla atandı", StringComparison.Ordinal)) ?? "";
@@ -362,7 +355,7 @@ public static partial class Ed
             app.Db.Guncelle("arac", new Kayit { ["km"] = k.Tam("km_bitis") }, arac.Id);
     }
 
-    /// <summary>Field crews see only the tasks they lead or work in; other roles get no extra condition.</summary>
+    /// <summary>Saha ekibi yalnızca lideri olduğu ya da içinde çalıştığı görevleri görür; diğer rollere ek koşul yok.</summary>
     public static Kosul? GorevListeKosulu(Uygulama app)
     {
         if (!RolMu(app, "saha_ekip")) return null;

@@ -315,13 +315,15 @@ public static partial class Ed
 				if (bilesenler.Count > 0)
 				{
 					// A set counts as shipped only as many whole times as its scarcest component
-					// allows. Example: set adet 2, component adet 3, 10 shipped gives 10 / 6 = 1
-					// whole batch, times 2 = 2 sets, then capped at the line's adet. Integer
-					// division drops partial sets.
-					cikan = bilesenler.Min(b => mut.TryGetValue(b.Tam("urun_id"), out var m) ? m.Cikan / Math.Max(1, s.Tam("adet") * b.Tam("adet")) * s.Tam("adet") : 0);
-					donen = bilesenler.Min(b => mut.TryGetValue(b.Tam("urun_id"), out var m) ? m.Donen / Math.Max(1, s.Tam("adet") * b.Tam("adet")) * s.Tam("adet") : 0);
+					// allows. Example: component adet 3, 10 of it left gives 10 / 3 = 3 sets, then
+					// capped at the line's adet; the line's 3 × 3 = 9 leave 1 for later lines.
+					// Integer division drops partial sets.
+					cikan = bilesenler.Min(b => kalan.TryGetValue(b.Tam("urun_id"), out var m) ? m.cikan / Math.Max(1, b.Tam("adet")) : 0);
+					donen = bilesenler.Min(b => kalan.TryGetValue(b.Tam("urun_id"), out var m) ? m.donen / Math.Max(1, b.Tam("adet")) : 0);
 					cikan = Math.Min(cikan, s.Tam("adet"));
 					donen = Math.Min(donen, cikan);
+					foreach (var b in bilesenler)
+						if (kalan.TryGetValue(b.Tam("urun_id"), out var m)) kalan[b.Tam("urun_id")] = (m.cikan - cikan * b.Tam("adet"), m.donen - donen * b.Tam("adet"));
 				}
 			}
 			else continue;

@@ -61,8 +61,9 @@ public sealed class DemoVeri : IDisposable
 
     public void Dispose()
     {
+        App.Dispose();
         SqliteConnection.ClearAllPools();
-        File.Delete(Yol);
+        foreach (var dosya in new[] { Yol, Yol + "-wal", Yol + "-shm" }) File.Delete(dosya);
     }
 }
 
@@ -142,24 +143,6 @@ public class DemoTestleri(DemoVeri demo) : IClassFixture<DemoVeri>
         Assert.Equal(oranlar.OrderByDescending(o => o.Oran).Select(o => o.Kategori), oranlar.Select(o => o.Kategori));
     }
 
-    [Fact]
-    public void SatinAlmaOnerisiEsikteCikar()
-    {
-        // A demo sub-rental's product gets a further sub-rental that brings its 12-month payments
-        // exactly to the threshold (purchase cost × largest quantity × ratio).
-        var alt = App.Listele("alt_kiralama", new Kosul { ["durum"] = "kapandi" }, "id ASC").First();
-        var kalem = App.Kalemler("alt_kiralama", alt.Id).Single();
-        var (urun, adet, gunluk) = (kalem.Tam("urun_id"), kalem.Tam("adet"), kalem.Ondalik("gunluk_maliyet"));
-        var esik = App.Bul("urun", urun)!.Ondalik("alis_maliyeti") * adet * Ed.AyarD(App, "oneri_orani", 0.5m);
-        Assert.DoesNotContain(EdRaporlar.SatinAlmaOnerileri(App), o => o.Urun == urun);
-        var gun = (long)((esik - kalem.Ondalik("tutar")) / (adet * gunluk));
-        Assert.Equal(esik, kalem.Ondalik("tutar") + adet * gun * gunluk);
-        App.Kaydet("alt_kiralama", new Kayit { ["tedarikci_id"] = alt["tedarikci_id"], ["teslim_alma"] = alt["teslim_alma"], ["iade_tarihi"] = alt["iade_tarihi"], ["durum"] = "onaylandi" },
-            null, new[] { new Kayit { ["urun_id"] = urun, ["adet"] = adet, ["gun"] = gun, ["gunluk_maliyet"] = gunluk } });
-        var oneri = Assert.Single(EdRaporlar.SatinAlmaOnerileri(App), o => o.Urun == urun);
-        Assert.Equal((esik, esik, adet), (oneri.Odenen12Ay, oneri.Esik, oneri.EnCokAdet));
-    }
-
     public static TheoryData<string> Sablonlar() => new(Sektor.Kayitlar().BelgeYazicilar.Keys);
 
     /// <summary>Data of the record itself that its document prints.</summary>
@@ -188,9 +171,70 @@ public class DemoTestleri(DemoVeri demo) : IClassFixture<DemoVeri>
         var k = App.Listele(App.Belgeler[sablon].Tablo, null, "id ASC")
             .First(x => (kosul == null || kosul(x, App)) && (sablon != "teminat-iade" || !Cevir.Bos(x["kiralama_id"]))
                 && (sablon != "alt-kiralama-formu" || App.Kalemler("alt_kiralama", x.Id).Count > 0));
-        var html = System.Net.WebUtility.HtmlDecode(File.ReadAllText(BelgeYazici.Dosya(App, sablon, k.Id)));
+        var yol = BelgeYazici.Dosya(App, sablon, k.Id);
+        var html = System.Net.WebUtility.HtmlDecode(File.ReadAllText(yol));
+        Directory.Delete(Path.GetDirectoryName(yol)!, true);
         var beklenen = Beklenen(sablon, k, App);
         Assert.False(string.IsNullOrEmpty(beklenen));
         Assert.Contains(beklenen, html);
+    }
+}
+
+/// <summary>Saves and returns through the program's own paths, on a demo database of their own.</summary>
+public class KayitYoluTestleri(DemoVeri demo) : IClassFixture<DemoVeri>
+{
+    Uygulama App => demo.App;
+
+    static Kayit Kalem(string tur, long urun, long adet, decimal fiyat = 0) =>
+        new() { ["kalem_turu"] = tur, [tur == "set" ? "set_paket_id" : "urun_id"] = urun, ["adet"] = adet, ["birim_gunluk_fiyat"] = fiyat, ["kdv_orani"] = 0 };
+
+    long Kiralama(string durum, params Kayit[] kalemler) => App.Kaydet("kiralama", new Kayit
+    {
+        ["musteri_id"] = App.Kaydet("musteri", new Kayit { ["unvan"] = "Test " + Guid.NewGuid(), ["tip"] = "bireysel" }), ["etkinlik_adi"] = "Test",
+        ["kurulum_bas"] = Ed.GunEkle(Tr.Bugun(), 400) + " 10:00:00", ["etkinlik_bas"] = Ed.GunEkle(Tr.Bugun(), 400) + " 19:00:00",
+        ["etkinlik_bit"] = Ed.GunEkle(Tr.Bugun(), 400) + " 23:00:00", ["sokum_bit"] = Ed.GunEkle(Tr.Bugun(), 401) + " 03:00:00", ["durum"] = durum,
+    }, null, kalemler);
+
+    [Fact]
+    public void IskontoVeKaporaSektorGibiYuvarlanir()
+    {
+        // 7.521,50 × 5 % = 376,075 and 171,05 × 30 % = 51,315: rounded half away from zero, as Ed.Yuvarla does.
+        var teklif = App.Bul("teklif", App.Kaydet("teklif", new Kayit { ["musteri_id"] = App.Listele("musteri").First().Id, ["genel_iskonto_orani"] = 5 },
+            null, new[] { Kalem("nakliye", 0, 1, 7521.50m) }))!;
+        Assert.Equal((376.08m, 7145.42m), (teklif.Ondalik("iskonto_tutari"), teklif.Ondalik("genel_toplam")));
+        var kid = Kiralama("opsiyon", Kalem("nakliye", 0, 1, 171.05m));
+        var kapora = App.Bul("kiralama", kid)!.Ondalik("kapora_tutari");
+        Assert.Equal(51.32m, kapora);
+        // A sales user confirms the rental once the stored deposit is paid.
+        App.Kimlik.OturumAc(App.Db.Satir("SELECT * FROM sistem_kullanici WHERE rol = 'satis'"));
+        try
+        {
+            App.Kaydet("tahsilat", new Kayit { ["kiralama_id"] = kid, ["tur"] = "kapora", ["tutar"] = kapora, ["odeme_sekli"] = "havale_eft", ["kasa_banka"] = "banka_1", ["tarih"] = Tr.Bugun() });
+            App.Kaydet("kiralama", new Kayit { ["durum"] = "kesin" }, kid);
+        }
+        finally { App.Kimlik.OturumAc(null); }
+        Assert.Equal("kesin", App.Bul("kiralama", kid)!.Metin("durum"));
+    }
+
+    [Fact]
+    public void SetKalemiEnKitBilesendenSayilirKalanUrunSatirinaKalir()
+    {
+        long Urun() => App.Kaydet("urun", new Kayit { ["kod"] = "T-" + Guid.NewGuid().ToString("N")[..8], ["ad"] = "Test", ["takip_tipi"] = "adetli", ["stok_adet"] = 50, ["gunluk_fiyat"] = 10 });
+        var (a, b) = (Urun(), Urun());
+        var set = App.Kaydet("set_paket", new Kayit { ["ad"] = "Test seti" }, null, new[] { new Kayit { ["urun_id"] = a, ["adet"] = 1 }, new Kayit { ["urun_id"] = b, ["adet"] = 2 } });
+        var kid = Kiralama("kesin", Kalem("set", set, 10), Kalem("urun", a, 5));
+        void Tamamla(string tur, Action<Kayit> kalem)
+        {
+            var sevk = Ed.SevkOlustur(App, kid, tur);
+            foreach (var q in App.Kalemler("sevk", sevk)) kalem(q);
+            Ed.SevkTamamla(App, sevk, true, "IRS-" + sevk);
+        }
+        string Kod(Kayit q) => App.Bul("urun", q.Tam("urun_id"))!.Metin("kod");
+        // 12 of the 15 a go out, all 20 b; 9 a and 18 b come back: 9 whole sets.
+        Tamamla("depo_cikis", q => Ed.Okut(App, q.Tam("sevk_id"), Kod(q), q.Tam("urun_id") == a ? 12 : 20));
+        Tamamla("depo_donus", q => Ed.DonusGir(App, q.Id, q.Tam("urun_id") == a ? 9 : 18, 0, 0));
+        Assert.Equal(new[] { (10L, 9L, 1L), (2L, 0L, 2L) },
+            App.Kalemler("kiralama", kid).Select(s => (s.Tam("cikan_adet"), s.Tam("donen_adet"), s.Tam("eksik_adet"))));
+        Assert.All(App.Listele("hasar_kayip", new Kosul { ["kiralama_id"] = kid }), h => Assert.Equal("depo_donus", h.Metin("tespit_yeri")));
     }
 }

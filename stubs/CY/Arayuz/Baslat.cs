@@ -52,7 +52,7 @@ public static class Baslat
         }
         if (!demo && sablon == null && klasor == null) return Pencere(sektor, veri);
 
-        var app = Ac(sektor, veri);
+        using var app = Ac(sektor, veri);
         try
         {
             if (demo)
@@ -86,9 +86,10 @@ public static class Baslat
     {
         var yol = Path.Combine(Path.GetTempPath(), sektor.Marka.AsciiAd + "-test-" + Guid.NewGuid().ToString("N") + ".db");
         int gecti = 0, kaldi = 0;
+        Uygulama? app = null;
         try
         {
-            var app = Ac(sektor, yol);
+            app = Ac(sektor, yol);
             foreach (var yukle in app.Davranis.Demolar) yukle(app);
             app.Kimlik.OturumAc(app.Db.Satir("SELECT * FROM sistem_kullanici WHERE rol = 'yonetici' ORDER BY id LIMIT 1")!);
             foreach (var (ad, calis) in app.Davranis.Testler)
@@ -108,8 +109,9 @@ public static class Baslat
         }
         finally
         {
+            app?.Dispose();
             SqliteConnection.ClearAllPools();
-            File.Delete(yol);
+            foreach (var dosya in new[] { yol, yol + "-wal", yol + "-shm" }) File.Delete(dosya);
         }
         Console.WriteLine($"{gecti} passed, {kaldi} failed");
         return kaldi == 0 ? 0 : 1;

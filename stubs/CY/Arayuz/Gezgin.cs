@@ -19,7 +19,7 @@ public static class Gezgin
 
     public static void Sayfa(string kod, object? parametreler = null) => P.SayfaAc(kod, false, new SayfaBaglami(parametreler));
 
-    public static void Rapor(string kod, object? parametreler = null) => P.SayfaAc(kod, true, new SayfaBaglami(parametreler));
+    public static void Rapor(string kod) => P.SayfaAc(kod, true, new SayfaBaglami());
 
     /// <summary>The table's list filtered by equality on the given properties (PascalCase → snake_case columns).</summary>
     public static void Liste(string tablo, object filtre)

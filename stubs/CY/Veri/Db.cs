@@ -4,13 +4,15 @@ using Microsoft.Data.Sqlite;
 
 namespace CY.Veri;
 
-public sealed class Db
+public sealed class Db : IDisposable
 {
     private readonly SqliteConnection baglanti;
     private readonly Dictionary<string, HashSet<string>> kolonlar = new(StringComparer.Ordinal);
     private int derinlik;
 
     internal Db(SqliteConnection baglanti) => this.baglanti = baglanti;
+
+    public void Dispose() => baglanti.Dispose();
 
     public long DegerTam(string sql, params object?[] p) => Cevir.Tam(Deger(sql, p));
 

@@ -75,7 +75,7 @@ public static class Tr
     public static string SayiBicim(object? deger, int basamak = 0) =>
         Math.Round(Cevir.Ondalik(deger), basamak, MidpointRounding.AwayFromZero).ToString("N" + basamak, Sayilar);
 
-    public static string ParaBicim(object? deger, string sembol) => SayiBicim(deger, 2) + " " + sembol;
+    public static string ParaBicim(object? deger, string sembol) => SayiBicim(deger, 2) + "\u00A0" + sembol; // one line: no break before the symbol
 
     public static string TelefonBicim(string? telefon)
     {

@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 
 namespace CY.Veri;
 
-public sealed partial class Uygulama
+public sealed partial class Uygulama : IDisposable
 {
     private readonly Sema sema;
     private readonly string dosyaKlasoru;
@@ -22,6 +22,8 @@ public sealed partial class Uygulama
         dosyaKlasoru = Path.Combine(Path.GetDirectoryName(tam)!, Path.GetFileNameWithoutExtension(tam) + "_dosyalar");
         var baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = tam, Pooling = false }.ToString());
         baglanti.Open();
+        // The schema formulas round the decimal value half away from zero, as the sector does, not the binary REAL.
+        baglanti.CreateFunction("ROUND", (double? x, long n) => x is { } d ? (double?)Math.Round(Cevir.Sayi(d), (int)n, MidpointRounding.AwayFromZero) : null);
         Db = new Db(baglanti);
         Kimlik = new Kimlik(sema);
         Db.Sorgu("PRAGMA journal_mode = WAL");
@@ -36,6 +38,9 @@ public sealed partial class Uygulama
     }
 
     public Davranis Davranis { get; }
+
+    /// <summary>Closes the database.</summary>
+    public void Dispose() => Db.Dispose();
     public Db Db { get; }
     public Kimlik Kimlik { get; }
 
@@ -58,8 +63,8 @@ public sealed partial class Uygulama
     public List<Kayit> Listele(string tablo, Kosul? kosul = null, string? sirala = null, int limit = 0)
     {
         var p = new List<object?>();
-        var sql = $"SELECT * FROM `{tablo}` WHERE {(kosul ?? new Kosul()).Sql(p)} ORDER BY {(string.IsNullOrWhiteSpace(sirala) ? "`id`" : sirala)}"
-            + (limit > 0 ? " LIMIT " + limit : "");
+        var sql = $"SELECT * FROM `{tablo}` WHERE {(kosul ?? new Kosul()).Sql(p)} ORDER BY {(string.IsNullOrWhiteSpace(sirala) ? "`id`" : sirala)}";
+        if (limit > 0) { sql += " LIMIT ?"; p.Add(limit); }
         return Db.Oku(sql, [.. p], 0).Select(k => Sanallar(tablo, k)).ToList();
     }
 
