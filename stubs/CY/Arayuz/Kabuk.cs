@@ -264,7 +264,7 @@ internal sealed class AnaPencere : Window
         foreach (var kod in app.Davranis.Raporlar.Keys) Oge(Kabuk.Etiket(kod), "artis", () => SayfaAc(kod, true, new SayfaBaglami()));
         Baslik("Kayıtlar");
         var kalemTablolari = app.Tablolar.Select(t => app.Varlik(t).KalemTablosu).ToHashSet();
-        foreach (var t in app.Tablolar.Where(t => !kalemTablolari.Contains(t) && (!t.StartsWith("sistem_") || t == "sistem_kayit")))
+        foreach (var t in app.Tablolar.Where(t => !kalemTablolari.Contains(t) && (!t.StartsWith("sistem_") || t is "sistem_kayit" or "sistem_ayar" or "sistem_kullanici")))
             Oge(app.Varlik(t).Etiket, "liste", () => ListeAc(t, null));
 
         var izgara = new Grid();
@@ -378,15 +378,7 @@ internal sealed class AnaPencere : Window
         var alanlar = v.Alanlar.Take(7).ToList();
         if (kayitlar.Count > 0) alanlar.AddRange(Sanallar(v, kayitlar[0]));
         var renk = App.Davranis.SatirRenkleri.GetValueOrDefault(tablo);
-
-        var grid = new DataGrid
-        {
-            AutoGenerateColumns = false, IsReadOnly = true, CanUserSortColumns = false, HeadersVisibility = DataGridHeadersVisibility.Column,
-            SelectionMode = DataGridSelectionMode.Single, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
-        };
-        for (var i = 0; i < alanlar.Count; i++)
-            grid.Columns.Add(new DataGridTextColumn { Header = alanlar[i].Etiket, Binding = new System.Windows.Data.Binding($"Hucreler[{i}]") });
-        grid.ItemsSource = kayitlar.Select(k => new ListeSatiri(k.Id, alanlar.Select(a => Kabuk.Goster(App, tablo, a, k[a.Ad])).ToArray(), renk?.Invoke(k, App))).ToList();
+        var grid = Izgara(tablo, alanlar, kayitlar, renk);
         grid.LoadingRow += (_, e) =>
         {
             // The row colour ("kirmizi", "sari", …) as a light tint; "gri" as the muted card colour.
@@ -406,6 +398,20 @@ internal sealed class AnaPencere : Window
         return new Sahne(v.Etiket, kayitlar.Count + " kayıt" + (kayitlar.Count == 500 ? " (son 500)" : ""), aks, grid);
     }, false);
 
+    /// <summary>A read-only table of the fields, a row per record.</summary>
+    DataGrid Izgara(string tablo, List<AlanBilgisi> alanlar, List<Kayit> kayitlar, Func<Kayit, Uygulama, string?>? renk = null)
+    {
+        var grid = new DataGrid
+        {
+            AutoGenerateColumns = false, IsReadOnly = true, CanUserSortColumns = false, HeadersVisibility = DataGridHeadersVisibility.Column,
+            SelectionMode = DataGridSelectionMode.Single, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
+        };
+        for (var i = 0; i < alanlar.Count; i++)
+            grid.Columns.Add(new DataGridTextColumn { Header = alanlar[i].Etiket, Binding = new System.Windows.Data.Binding($"Hucreler[{i}]") });
+        grid.ItemsSource = kayitlar.Select(k => new ListeSatiri(k.Id, alanlar.Select(a => Kabuk.Goster(App, tablo, a, k[a.Ad])).ToArray(), renk?.Invoke(k, App))).ToList();
+        return grid;
+    }
+
     internal void KayitAc(string tablo, long id) => Git(() =>
     {
         var k = App.Bul(tablo, id) ?? throw new Hata("Kayıt bulunamadı.");
@@ -413,7 +419,15 @@ internal sealed class AnaPencere : Window
         var d = App.Davranis;
         var aks = new List<UIElement>();
         if (App.Kimlik.Izin(tablo, "yaz"))
+        {
             aks.Add(Kabuk.Dugme("Düzenle", "ikincil", "duzenle", () => Gezgin.Duzenle(tablo, id)));
+            aks.Add(Kabuk.Dugme("Sil", "hayalet", "sil", () =>
+            {
+                if (!Ileti.Sor(App.GorunumAdi(tablo, id) + " silinsin mi?", "Sil", "Sil") || !KayitIslemleri.Dene(App, () => App.Sil(tablo, id))) return;
+                KayitIslemleri.Duyur(tablo, id);
+                Geri();
+            }));
+        }
         for (var i = 0; i < v.Islemler.Count; i++)
         {
             var (ad, sayfa) = v.Islemler[i];
@@ -445,6 +459,11 @@ internal sealed class AnaPencere : Window
             alanlar.Children.Add(hucre);
         }
         govde.Children.Add(alanlar);
+        if (v.KalemTablosu is { } kt)
+        {
+            govde.Children.Add(new TextBlock { Text = App.Varlik(kt).Etiket, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 16, 0, 4) });
+            govde.Children.Add(Izgara(kt, App.Varlik(kt).Alanlar.Where(a => a.Ad != v.KalemFk).ToList(), App.Kalemler(tablo, id)));
+        }
         return new Sahne(App.GorunumAdi(tablo, id), v.Etiket, aks, govde);
     }, false);
 
@@ -482,11 +501,12 @@ internal static class KayitFormu
             izgara.Children.Add(kontrol);
             okuyucular.Add((a, Kabuk.Metin(mevcut[a.Ad]), oku));
         }
+        (FrameworkElement? kalemPaneli, Func<List<Kayit>?>? kalemler) = v.KalemTablosu == null ? (null, null) : Kalemler(app, v, id);
 
         var w = new Window
         {
             Title = (id == 0 ? "Yeni " : "Düzenle: ") + (id == 0 ? v.Etiket : app.GorunumAdi(tablo, id)),
-            Width = 640, Height = 720, Owner = Gezgin.Pencere, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Width = kalemPaneli == null ? 640 : 1100, Height = 720, Owner = Gezgin.Pencere, WindowStartupLocation = WindowStartupLocation.CenterOwner,
         };
         long? sonuc = null;
         var kaydet = Kabuk.Dugme("Kaydet", "ana", "kaydet", () =>
@@ -497,7 +517,7 @@ internal static class KayitFormu
                 var k = new Kayit();
                 foreach (var (a, eski, oku) in okuyucular)
                     if (oku() is var deger && Kabuk.Metin(deger) != eski) k[a.Ad] = deger;
-                sonuc = app.Kaydet(tablo, k, id == 0 ? null : id);
+                sonuc = app.Kaydet(tablo, k, id == 0 ? null : id, kalemler?.Invoke());
             }))
             {
                 KayitIslemleri.Duyur(tablo, sonuc ?? 0);
@@ -512,9 +532,79 @@ internal static class KayitFormu
         var kok = new DockPanel();
         DockPanel.SetDock(alt, Dock.Bottom);
         kok.Children.Add(alt);
-        kok.Children.Add(new ScrollViewer { Content = izgara, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        kok.Children.Add(new ScrollViewer { Content = new StackPanel { Children = { izgara, kalemPaneli ?? new StackPanel() } }, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         w.Content = kok;
         return w.ShowDialog() == true ? sonuc : null;
+    }
+
+    /// <summary>
+    /// The lines under the fields: a row of inputs per line (formula and computed fields shown, not typed), with add
+    /// and remove. The reader gives the lines to save (a line list replaces the saved lines), or null when unchanged.
+    /// </summary>
+    static (FrameworkElement, Func<List<Kayit>?>) Kalemler(Uygulama app, VarlikBilgisi v, long id)
+    {
+        var kt = v.KalemTablosu!;
+        var alanlar = app.Varlik(kt).Alanlar.Where(a => a.Ad != v.KalemFk).ToList();
+        var satirlar = new StackPanel();
+        Grid.SetIsSharedSizeScope(satirlar, true);
+        var okuyucular = new List<(long Id, List<(AlanBilgisi Alan, string Eski, Func<object?> Oku)> Alanlar)>();
+        Grid Satir(IEnumerable<FrameworkElement> hucreler)
+        {
+            var g = new Grid();
+            foreach (var h in hucreler)
+            {
+                g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, SharedSizeGroup = "k" + g.Children.Count });
+                h.Margin = new Thickness(0, 2, 6, 2);
+                Grid.SetColumn(h, g.Children.Count);
+                g.Children.Add(h);
+            }
+            satirlar.Children.Add(g);
+            return g;
+        }
+        void Ekle(Kayit s)
+        {
+            var satir = (Id: s.Id, Alanlar: new List<(AlanBilgisi Alan, string Eski, Func<object?> Oku)>());
+            var hucreler = new List<FrameworkElement>();
+            foreach (var a in alanlar)
+            {
+                if (a.Formul != null || a.Hesap) { hucreler.Add(Kabuk.Yazi(Kabuk.Goster(app, kt, a, s[a.Ad]))); continue; }
+                var (kontrol, oku) = Kontrol(app, a, s[a.Ad]);
+                kontrol.MinWidth = 70;
+                hucreler.Add(kontrol);
+                satir.Alanlar.Add((a, Kabuk.Metin(s[a.Ad]), oku));
+            }
+            Grid g = null!;
+            hucreler.Add((FrameworkElement)Ui.SimgeButon("sil", "Kalemi çıkar", () => { satirlar.Children.Remove(g); okuyucular.Remove(satir); }));
+            g = Satir(hucreler);
+            okuyucular.Add(satir);
+        }
+        Satir(alanlar.Select(a => (FrameworkElement)Kabuk.Yazi(a.Etiket, soluk: true)));
+        var kayitli = id == 0 ? new List<Kayit>() : app.Kalemler(v.Ad, id);
+        foreach (var s in kayitli) Ekle(s);
+        var ekle = Kabuk.Dugme("Kalem ekle", "ikincil", "ekle", () => Ekle(new Kayit()));
+        ekle.HorizontalAlignment = HorizontalAlignment.Left;
+        var panel = new StackPanel
+        {
+            Margin = new Thickness(20, 0, 20, 0),
+            Children =
+            {
+                new TextBlock { Text = app.Varlik(kt).Etiket, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 4) },
+                new ScrollViewer { Content = satirlar, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled },
+                ekle,
+            },
+        };
+        return (panel, () =>
+        {
+            var degisti = okuyucular.Count != kayitli.Count || okuyucular.Any(r => r.Id == 0 || r.Alanlar.Any(x => Kabuk.Metin(x.Oku()) != x.Eski));
+            if (!degisti) return null;
+            return okuyucular.Select(r =>
+            {
+                var s = new Kayit();
+                if (r.Id > 0) s["id"] = r.Id;
+                foreach (var (a, _, oku) in r.Alanlar) s[a.Ad] = oku();
+                return s;
+            }).ToList();
+        });
     }
 
     static (FrameworkElement, Func<object?>) Kontrol(Uygulama app, AlanBilgisi a, object? deger)

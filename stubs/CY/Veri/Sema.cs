@@ -13,6 +13,8 @@ public sealed class AlanBilgisi
     public IReadOnlyList<KeyValuePair<string, string>> Secenekler { get; init; } = Array.Empty<KeyValuePair<string, string>>();
     internal object? Varsayilan { get; init; }
     internal string? Formul { get; init; }
+    /// <summary>Written by the program's rules, not typed ("hesap": true).</summary>
+    internal bool Hesap { get; init; }
 
     internal string SqlTipi => Tip switch { "tam" or "bool" or "ref" => "INTEGER", "ondalik" => "REAL", _ => "TEXT" };
 }
@@ -85,6 +87,7 @@ internal sealed class Sema
                     Ad = a.Name, Tip = Metin(a.Value, "tip") ?? "metin", Tablo = Metin(a.Value, "tablo"),
                     Etiket = Metin(a.Value, "etiket") ?? Etiketle(a.Name), Secenekler = secenekler,
                     Varsayilan = a.Value.TryGetProperty("varsayilan", out var v) ? Deger(v) : null, Formul = Metin(a.Value, "formul"),
+                    Hesap = a.Value.TryGetProperty("hesap", out var h) && h.ValueKind == JsonValueKind.True,
                 });
             }
         var islemler = new List<(string, string?)>();
