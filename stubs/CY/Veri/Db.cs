@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 
 namespace CY.Veri;
 
-public sealed class Db : IDisposable
+public sealed class Db
 {
     private readonly SqliteConnection baglanti;
     private readonly Dictionary<string, HashSet<string>> kolonlar = new(StringComparer.Ordinal);
@@ -12,7 +12,7 @@ public sealed class Db : IDisposable
 
     internal Db(SqliteConnection baglanti) => this.baglanti = baglanti;
 
-    public void Dispose() => baglanti.Dispose();
+    internal void Kapat() => baglanti.Dispose();
 
     public long DegerTam(string sql, params object?[] p) => Cevir.Tam(Deger(sql, p));
 

@@ -40,7 +40,7 @@ public sealed partial class Uygulama : IDisposable
     public Davranis Davranis { get; }
 
     /// <summary>Closes the database.</summary>
-    public void Dispose() => Db.Dispose();
+    public void Dispose() => Db.Kapat();
     public Db Db { get; }
     public Kimlik Kimlik { get; }
 
