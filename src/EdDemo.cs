@@ -892,7 +892,7 @@ public static class EdDemo
         // hasar/kayıp kayıtları faturalandı
         HasarIsle(c, q2, G(-22, 10), "faturalandi", 0);
         Tahsilat(c, q2, "bakiye", app.Bul("kiralama", q2)!.Ondalik("genel_toplam") -
-            app.Bul("kiralama", q2)!.Ondalik("kapora_tutari"), G(-10, 11));
+            app.Bul("kiralama", q2)!.Ondalik("kapora_tutari"), G(-21, 11));
         Zaman(G(-21, 16), () => Ed.KiralamaKapat(app, q2, true));
 
         // ========================================================== TAMAMLANMIŞ KONSER (alt kiralamalı)

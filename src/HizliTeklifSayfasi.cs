@@ -164,11 +164,11 @@ public static class HizliTeklifSayfasi
     }
 
     /// <summary>Müşteri + teklif + kalemleri tek işlemde yazar; yeni müşteri metni varsa önce unvan olarak açar.</summary>
-    public static long Kaydet(Uygulama app, Taslak t) => app.Db.Islem(() =>
+    public static long Kaydet(Uygulama app, Taslak t) => KimliklerGeriAlinir(t, () => app.Db.Islem(() =>
     {
         // When no customer is selected, a non-blank new-customer name is required and a new
         // customer is created inside the same transaction. If a later check throws, that customer
-        // is rolled back too.
+        // is rolled back too, and the draft goes back to having none.
         if (t.MusteriId == 0)
         {
             if (t.YeniMusteri.Trim().Length == 0) throw new Hata("Müşteri seçin ya da yeni müşteri adı yazın.");
@@ -199,7 +199,15 @@ public static class HizliTeklifSayfasi
         belge["durum"] = "taslak";
         t.TeklifId = app.Kaydet("teklif", belge, null, kalemler);
         return t.TeklifId;
-    });
+    }));
+
+    /// <summary>Geri alınan işlem taslağı önceki müşteri ve teklif kimliğine döndürür; yazılmamış kayıtlara bağlı kalmaz.</summary>
+    static T KimliklerGeriAlinir<T>(Taslak t, Func<T> islem)
+    {
+        var (musteriId, teklifId) = (t.MusteriId, t.TeklifId);
+        try { return islem(); }
+        catch { (t.MusteriId, t.TeklifId) = (musteriId, teklifId); throw; }
+    }
 
     static void TeklifYukle(Uygulama app, long teklifId)
     {
@@ -219,7 +227,6 @@ public static class HizliTeklifSayfasi
             EtkinlikBit = belge.Metin("etkinlik_bit"),
             SokumBit = belge.Metin("sokum_bit"),
             GenelIskonto = belge.Ondalik("genel_iskonto_orani"),
-            Nakliye = false, Kurulum = false   // mevcut kalemlerden algılanamaz; hizmet eklemek kullanıcının işi
         };
         foreach (var kalem in app.Kalemler("teklif", teklifId))
             t.Satirlar.Add(new Satir
@@ -233,6 +240,9 @@ public static class HizliTeklifSayfasi
                 Fiyat = kalem.OndalikVeyaNull("birim_gunluk_fiyat"),
                 Iskonto = kalem.OndalikVeyaNull("iskonto_orani")
             });
+        // The service options follow the saved rows, so a refresh rebuilds the rows it removes.
+        t.Nakliye = t.Satirlar.Any(s => s.Tur == "nakliye");
+        t.Kurulum = t.Satirlar.Any(s => s.Tur == "hizmet_kurulum");
         Durum = t;
     }
 
@@ -466,7 +476,7 @@ public static class HizliTeklifSayfasi
             // Saving and converting run in one transaction, so a failed conversion also rolls back
             // the save. After success the session draft is replaced with a fresh one before
             // navigating to the order.
-            if (KayitIslemleri.Dene(app, () => app.Db.Islem(() => { Kaydet(app, t); kid = Ed.TeklifiDonustur(app, t.TeklifId, "opsiyon"); }))) { KayitIslemleri.Duyur("kiralama", kid); app.Bildir("basari", "Opsiyonlu sipariş açıldı: " + Ed.Ad(app, "kiralama", kid)); Durum = YeniTaslak(); Gezgin.Ac("kiralama", kid); }
+            if (KayitIslemleri.Dene(app, () => KimliklerGeriAlinir(t, () => app.Db.Islem(() => { Kaydet(app, t); return kid = Ed.TeklifiDonustur(app, t.TeklifId, "opsiyon"); })))) { KayitIslemleri.Duyur("kiralama", kid); app.Bildir("basari", "Opsiyonlu sipariş açıldı: " + Ed.Ad(app, "kiralama", kid)); Durum = YeniTaslak(); Gezgin.Ac("kiralama", kid); }
         });
         var pdf = t.TeklifId != 0 ? Buton("Teklif PDF", "hayalet", "pdf", () => Gezgin.Yazdir("teklif", t.TeklifId, "teklif")) : null;
         // The customer's stored phone is preferred, and the typed new-customer phone is used as a

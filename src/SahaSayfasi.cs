@@ -105,7 +105,7 @@ public static class SahaSayfasi
             {
                 ["durum"] = "devam_ediyor", ["gercek_baslangic"] = Tr.Simdi(),
                 ["km_baslangic"] = km.Deger is > 0 ? (long)km.Deger.Value : null,
-            }, "")));
+            }, "Görev başlatıldı.")));
         }
         else if (duzenle && g.Metin("durum") == "devam_ediyor")
         {
@@ -117,14 +117,14 @@ public static class SahaSayfasi
             {
                 ["durum"] = "tamamlandi", ["gercek_bitis"] = Tr.Simdi(),
                 ["km_bitis"] = km.Deger is > 0 ? (long)km.Deger.Value : null,
-            }, "")));
+            }, "Görev tamamlandı.")));
         }
         if (duzenle) eylemler.Add(Ui.Buton("Fotoğraf ekle", "hayalet", "resim", () =>
         {
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Resim|*.jpg;*.jpeg;*.png;*.webp", Title = "Kurulum fotoğrafı" };
             if (dlg.ShowDialog() != true) return;
             if (KayitIslemleri.Dene(app, () => app.Kaydet("gorev_plani",
-                new Kayit { ["saha_fotograflari"] = app.DosyaKaydet(dlg.FileName, "saha") }, id)))
+                new Kayit { ["saha_fotograflari"] = string.Join("\n", new[] { Ed.Metin(app.Bul("gorev_plani", id)?["saha_fotograflari"]), app.DosyaKaydet(dlg.FileName, "saha") }.Where(x => x.Length > 0)) }, id)))
                 app.Bildir("basari", "Fotoğraf eklendi.");
         }));
         k.Children.Add(Ui.Yatay(8, eylemler.ToArray()));

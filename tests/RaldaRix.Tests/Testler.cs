@@ -237,4 +237,22 @@ public class KayitYoluTestleri(DemoVeri demo) : IClassFixture<DemoVeri>
             App.Kalemler("kiralama", kid).Select(s => (s.Tam("cikan_adet"), s.Tam("donen_adet"), s.Tam("eksik_adet"))));
         Assert.All(App.Listele("hasar_kayip", new Kosul { ["kiralama_id"] = kid }), h => Assert.Equal("depo_donus", h.Metin("tespit_yeri")));
     }
+
+    [Fact]
+    public void HizliTeklifGeriAlinanMusteriyiTutmazYuklenenHizmetlerKalir()
+    {
+        var t = HizliTeklifSayfasi.YeniTaslak();
+        t.YeniMusteri = "Test " + Guid.NewGuid();
+        Assert.Throws<Hata>(() => HizliTeklifSayfasi.Kaydet(App, t));
+        Assert.Equal(0, t.MusteriId);
+        t.MekanId = App.Listele("mekan").First().Id;
+        t.Satirlar.Add(new HizliTeklifSayfasi.Satir { UrunId = App.Db.DegerTam("SELECT id FROM urun WHERE kurulum_dk > 0 ORDER BY id LIMIT 1"), Adet = 10 });
+        HizliTeklifSayfasi.HizmetleriYenile(App, t);
+        var id = HizliTeklifSayfasi.Kaydet(App, t);
+        Assert.Equal(t.YeniMusteri, App.Bul("musteri", App.Bul("teklif", id)!.Tam("musteri_id"))?.Metin("unvan"));
+        // The saved quote opened again keeps its transport and setup rows when the services are refreshed.
+        typeof(HizliTeklifSayfasi).GetMethod("TeklifYukle", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [App, id]);
+        HizliTeklifSayfasi.HizmetleriYenile(App, HizliTeklifSayfasi.Durum);
+        Assert.Equal(new[] { "nakliye", "hizmet_kurulum" }, HizliTeklifSayfasi.Durum.Satirlar.Where(s => s.Tur != "urun").Select(s => s.Tur));
+    }
 }
