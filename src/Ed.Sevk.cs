@@ -1,7 +1,5 @@
 using CY.Arayuz;
 using CY.Veri;
-using Csc = CY.Veri.Cevir;
-using Tr = CY.Veri.Tr;
 using System.Windows.Controls;
 
 namespace RaldaRix;
@@ -13,8 +11,8 @@ public static partial class Ed
     public static Kayit SevkOnce(Kayit k, Kayit eski, Uygulama app, List<Kayit> kalemler)
     {
         var tur = k.Metin("tur");
-        if ((tur is "depo_cikis" or "depo_donus" or "mekanlar_arasi_transfer") && Csc.Bos(k["kiralama_id"])) throw new Hata("Depo çıkış / dönüş sevkinde kiralama seçin.");
-        if ((tur is "alt_kiralama_teslim_alma" or "alt_kiralama_iade") && Csc.Bos(k["alt_kiralama_id"])) throw new Hata("Alt kiralama sevkinde alt kiralama kaydını seçin.");
+        if ((tur is "depo_cikis" or "depo_donus" or "mekanlar_arasi_transfer") && Cevir.Bos(k["kiralama_id"])) throw new Hata("Depo çıkış / dönüş sevkinde kiralama seçin.");
+        if ((tur is "alt_kiralama_teslim_alma" or "alt_kiralama_iade") && Cevir.Bos(k["alt_kiralama_id"])) throw new Hata("Alt kiralama sevkinde alt kiralama kaydını seçin.");
         var eskiDurum = eski?.Metin("durum") ?? "";
         var durum = k.Metin("durum");
         if (!Sistem && eskiDurum == "tamamlandi")
@@ -41,8 +39,8 @@ public static partial class Ed
         // İrsaliye: tamamlanırken kesinleştir; e-irsaliye kullanılıyorsa aktarıma hazır işaretle
         if (durum == "tamamlandi" && eskiDurum != "tamamlandi")
         {
-            if (tur == "depo_cikis" && Csc.Bos(k["irsaliye_no"])) throw new Hata("Depo çıkış sevki tamamlanırken irsaliye no zorunludur.");
-            if (Csc.Bos(k["gercek_tarih_saat"])) k["gercek_tarih_saat"] = Tr.Simdi();
+            if (tur == "depo_cikis" && Cevir.Bos(k["irsaliye_no"])) throw new Hata("Depo çıkış sevki tamamlanırken irsaliye no zorunludur.");
+            if (Cevir.Bos(k["gercek_tarih_saat"])) k["gercek_tarih_saat"] = Tr.Simdi();
             if (tur == "depo_cikis" && AyarB(app, "e_irsaliye_kullanici") && (Metin(k["e_irsaliye_durumu"]) is "" or "gerek_yok"))
                 k["e_irsaliye_durumu"] = "aktarima_hazir";
         }
@@ -75,7 +73,7 @@ public static partial class Ed
             app.KayitEkle("sevk_tamamlandi", "sevk", k.Id, $"{s.Metin("sevk_no")} · {app.Goster("sevk", "tur", s["tur"])} tamamlandı");
         }
         else if (k.Metin("durum") == "teslim_edildi" && eski?.Metin("durum") != "teslim_edildi"
-                 && k.Metin("tur") == "depo_cikis" && !Csc.Bos(k["teslim_alan"]))
+                 && k.Metin("tur") == "depo_cikis" && !Cevir.Bos(k["teslim_alan"]))
         {
             var kir = Bul(app, "kiralama", k["kiralama_id"]);
             // The rental moves to on-site only from shipped or preparing and only once the
@@ -131,7 +129,7 @@ public static partial class Ed
         // The driver and vehicle come from the first non-cancelled task plan of the matching
         // transport type; without one these fields stay null.
         gp = app.Db.Satir("SELECT `id`, `arac_id`, `ekip_lideri_id` FROM `gorev_plani` WHERE `kiralama_id` = ? AND `tur` = ? AND `durum` != 'iptal' ORDER BY `id` LIMIT 1", kiralamaId, gpTur);
-        return app.Kaydet("sevk", new Kayit { ["tur"] = tur, ["kiralama_id"] = kiralamaId, ["plan_tarih_saat"] = Csc.Bos(tarih) ? Tr.Simdi() : tarih, ["durum"] = "planlandi", ["gorev_plani_id"] = gp?.Id, ["arac_id"] = gp?["arac_id"], ["sofor_id"] = gp?["ekip_lideri_id"], ["teslim_eden"] = gp == null ? null : Ad(app, "personel", gp["ekip_lideri_id"]) }, kalemler: kalemler);
+        return app.Kaydet("sevk", new Kayit { ["tur"] = tur, ["kiralama_id"] = kiralamaId, ["plan_tarih_saat"] = Cevir.Bos(tarih) ? Tr.Simdi() : tarih, ["durum"] = "planlandi", ["gorev_plani_id"] = gp?.Id, ["arac_id"] = gp?["arac_id"], ["sofor_id"] = gp?["ekip_lideri_id"], ["teslim_eden"] = gp == null ? null : Ad(app, "personel", gp["ekip_lideri_id"]) }, kalemler: kalemler);
     }
 
     // ───────────────────────── barkod okutma ─────────────────────────
@@ -171,7 +169,7 @@ public static partial class Ed
                 if (birim.Metin("durum") != "depoda")
                 {
                     // Yanlış kiralamaya çıkış engeli: birim başka yere çıkmış
-                    return new OkutmaSonucu(false, $"Birim depoda değil ({app.Goster("ekipman_birim", "durum", birim["durum"])}{(Csc.Bos(birim["son_kiralama_id"]) ? "" : $" — {Ad(app, "kiralama", birim["son_kiralama_id"])}")}); çıkış reddedildi.");
+                    return new OkutmaSonucu(false, $"Birim depoda değil ({app.Goster("ekipman_birim", "durum", birim["durum"])}{(Cevir.Bos(birim["son_kiralama_id"]) ? "" : $" — {Ad(app, "kiralama", birim["son_kiralama_id"])}")}); çıkış reddedildi.");
                 }
                 // A maintenance warning returns with the confirmation flag set, and calling again
                 // with onay true skips this check.
@@ -179,7 +177,7 @@ public static partial class Ed
                     return new OkutmaSonucu(false, $"Bakım gerekli: {neden}. Yine de çıkarılsın mı?", true);
             }
             // Depo dönüşünde tekil birim bu kiralamayla çıkmış olmalı
-            if (donus && !konteyner && birim.Tam("son_kiralama_id") != sevk.Tam("kiralama_id") && sevk.Metin("tur") == "depo_donus") return new OkutmaSonucu(false, $"Bu birim bu kiralamayla çıkmadı ({(Csc.Bos(birim["son_kiralama_id"]) ? "kayıt yok" : Ad(app, "kiralama", birim["son_kiralama_id"]))}).");
+            if (donus && !konteyner && birim.Tam("son_kiralama_id") != sevk.Tam("kiralama_id") && sevk.Metin("tur") == "depo_donus") return new OkutmaSonucu(false, $"Bu birim bu kiralamayla çıkmadı ({(Cevir.Bos(birim["son_kiralama_id"]) ? "kayıt yok" : Ad(app, "kiralama", birim["son_kiralama_id"]))}).");
             // Konteyner içerik adedi kadar sayılır
             sayilan = konteyner ? Math.Max(1L, adet ?? birim.Tam("icerik_adet")) : 1L;
             var toplam = kalem.Tam("okutulan_adet") + sayilan;
@@ -228,14 +226,14 @@ public static partial class Ed
         // example, with 5 planned and 4 intact, scanning 3 stores 5.
         if (donus) y["saglam_adet"] = Math.Min(kalem.Tam("planlanan_adet"), kalem.Tam("saglam_adet") + sayilan);
         // Only the first unit scanned is linked to the item; later units do not overwrite it.
-        if (birimId is { } bid && Csc.Bos(kalem["ekipman_birim_id"])) y["ekipman_birim_id"] = bid;
+        if (birimId is { } bid && Cevir.Bos(kalem["ekipman_birim_id"])) y["ekipman_birim_id"] = bid;
         app.Db.Guncelle("sevk_kalem", y, kalem.Id);
     }
 
     /// <summary>Seri birimin bakımı dolmuşsa neden metni döndürür, yoksa null.</summary>
     public static string? BakimGerekli(Uygulama app, Kayit birim, Kayit? urun)
     {
-        if (!Csc.Bos(birim["sonraki_bakim"]) && Once(birim.Metin("sonraki_bakim"), Tr.Bugun())) return $"sonraki bakım {Tr.TarihBicim(birim["sonraki_bakim"])} tarihinde geçti";
+        if (!Cevir.Bos(birim["sonraki_bakim"]) && Once(birim.Metin("sonraki_bakim"), Tr.Bugun())) return $"sonraki bakım {Tr.TarihBicim(birim["sonraki_bakim"])} tarihinde geçti";
         var periyot = urun?.Tam("bakim_periyot_kullanim") ?? 0;
         if (periyot > 0 && birim.Tam("kullanim_sayisi") - birim.Tam("son_bakim_kullanim") >= periyot) return $"son bakımdan bu yana {birim.Tam("kullanim_sayisi") - birim.Tam("son_bakim_kullanim")} kullanım (periyot {periyot})";
         return null;

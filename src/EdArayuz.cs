@@ -220,7 +220,7 @@ public static class EdArayuz
         // zero.
         if (Ed.MaliyetGorur(app) && k.Ondalik("alis_maliyeti") > decimal.Zero && kullanilabilir > 0)
         {
-            var geldi = EdRaporlar.UrunGeliri(app, k.Id, "0000-01-01", "9999-12-31");
+            var geldi = EdRaporlar.UrunGeliri(app, k.Id, "0000-01-01", Ed.SonsuzTarih);
             // Worked example: income 15,000 with purchase cost 500 and 20 usable units gives
             // 15,000 / 10,000 × 100 = 150 %.
             var oran = geldi / (k.Ondalik("alis_maliyeti") * kullanilabilir) * 100;

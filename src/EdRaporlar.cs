@@ -313,7 +313,7 @@ namespace RaldaRix
             var (baslangic, bitis) = Donem(b, 365);
             var donem = UrunGelirleri(app, baslangic, bitis);        // dönemin kira gelirleri
             // These string bounds cover every yyyy-MM-dd date, because the query compares text.
-            var tum = UrunGelirleri(app, "0000-01-01", "9999-12-31"); // amortisman: tüm zaman
+            var tum = UrunGelirleri(app, "0000-01-01", Ed.SonsuzTarih); // amortisman: tüm zaman
             var bakim = app.Db.Satirlar(
                     "SELECT `urun_id`, SUM(`maliyet`) AS `m` FROM `bakim` "
                   + "WHERE `durum` != 'iptal' AND `baslangic` >= ? AND `baslangic` <= ? GROUP BY `urun_id`", baslangic, bitis)

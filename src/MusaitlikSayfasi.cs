@@ -420,7 +420,7 @@ public static class MusaitlikSayfasi
                 : x.Bakim != 0 ? Ed.Ad(app, "bakim", x.Bakim)
                 : x.AltKiralama != 0 ? Ed.Ad(app, "alt_kiralama", x.AltKiralama)
                 : x.HasarKayip != 0 ? Ed.Ad(app, "hasar_kayip", x.HasarKayip) : "—",
-            Tr.TarihBicim(x.Bas) + " – " + (x.Bit == "9999-12-31" ? "çözülene kadar" : Tr.TarihBicim(x.Bit)),
+            Tr.TarihBicim(x.Bas) + " – " + (x.Bit == Ed.SonsuzTarih ? "çözülene kadar" : Tr.TarihBicim(x.Bit)),
             (x.Yon == "ekleyen" ? "+" : "−") + x.Adet,
         }).ToList();
         // The shortage for the day is how far availability falls below zero. For example, Müsait
