@@ -19,7 +19,7 @@ namespace RaldaRix
                 // leaves a duplicate block behind.
                 BloklariSil(app, "hasar_kayip_id", k.Id, "kayip_supheli");
                 // İptal kararı kalıcı: iptal edilmiş, hiç stoktan düşülmemiş bir kayıp yeniden
-                // kayıp şüphesi bloğu açmaz (IKINCI_TUR §4).
+                // kayıp şüphesi bloğu açmaz.
                 if (durum != "bulundu_iptal" && !k.Bool("stok_dusuldu"))
                 {
                     // A start that is not a full 10-character date falls back to today. The end is
@@ -71,7 +71,7 @@ namespace RaldaRix
             if (!Cevir.Bos(k["alt_kiralama_id"])) AltKiralamaFinansYenile(app, k.Tam("alt_kiralama_id"));
         }
 
-        // Kesin kayıp onayı: stok buradan düşer (TR §9.5)
+        // Kesin kayıp onayı: stok buradan düşer
         public static void StokDus(Uygulama app, Kayit hk)
         {
             // This guard makes the call idempotent. A second confirmation, a non-loss record or a
@@ -264,13 +264,13 @@ namespace RaldaRix
             return TarihAlanlari.Concat(new[] { "depo_cikis_plan", "depo_donus_plan" }).Any(a => k.ContainsKey(a) && Metin(k[a]) != Metin(eski[a]));
         }
 
-        // v: "teklif" / "kiralama"; kalemler null ise eski'den gelir
-        private static List<Kayit> BelgeKalemleri(Uygulama app, string v, Kayit k, Kayit eski, List<Kayit> kalemler)
+        // tablo: "teklif" / "kiralama"; kalemler null ise eski'den gelir
+        private static List<Kayit> BelgeKalemleri(Uygulama app, string tablo, Kayit k, Kayit eski, List<Kayit> kalemler)
         {
             Kayit musteri = Bul(app, "musteri", k["musteri_id"]);
             // With no lines passed, the saved lines of the old document are repriced. A new
             // document with no lines totals zero.
-            List<Kayit> src = kalemler ?? (eski != null ? app.Kalemler(v, eski.Id) : new List<Kayit>());
+            List<Kayit> src = kalemler ?? (eski != null ? app.Kalemler(tablo, eski.Id) : new List<Kayit>());
             long gun = k.Tam("kira_gun");
             var list = src.Select(s => KalemHazirla(app, s, musteri, gun)).ToList();
             (decimal ara, decimal kdv) = Toplamlar(list, k.Ondalik("genel_iskonto_orani"));
@@ -287,7 +287,7 @@ namespace RaldaRix
             else if (app.Kimlik.Kullanici != null && app.Kimlik.Yonetici && eski != null && eski.Bool("onay_bekliyor"))
             {
                 k["onay_bekliyor"] = 0L;
-                app.KayitEkle("iskonto_onay", v, eski.Id, eski.MetinVeyaNull(v == "teklif" ? "teklif_no" : "kiralama_no") + " iskontosu onaylandı (" + Yuzde(k.Ondalik("genel_iskonto_orani"), 1) + ")");
+                app.KayitEkle("iskonto_onay", tablo, eski.Id, eski.MetinVeyaNull(tablo == "teklif" ? "teklif_no" : "kiralama_no") + " iskontosu onaylandı (" + Yuzde(k.Ondalik("genel_iskonto_orani"), 1) + ")");
             }
             return list;
         }
@@ -325,12 +325,12 @@ namespace RaldaRix
             Kayit belge = k.Kopya();
             foreach (Kayit ham in app.Kalemler("teklif", k.Id))
             {
-                Kayit ham2 = KalemHazirla(app, ham, musteri, k.Tam("kira_gun"));
-                (long musait, long eksik) = KalemMusaitligi(app, belge, ham2, 0);
-                ham2["musait_adet"] = musait;
-                ham2["eksik_adet"] = eksik;
-                KalemYaz(app, "teklif_kalem", ham, ham2, KalemHesapAlanlari.Concat(new[] { "musait_adet", "eksik_adet" }));
-                if (eksik > 0) eksikler.Add(Tr.TrKucuk(ham2.Metin("aciklama")) + " " + eksik);
+                Kayit veri = KalemHazirla(app, ham, musteri, k.Tam("kira_gun"));
+                (long musait, long eksik) = KalemMusaitligi(app, belge, veri, 0);
+                veri["musait_adet"] = musait;
+                veri["eksik_adet"] = eksik;
+                KalemYaz(app, "teklif_kalem", ham, veri, KalemHesapAlanlari.Concat(new[] { "musait_adet", "eksik_adet" }));
+                if (eksik > 0) eksikler.Add(Tr.TrKucuk(veri.Metin("aciklama")) + " " + eksik);
             }
             string ozet = eksikler.Count == 0 ? "Tüm kalemler müsait" : eksikler.Count + " kalemde eksik: " + string.Join(", ", eksikler);
             // The summary is cut to 250 characters.
@@ -368,8 +368,8 @@ namespace RaldaRix
             Kayit t = app.Bul("teklif", teklifId) ?? throw new Hata("Teklif bulunamadı.");
             // A quote can be converted only once.
             if (!Cevir.Bos(t["kiralama_id"])) throw new Hata("Bu teklif zaten " + Ad(app, "kiralama", t["kiralama_id"]) + " siparişine dönüştürüldü.");
-            string durumu = t.Metin("durum");
-            if (durumu == "red" || durumu == "suresi_doldu") throw new Hata("Reddedilen ya da süresi dolan teklif siparişe dönüştürülemez.");
+            string teklifDurumu = t.Metin("durum");
+            if (teklifDurumu == "red" || teklifDurumu == "suresi_doldu") throw new Hata("Reddedilen ya da süresi dolan teklif siparişe dönüştürülemez.");
             if (t.Bool("onay_bekliyor")) throw new Hata("İskonto yönetici onayı bekliyor; teklif siparişe dönüştürülemez.");
             Kayit musteri = Bul(app, "musteri", t["musteri_id"]);
             if (musteri != null && musteri.Bool("kara_liste")) throw new Hata("Müşteri kara listede; teklif siparişe dönüştürülemez.");

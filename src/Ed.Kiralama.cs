@@ -35,7 +35,7 @@ public static partial class Ed
 				throw new Hata("Bu durum okutma, görev ve kapanış ekranlarından kendiliğinden ilerler; elle seçilemez.");
 			if (SevkSonrasi.Contains(eskiDurum) && kalemler != null && eski != null)
 			{
-				// 10. Kiralama fazlası: sevk sonrası yalnızca ek sevk — adet artabilir, kalem silinemez
+				// Kiralama fazlası: sevk sonrası yalnızca ek sevk — adet artabilir, kalem silinemez
 				var yeni = kalemler.Where(s => !Cevir.Bos(s["id"])).ToDictionary(s => s.Tam("id"), s => s.Tam("adet"));
 				// Every old line must still exist with at least its old adet. A line sent without
 				// an id counts as new, so removing an id also fails here.
@@ -45,7 +45,7 @@ public static partial class Ed
 			}
 		}
 
-		// Defter 10: gün çarpanı elle ezildi → denetim
+		// Gün çarpanı elle ezildi → denetim
 		if (eski != null && kalemler != null)
 		{
 			var eskiS = app.Kalemler("kiralama", eski.Id).ToDictionary(s => s.Id);
@@ -62,7 +62,7 @@ public static partial class Ed
 		var genel = GenelToplam(k.Ondalik("ara_toplam"), k.Ondalik("genel_iskonto_orani"), k.Ondalik("kdv_tutari"));
 		var musteri = Bul(app, "musteri", k["musteri_id"]);
 
-		// Defter 10: opsiyon bitişi — oluşturmadan itibaren AYAR'daki gün (varsayılan 3); elle girilmişse dokunulmaz
+		// Opsiyon bitişi — oluşturmadan itibaren AYAR'daki gün (varsayılan 3); elle girilmişse dokunulmaz
 		if (durum == "opsiyon" && Cevir.Bos(k["opsiyon_bitis"]))
 		{
 			// Option expiry is the earlier of creation time plus the configured days and 48 hours
@@ -72,7 +72,7 @@ public static partial class Ed
 			var altInis = Cevir.Bos(k["kurulum_bas"]) ? tavan : SaatEkle(k["kurulum_bas"], -48.0); // opsiyon etkinlikten en geç 48 saat önce düşer
 			k["opsiyon_bitis"] = En(tavan, altInis, true);
 		}
-		// Defter 10: ödeme vadeleri
+		// Ödeme vadeleri
 		if (Cevir.Bos(k["bakiye_vade"]) && Gun(k["etkinlik_bas"]).Length == 10)
 		{
 			var gun = musteri?.Tam("vade_gun") ?? 0;
@@ -84,7 +84,7 @@ public static partial class Ed
 		if (Cevir.Bos(k["kapora_vade"]) && Gun(k["etkinlik_bas"]).Length == 10)
 			k["kapora_vade"] = En(GunEkle(CY.Veri.Tr.Bugun(), 3), Gun(k["etkinlik_bas"]), true); // etkinlikten sonra kapora istenmez
 
-		// Defter 10: kesin sipariş denetimi — kesinleşmede ve kesin siparişin tarih / kalemi değişince
+		// Kesin sipariş denetimi — kesinleşmede ve kesin siparişin tarih / kalemi değişince
 		var kesinOldu = KesinDurumlar.Contains(durum) && !KesinDurumlar.Contains(eskiDurum);
 		// Passing the items list counts as a change even if the lines are identical, so every save
 		// that includes lines re-checks stock.
@@ -103,13 +103,13 @@ public static partial class Ed
 				RiskDenetimi(app, musteri, eski?.Id ?? 0, genel);
 			}
 			StokDenetimi(app, k, eski?.Id ?? 0, belgeKalemleri);
-			// Defter 10 #12: kesin siparişin tarih / kalemi değişti → denetim kaydı
+			// Kesin siparişin tarih / kalemi değişti → denetim kaydı
 			if (kesinDegisti && !kesinOldu && eski != null)
 				app.KayitEkle("kesin_degisiklik", "kiralama", eski.Id, $"{eski.Metin("kiralama_no")}: kesin siparişte tarih / kalem değişti");
 		}
 		else if (!Sistem && durum == "opsiyon" && (eski == null || kalemler != null || TarihDegisti(k, eski)))
 		{
-			// Defter 10: opsiyon stok bloklamaz; yetersiz stok yalnızca uyarılır
+			// Opsiyon stok bloklamaz; yetersiz stok yalnızca uyarılır
 			var eksik = EksikListesi(app, k, eski?.Id ?? 0, belgeKalemleri, false);
 			if (eksik.Count > 0) app.Bildir("uyari", "Opsiyon kaydedildi ancak stok yetersiz: " + string.Join(", ", eksik.Select(e => $"{e.Adet} adet {e.Ad}")) + ".");
 		}
@@ -117,7 +117,7 @@ public static partial class Ed
 		return k;
 	}
 
-	/// <summary>Defter 10: kapora şartı AYAR'da açıksa kapora tahsil edilmeden kesinleştirme yönetici onayı ister.</summary>
+	/// <summary>Kapora şartı AYAR'da açıksa kapora tahsil edilmeden kesinleştirme yönetici onayı ister.</summary>
 	static void KaporaDenetimi(Uygulama app, Kayit k, Kayit? eski, decimal genel)
 	{
 		if (!AyarB(app, "kapora_sarti", true)) return;
@@ -184,7 +184,7 @@ public static partial class Ed
 	public static void KiralamaSonra(Kayit k, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
 	{
 		var musteri = Bul(app, "musteri", k["musteri_id"]);
-		// Defter 15: kalem hesapları siparişin o anki gün ve müşteri bilgisiyle yeniden kurulur; uygunluk da o zaman damgalanır
+		// Kalem hesapları siparişin o anki gün ve müşteri bilgisiyle yeniden kurulur; uygunluk da o zaman damgalanır
 		var tarihDegisti = kalemler != null || eski == null || TarihDegisti(k, eski);
 		foreach (var s in app.Kalemler("kiralama", k.Id))
 		{
@@ -196,7 +196,7 @@ public static partial class Ed
 				eklenenAlanlar.Add("musait_adet");
 			}
 			KalemYaz(app, "kiralama_kalem", s, veri, eklenenAlanlar);
-			// Defter 18: yeni satırda gün çarpanı elle girildiyse denetim kaydı
+			// Yeni satırda gün çarpanı elle girildiyse denetim kaydı
 			if (eski == null && s.Ondalik("carpan_elle") > 0) app.KayitEkle("carpan_elle", "kiralama", k.Id, $"{veri.Metin("aciklama")}: gün çarpanı elle {CY.Veri.Tr.SayiBicim(s.Ondalik("carpan_elle"), 2)}");
 		}
 		// Blocks and finance totals are rebuilt after the lines are written, because both read the
@@ -206,7 +206,7 @@ public static partial class Ed
 		if (eski == null && !Cevir.Bos(k["teklif_id"])) // talep → kiralamaya çevrilmiş teklif
 			app.Db.Guncelle("teklif", new Kayit { ["durum"] = "kabul", ["kiralama_id"] = k.Id, ["guncelleme"] = CY.Veri.Tr.Simdi() }, k.Tam("teklif_id"));
 
-		// Defter 16 madde 15: kesin siparişi iptal → iade edilmeyecek kapora denetimi
+		// Kesin siparişi iptal → iade edilmeyecek kapora denetimi
 		var eskiDurum = eski?.Metin("durum") ?? "";
 		if (k.Metin("durum") == "iptal" && KesinDurumlar.Contains(eskiDurum))
 		{
@@ -244,7 +244,7 @@ public static partial class Ed
 		// Refunds reduce the amount collected. Deposit-type (teminat) movements are left out and
 		// kept separately in TeminatBakiye.
 		var tahsil = app.Db.DegerOndalik("SELECT COALESCE(SUM(CASE WHEN `yon` = 'giris' AND `tur` IN ('kapora','ara_odeme','bakiye','hasar_kayip_bedeli') THEN `tutar` WHEN `yon` = 'cikis' AND `tur` = 'iade' THEN -`tutar` ELSE 0 END),0) FROM `tahsilat` WHERE `kiralama_id` = ?", kiralamaId);
-		// Defter 20 madde 15: müşteriye yansıyan hasar / kayıp bedelleri (KDV dahil) kalana eklenir
+		// Müşteriye yansıyan hasar / kayıp bedelleri (KDV dahil) kalana eklenir
 		var hasarKdv = AyarD(app, "hasar_kdv_orani", 20);
 		// Example: a damage charge of 1,000 at 20 percent VAT gives 1,200.00. Waived or found
 		// items are excluded.
@@ -252,7 +252,7 @@ public static partial class Ed
 		var altMaliyet = app.Db.DegerOndalik("SELECT COALESCE(SUM(`toplam_maliyet`),0) FROM `alt_kiralama` WHERE `kiralama_id` = ? AND `durum` != 'iptal'", kiralamaId);
 		var kalan = Yuvarla(k.Ondalik("genel_toplam") + hasar - tahsil, 2);
 		app.Db.Guncelle("kiralama", new Kayit { ["tahsil_edilen"] = Yuvarla(tahsil, 2), ["hasar_kayip_toplam"] = hasar, ["alt_kiralama_maliyeti"] = Yuvarla(altMaliyet, 2), ["kalan"] = kalan }, kiralamaId);
-		// Defter 16 D2: kalemin fiilen gelen alt kiralama adedi (iptal hariç)
+		// Kalemin fiilen gelen alt kiralama adedi (iptal hariç)
 		foreach (var s in app.Kalemler("kiralama", kiralamaId))
 			if (s.Metin("kalem_turu") is "urun" or "alt_kiralama" && !Cevir.Bos(s["urun_id"]))
 			{
@@ -280,7 +280,7 @@ public static partial class Ed
 		foreach (var urunId in urunIdleri)
 		{
 			var plan = ihtiyac.GetValueOrDefault(urunId);
-			var geri = cikan.GetValueOrDefault(urunId);
+			var cikanAdet = cikan.GetValueOrDefault(urunId);
 			var varsa = donen.TryGetValue(urunId, out var d);
 			var saglam = d?.Tam("s") ?? 0;
 			var hasar = d?.Tam("h") ?? 0;
@@ -288,7 +288,7 @@ public static partial class Ed
 			var iade = saglam + hasar + kirli;
 			// The missing quantity is filled only once a completed return exists for the product.
 			// Before that it is 0, so items still out on site are not shown as lost.
-			liste.Add(new MutabakatSatiri(urunId, Ad(app, "urun", urunId), plan, geri, iade, saglam, hasar, kirli, varsa ? Math.Max(0, geri - iade) : 0, varsa));
+			liste.Add(new MutabakatSatiri(urunId, Ad(app, "urun", urunId), plan, cikanAdet, iade, saglam, hasar, kirli, varsa ? Math.Max(0, cikanAdet - iade) : 0, varsa));
 		}
 		return liste.OrderBy(m => m.Ad, StringComparer.CurrentCulture).ToList();
 	}
@@ -331,7 +331,7 @@ public static partial class Ed
 		}
 	}
 
-	// Defter 1: ürünün kullanılabilir stoğu — seri numaralı ürünlerde ekipman_birim sayımı, diğerlerinde stok_adet
+	// Ürünün kullanılabilir stoğu — seri numaralı ürünlerde ekipman_birim sayımı, diğerlerinde stok_adet
 	public static long KullanilabilirStok(Uygulama app, Kayit urun)
 	{
 		if (urun.Metin("takip_tipi") == "seri_no")

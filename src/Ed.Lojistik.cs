@@ -99,9 +99,9 @@ public static partial class Ed
     /// <summary>Alt kiralama doğrulaması: cari tipi ve tarih sırası; iade edilmiş kayıt yeniden açılamaz.</summary>
     public static Kayit AltKiralamaOnce(Kayit k, Kayit? eski, Uygulama app, System.Collections.Generic.List<Kayit> kalemler)
     {
-        var alici = Bul(app, "musteri", k["tedarikci_id"]);
+        var tedarikci = Bul(app, "musteri", k["tedarikci_id"]);
         // A missing account passes this check; only an account of the wrong type is rejected.
-        if (alici != null && alici.Metin("tip") != "meslektas" && alici.Metin("tip") != "tedarikci")
+        if (tedarikci != null && tedarikci.Metin("tip") != "meslektas" && tedarikci.Metin("tip") != "tedarikci")
             throw new DogrulamaHatasi("tedarikci_id", "Alt kiralama yalnızca meslektaş ya da tedarikçi cariden yapılır.");
         // Dates are compared as ordinal strings, and equal values are rejected.
         if (string.CompareOrdinal(k.Metin("iade_tarihi"), k.Metin("teslim_alma")) <= 0) throw new DogrulamaHatasi("iade_tarihi", "İade tarihi teslim almadan sonra olmalı.");

@@ -68,25 +68,25 @@ public static partial class Ed
 
         // A payment tied to a damage record takes its rental from that damage, so the account
         // lookup below can find the customer.
-        Kayit? hkSec = Bul(app, "hasar_kayip", k["hasar_kayip_id"]);
-        if (hkSec != null && Cevir.Bos(k["kiralama_id"]))
+        Kayit? hk = Bul(app, "hasar_kayip", k["hasar_kayip_id"]);
+        if (hk != null && Cevir.Bos(k["kiralama_id"]))
         {
-            k["kiralama_id"] = hkSec["kiralama_id"];
+            k["kiralama_id"] = hk["kiralama_id"];
         }
 
         if (Cevir.Bos(k["cari_id"]))
         {
-            Kayit? krSec = Bul(app, "kiralama", k["kiralama_id"]);
-            if (krSec != null)
+            Kayit? kr = Bul(app, "kiralama", k["kiralama_id"]);
+            if (kr != null)
             {
-                k["cari_id"] = krSec["musteri_id"];
+                k["cari_id"] = kr["musteri_id"];
             }
             else
             {
-                Kayit? akSec = Bul(app, "alt_kiralama", k["alt_kiralama_id"]);
-                if (akSec != null)
+                Kayit? ak = Bul(app, "alt_kiralama", k["alt_kiralama_id"]);
+                if (ak != null)
                 {
-                    k["cari_id"] = akSec["tedarikci_id"];
+                    k["cari_id"] = ak["tedarikci_id"];
                 }
             }
         }
@@ -95,10 +95,10 @@ public static partial class Ed
         // record, unlike the fill-only-when-empty step above.
         if (tur == "alt_kiralama_odemesi")
         {
-            Kayit? akSecPpl = Bul(app, "alt_kiralama", k["alt_kiralama_id"]);
-            if (akSecPpl != null)
+            Kayit? ak = Bul(app, "alt_kiralama", k["alt_kiralama_id"]);
+            if (ak != null)
             {
-                k["cari_id"] = akSecPpl["tedarikci_id"];
+                k["cari_id"] = ak["tedarikci_id"];
             }
         }
 
@@ -518,7 +518,7 @@ public static partial class Ed
         Kayit? urun = Bul(app, "urun", k["urun_id"]);
         // The replacement cost is the ceiling for the repair method, except when it is zero, in
         // which case the repair total counts with no limit.
-        decimal satirParaTutari = adet * (urun?.Ondalik("yenileme_bedeli") ?? 0);
+        decimal yenilemeBedeli = adet * (urun?.Ondalik("yenileme_bedeli") ?? 0);
 
         if (yontem == "yansitilmaz")
         {
@@ -540,10 +540,10 @@ public static partial class Ed
         if (yontem == "onarim_maliyeti")
         {
             decimal onarimToplam = k.Ondalik("onarim_maliyeti") * (1 + AyarD(app, "hasar_hizmet_orani", 20) / 100);
-            return Yuvarla(satirParaTutari > 0 ? Math.Min(onarimToplam, satirParaTutari) : onarimToplam, 2);
+            return Yuvarla(yenilemeBedeli > 0 ? Math.Min(onarimToplam, yenilemeBedeli) : onarimToplam, 2);
         }
 
-        return Yuvarla(satirParaTutari, 2);
+        return Yuvarla(yenilemeBedeli, 2);
     }
 
     public static Kayit HasarOnce(Kayit k, Kayit? eski, Uygulama app)

@@ -8,7 +8,7 @@ using CY.Veri;
 
 namespace RaldaRix
 {
-    /// Yönetim raporları — 2.10. Raporlar yalnız okur, hiçbir şey değiştirmez.
+    /// Yönetim raporları — Raporlar yalnız okur, hiçbir şey değiştirmez.
     public static class EdRaporlar
     {
         /// <summary>
@@ -149,7 +149,7 @@ namespace RaldaRix
                 .OrderByDescending(k => k.Oran).ToList();
         }
 
-        // ------------------------------------------------------------- 2.10.1 Kullanım oranı
+        // ------------------------------------------------------------- Kullanım oranı
 
         public static object KullanimOrani(Uygulama app, SayfaBaglami b)
         {
@@ -202,8 +202,7 @@ namespace RaldaRix
 
             // Category rates are computed separately. Unlike the product table, they leave out
             // categories with nothing rented.
-            var kategoriOranlari = KategoriKullanim(app, baslangic, bitis);
-            var seri = kategoriOranlari.Select(k => (k.Kategori, (double)Ed.Yuvarla(k.Oran, 1))).ToList();
+            var seri = KategoriKullanim(app, baslangic, bitis).Select(k => (k.Kategori, (double)Ed.Yuvarla(k.Oran, 1))).ToList();
 
             // Aylık kullanım eğrisi: her ay dönemle kırpılır, en çok 24 ay gösterilir.
             var aylar = new List<(string etiket, double oran)>();
@@ -244,7 +243,7 @@ namespace RaldaRix
                          "Bloklar hazırlık ve temizlik tamponlarını içerir."));
         }
 
-        // ------------------------------------------------------------- 2.10.2 Ürün gelir ve amortisman
+        // ------------------------------------------------------------- Ürün gelir ve amortisman
 
         /// Opsiyon/iptal olmayan kiralamaların kalemlerinden, genel iskonto düşülerek, ürün
         /// bazında kira geliri. Set kalemi bileşenlere (bileşen adet × günlük fiyat) payıyla dağıtılır.
@@ -332,10 +331,10 @@ namespace RaldaRix
                 .Where(u => donem.ContainsKey(u.Id) || tum.ContainsKey(u.Id) || bakim.ContainsKey(u.Id) || hasar.ContainsKey(u.Id) || u.Ondalik("alis_maliyeti") > 0)
                 .ToList();
             var satirlar = new List<IEnumerable<object?>>();
-            var anahtarlar = new List<IReadOnlyList<object?>>();
+            var dizi = new List<IReadOnlyList<object?>>();
             // Maps table row position to product id for the row click handler. It must be appended
             // in step with satirlar.
-            var exceller = new List<long>();
+            var urunIdleri = new List<long>();
             foreach (var u in urunler)
             {
                 var kullanilabilir = Ed.KullanilabilirStok(app, u);
@@ -353,14 +352,14 @@ namespace RaldaRix
                 // Net contribution is period income plus charged damage, minus maintenance and
                 // uncharged loss. Only the income term is rounded.
                 var net = gelir + yans - bak - kayipBedel;
-                exceller.Add(u.Id);
+                urunIdleri.Add(u.Id);
                 satirlar.Add(new object?[]
                 {
                     Ui.IkiSatir(u.Metin("ad"), u.Metin("kod")), Ed.Para(gelir), Ed.Para(yatirim),
                     Ui.Rozet(Ed.Yuzde(amortisman, 1), amortisman >= 100 ? "yesil" : amortisman >= 50 ? "sari" : "gri"),
                     Ed.Para(bak), Ed.Para(yans), Ed.Para(kayipBedel), Ui.Kalin(Ed.Para(net)),
                 });
-                anahtarlar.Add(new object?[]
+                dizi.Add(new object?[]
                 {
                     u.Metin("kod"), u.Metin("ad"), gelir, yatirim, Ed.Yuvarla(amortisman, 1), bak, yans, kayipBedel, net,
                 });
@@ -371,16 +370,16 @@ namespace RaldaRix
                 new TabloSutunu("Ürün", false, "2*"), new TabloSutunu("Kira geliri", true), new TabloSutunu("Yatırım", true),
                 new TabloSutunu("Amortisman", false), new TabloSutunu("Bakım", true), new TabloSutunu("Hasar geliri", true),
                 new TabloSutunu("Kayıp", true), new TabloSutunu("Net katkı", true),
-            }, satirlar, acki: i => Gezgin.Ac("urun", exceller[i]), yoksa: "Dönemde gelir yok.");
+            }, satirlar, acki: i => Gezgin.Ac("urun", urunIdleri[i]), yoksa: "Dönemde gelir yok.");
 
             return Ui.Dikey(16,
-                Filtre(b, baslangic, bitis, Excel(app, "gelir-amortisman", "Gelir ve amortisman", basliklar, anahtarlar)),
+                Filtre(b, baslangic, bitis, Excel(app, "gelir-amortisman", "Gelir ve amortisman", basliklar, dizi)),
                 Kart(tablo, "Ürün bazında gelir ve amortisman", 900),
                 Ui.Ipucu("Set gelirleri bileşenlere (bileşen adet × günlük fiyat) payıyla dağıtılır. " +
                          "Amortisman = tüm zamanların kira geliri / (birim alış maliyeti × kullanılabilir stok)."));
         }
 
-        // ------------------------------------------------------------- 2.10.3 Stok açığı
+        // ------------------------------------------------------------- Stok açığı
 
         public static object StokAcigi(Uygulama app, SayfaBaglami b)
         {
@@ -470,7 +469,7 @@ namespace RaldaRix
                 Ui.Kart(gerekenTablo, "Alt kiralama gereken siparişler"));
         }
 
-        // ------------------------------------------------------------- 2.10.4 Sahadaki ekipman
+        // ------------------------------------------------------------- Sahadaki ekipman
 
         public static object SahadakiEkipman(Uygulama app, SayfaBaglami b)
         {
@@ -479,22 +478,22 @@ namespace RaldaRix
             // return time.
             var siparisler = app.Listele("kiralama", new Kosul { ["durum"] = new[] { "hazirlaniyor", "sevk_edildi", "sahada", "donus_bekleniyor" } }, "depo_donus_plan ASC");
             var satirlar = new List<IEnumerable<object?>>();
-            var anahtar = new List<IReadOnlyList<object?>>();
+            var dizi = new List<IReadOnlyList<object?>>();
             decimal toplam = 0;
             long adet = 0;
             foreach (var k in siparisler)
             {
                 // Reconciliation returns one entry per item line, with shipped and returned
                 // counts.
-                var donen = Ed.Mutabakat(app, k.Id);
+                var mutabakat = Ed.Mutabakat(app, k.Id);
                 // Without a return record, everything shipped counts as still out. For example,
                 // shipped 10 and returned 7 leaves 3.
-                var eksik = donen.Sum(m => m.Cikan - (m.DonusVar ? m.Donen : 0));
+                var eksik = mutabakat.Sum(m => m.Cikan - (m.DonusVar ? m.Donen : 0));
                 // Orders whose equipment is all back are left out of the list and the totals.
                 if (eksik <= 0) continue;
                 // Valued at the current replacement cost per product. Products that are not found
                 // count as 0.
-                var deger = donen.Sum(m => (m.Cikan - (m.DonusVar ? m.Donen : 0)) * (Ed.Bul(app, "urun", m.Urun)?.Ondalik("yenileme_bedeli") ?? 0));
+                var deger = mutabakat.Sum(m => (m.Cikan - (m.DonusVar ? m.Donen : 0)) * (Ed.Bul(app, "urun", m.Urun)?.Ondalik("yenileme_bedeli") ?? 0));
                 // Sahada hâlâ duran seri numaralı birimler.
                 var seriler = app.Db.Kolon(
                     "SELECT `barkod` FROM `ekipman_birim` WHERE `son_kiralama_id` = ? AND `durum` = 'sahada' AND `birim_tipi` = 'tekil' ORDER BY `barkod`", k.Id)
@@ -514,7 +513,7 @@ namespace RaldaRix
                 });
                 // Without price permission, the exported value cell is left empty instead of
                 // holding a number.
-                anahtar.Add(new object?[] { k.Metin("kiralama_no"), Ed.Ad(app, "musteri", k["musteri_id"]), Ed.Ad(app, "mekan", k["mekan_id"]), eksik, string.Join(", ", seriler), fiyat ? (object?)Ed.Yuvarla(deger, 2) : null, Tr.TarihSaatBicim(k["depo_donus_plan"]), gecikti ? "Gecikti" : "" });
+                dizi.Add(new object?[] { k.Metin("kiralama_no"), Ed.Ad(app, "musteri", k["musteri_id"]), Ed.Ad(app, "mekan", k["mekan_id"]), eksik, string.Join(", ", seriler), fiyat ? (object?)Ed.Yuvarla(deger, 2) : null, Tr.TarihSaatBicim(k["depo_donus_plan"]), gecikti ? "Gecikti" : "" });
             }
             var basliklar = new[] { "Kiralama", "Müşteri", "Mekan", "Adet", "Seri numaralı birimler", "Yenileme değeri", "Planlanan dönüş", "Durum" };
             var tablo = Ui.Tablo(new[]
@@ -529,12 +528,12 @@ namespace RaldaRix
                     Ui.Istatistik("Sahadaki adet", Tr.SayiBicim(adet), "kamyon", "mor"),
                     Ui.Istatistik("Yenileme değeri", fiyat ? Ed.Para(toplam) : "—", "kalkan", "mavi"),
                     Ui.Istatistik("Sipariş", satirlar.Count.ToString(Ed.Inv), "takvim", "turkuaz"),
-                    Ui.Kart(Excel(app, "sahadaki-ekipman", "Sahadaki ekipman", basliklar, anahtar)),
+                    Ui.Kart(Excel(app, "sahadaki-ekipman", "Sahadaki ekipman", basliklar, dizi)),
                 }, 4),
                 Kart(tablo, "Depo dışındaki ürünler", 880));
         }
 
-        // ------------------------------------------------------------- 2.10.6 Bakım ve temizlik
+        // ------------------------------------------------------------- Bakım ve temizlik
 
         public static object BakimTemizlik(Uygulama app, SayfaBaglami b)
         {
@@ -592,9 +591,9 @@ namespace RaldaRix
                 Kart(tablo, "Tür ve ürün bazında", 860));
         }
 
-        // ------------------------------------------------------------- 2.10.7 Hasar ve kayıp
+        // ------------------------------------------------------------- Hasar ve kayıp
 
-        private static TabloSutunu S(string b, bool sag = false, string g = "Auto") => new(b, sag, g, 0, false);
+        private static TabloSutunu S(string baslik, bool sag = false, string genislik = "Auto") => new(baslik, sag, genislik, 0, false);
 
         /// <summary>
         /// Damage and loss report, defaulting to the last 180 days. Records cancelled as found are
@@ -627,7 +626,7 @@ namespace RaldaRix
             var toplamCikan = cikan.Values.Sum();
 
             var basliklar = new[] { "Kayıt no", "Tarih", "Tür", "Ürün", "Adet", "Müşteri", "Durum", "Onarım", "Müşteri bedeli", "Tahsil" };
-            var anahtarlar = rows.Select(r => (IReadOnlyList<object?>)new object?[]
+            var dizi = rows.Select(r => (IReadOnlyList<object?>)new object?[]
             {
                 r.Metin("kayit_no"), Tr.TarihBicim(r["tespit_tarihi"]), app.Goster("hasar_kayip", "tur", r["tur"]),
                 Ed.Ad(app, "urun", r["urun_id"]), r.Tam("adet"), Ed.Ad(app, "musteri", r["musteri_id"]),
@@ -642,7 +641,7 @@ namespace RaldaRix
                 Ed.Ad(app, "urun", u.urun), u.adet.ToString(Ed.Inv), Tr.SayiBicim(u.cikan), Oran(u.adet, u.cikan, 2),
             }), null, null, "Dönemde kayıp yok.", true, null, false);
             return Ui.Dikey(16,
-                Filtre(b, baslangic, bitis, Excel(app, "hasar-kayip", "Hasar ve kayıp", basliklar, anahtarlar)),
+                Filtre(b, baslangic, bitis, Excel(app, "hasar-kayip", "Hasar ve kayıp", basliklar, dizi)),
                 Ui.DengeliIzgara(new UIElement[]
                 {
                     Ui.Istatistik("Kayıt", rows.Count.ToString(Ed.Inv), "uyari", "turuncu"),
@@ -682,7 +681,7 @@ namespace RaldaRix
             }
         }
 
-        // ------------------------------------------------------------- 2.10.8 Satınalma önerisi
+        // ------------------------------------------------------------- Satınalma önerisi
 
         /// Son 12 ayda alt kiralamaya ödenen tutarı eşiği geçen ürünler.
         /// Eşik = birim alış maliyeti × tek alt kiralamadaki en çok adet × öneri oranı; hiçbir şey
@@ -716,7 +715,7 @@ namespace RaldaRix
             return sonuc.OrderByDescending(x => x.Odenen12Ay / System.Math.Max(1, x.Esik)).ToList();
         }
 
-        // ------------------------------------------------------------- 2.10.9 / 2.10.10 Alt kiralama
+        // ------------------------------------------------------------- Alt kiralama
 
         public static object AltKiralama(Uygulama app, SayfaBaglami b)
         {
@@ -745,11 +744,11 @@ namespace RaldaRix
             var oneriler = SatinAlmaOnerileri(app);
             var basliklar = new[] { "Tedarikçi", "Alt kiralama", "Adet", "Adet-gün", "Maliyet", "Ödenen", "Kalan borç" };
             // Suppliers are named through the customer table.
-            var anahtar = tedarikci.Select(t => (IReadOnlyList<object?>)new object?[]
+            var dizi = tedarikci.Select(t => (IReadOnlyList<object?>)new object?[]
             { Ed.Ad(app, "musteri", t.tedarikci), t.sayi, t.adet, t.adetGun, t.maliyet, t.odenen, t.kalan }).ToList();
 
             return Ui.Dikey(16,
-                Filtre(b, baslangic, bitis, Excel(app, "alt-kiralama", "Alt kiralama", basliklar, anahtar)),
+                Filtre(b, baslangic, bitis, Excel(app, "alt-kiralama", "Alt kiralama", basliklar, dizi)),
                 Ui.Kart(Ui.GenisTablo(Ui.Tablo(new[]
                 {
                     S("Tedarikçi", false, "2*"), S("Sayı", true), S("Adet", true), S("Adet-gün", true), S("Maliyet", true), S("Ödenen", true), S("Kalan", true),
@@ -785,7 +784,7 @@ namespace RaldaRix
             var satirlar = app.Listele("kiralama", new Kosul { ["durum not in"] = new[] { "opsiyon", "iptal" }, ["etkinlik_bas >="] = baslangic, ["etkinlik_bas <="] = bitis + " 23:59:59" }, "etkinlik_bas DESC")
                 .Select(k => (k, r: Ed.KiralamaKarliligi(app, k))).ToList();
             var basliklar = new[] { "Kiralama", "Müşteri", "Etkinlik türü", "Net kira", "Hasar geliri", "Alt kiralama", "Personel", "Araç", "Yansıtılmayan onarım", "Brüt kâr", "Kâr oranı" };
-            var anahtar = satirlar.Select(s => (IReadOnlyList<object?>)new object?[]
+            var dizi = satirlar.Select(s => (IReadOnlyList<object?>)new object?[]
             { s.k.Metin("kiralama_no"), Ed.Ad(app, "musteri", s.k["musteri_id"]), app.Goster("kiralama", "etkinlik_turu", s.k["etkinlik_turu"]), s.r.NetKira, s.r.HasarGeliri, s.r.AltKiralama, s.r.Personel, s.r.Arac, s.r.YansitilmayanOnarim, s.r.Kar, s.r.NetKira > 0 ? Ed.Yuvarla(s.r.Kar / s.r.NetKira * 100m, 1) : 0 }).ToList();
             var tablo = Ui.Tablo(new[]
             {
@@ -797,7 +796,7 @@ namespace RaldaRix
                 Ed.Para(s.r.YansitilmayanOnarim), Ui.Rozet(Ed.Para(s.r.Kar), s.r.Kar < 0 ? "kirmizi" : "yesil"), Oran(s.r.Kar, s.r.NetKira),
             }), acki: i => Gezgin.Ac("kiralama", satirlar[i].k.Id), yoksa: "Dönemde kiralama yok.");
             return Ui.Dikey(16,
-                Filtre(b, baslangic, bitis, Excel(app, "kiralama-karlilik", "Kiralama kârlılığı", basliklar, anahtar)),
+                Filtre(b, baslangic, bitis, Excel(app, "kiralama-karlilik", "Kiralama kârlılığı", basliklar, dizi)),
                 Ui.DengeliIzgara(new UIElement[]
                 {
                     Ui.Istatistik("Net kira geliri", Ed.Para(satirlar.Sum(s => s.r.NetKira)), "para", "mavi"),
@@ -839,10 +838,10 @@ namespace RaldaRix
             var red = teklifler.Where(t => t.Metin("durum") == "red").GroupBy(t => app.Goster("teklif", "red_nedeni", t["red_nedeni"]) ?? "")
                 .Select(g => (etiket: g.Key.Length == 0 ? "Belirtilmedi" : g.Key, adet: (double)g.Count())).ToList();
             var basliklar = new[] { "Teklif no", "Tarih", "Müşteri", "Etkinlik", "Temsilci", "Tutar", "Durum", "Red nedeni" };
-            var anahtar = teklifler.Select(t => (IReadOnlyList<object?>)new object?[]
+            var dizi = teklifler.Select(t => (IReadOnlyList<object?>)new object?[]
             { t.Metin("teklif_no"), Tr.TarihBicim(t["tarih"]), Ed.Ad(app, "musteri", t["musteri_id"]), t.Metin("etkinlik_adi"), Ed.Ad(app, "personel", t["satis_temsilcisi_id"]), t.Ondalik("genel_toplam"), app.Goster("teklif", "durum", t["durum"]), app.Goster("teklif", "red_nedeni", t["red_nedeni"]) }).ToList();
             return Ui.Dikey(16,
-                Filtre(b, baslangic, bitis, Excel(app, "teklif-donusum", "Teklif dönüşümü", basliklar, anahtar)),
+                Filtre(b, baslangic, bitis, Excel(app, "teklif-donusum", "Teklif dönüşümü", basliklar, dizi)),
                 Ui.DengeliIzgara(new UIElement[]
                 {
                     Ui.Istatistik("Teklif", teklifler.Count.ToString(Ed.Inv), "belge", "mavi", Ed.Para(teklifler.Sum(t => t.Ondalik("genel_toplam")))),
@@ -907,7 +906,7 @@ namespace RaldaRix
                     tahsil: donem.Sum(k => k.Ondalik("tahsil_edilen")), kalan: g.Sum(k => k.Ondalik("kalan")), yas, teminat);
             }).Where(x => x.ciro > 0 || x.kalan != 0 || x.teminat != 0).OrderByDescending(x => x.kalan).ToList();
             var basliklar = new[] { "Müşteri", "Dönem cirosu", "Tahsil edilen", "Kalan bakiye", "Vadesi gelmemiş", "0-30", "31-60", "61-90", "90+", "Risk limiti", "Teminat bakiyesi" };
-            var anahtar = musteriler.Select(x => (IReadOnlyList<object?>)new object?[] { x.m?.Metin("unvan"), x.ciro, x.tahsil, x.kalan, x.yas[0], x.yas[1], x.yas[2], x.yas[3], x.yas[4], x.m?.Ondalik("risk_limiti"), x.teminat }).ToList();
+            var dizi = musteriler.Select(x => (IReadOnlyList<object?>)new object?[] { x.m?.Metin("unvan"), x.ciro, x.tahsil, x.kalan, x.yas[0], x.yas[1], x.yas[2], x.yas[3], x.yas[4], x.m?.Ondalik("risk_limiti"), x.teminat }).ToList();
             var tablo = Ui.Tablo(new[]
             {
                 S("Müşteri", false, "2*"), S("Ciro", true), S("Tahsil", true), S("Kalan", true), S("Vadesiz", true), S("0-30", true), S("31-60", true), S("61-90", true), S("90+", true), S("Risk"), S("Teminat", true),
@@ -937,7 +936,7 @@ namespace RaldaRix
             // Totals per ageing bucket, in bucket order. The 31–90 card adds buckets 2 and 3.
             var toplamAlacak = new[] { 0, 1, 2, 3, 4 }.Select(i => musteriler.Sum(x => x.yas[i])).ToArray();
             return Ui.Dikey(16,
-                Filtre(b, baslangic, bitis, secim, Excel(app, "tahsilat-yaslandirma", "Yaşlandırma", basliklar, anahtar)),
+                Filtre(b, baslangic, bitis, secim, Excel(app, "tahsilat-yaslandirma", "Yaşlandırma", basliklar, dizi)),
                 Ui.Izgara(new UIElement[]
                 {
                     Ui.Istatistik("Toplam alacak", Ed.Para(musteriler.Sum(x => x.kalan)), "cuzdan", "turuncu"),
@@ -990,7 +989,7 @@ namespace RaldaRix
             // Pay is shown to users who can see costs, or to users with the operations role.
             var maliyet = Ed.MaliyetGorur(app) || Ed.RolMu(app, "operasyon");
             var basliklar = new[] { "Personel", "Çalışma tipi", "Görev", "Mesai (saat)", "Kurulum", "Söküm", "Gece", "Hafta sonu", "Hakediş" };
-            var anahtar = liste.Select(x => (IReadOnlyList<object?>)new object?[]
+            var dizi = liste.Select(x => (IReadOnlyList<object?>)new object?[]
             { Ed.Ad(app, "personel", x.Key), app.Goster("personel", "calisma_tipi", app.Bul("personel", x.Key)?["calisma_tipi"]), x.Value.is_, Ed.Yuvarla(x.Value.saat, 1), x.Value.kurulum, x.Value.sokum, x.Value.gece, x.Value.hafta, maliyet ? (object?)Ed.Yuvarla(x.Value.hakedis, 2) : null }).ToList();
             var tablo = Ui.Tablo(new[]
             {
@@ -1001,7 +1000,7 @@ namespace RaldaRix
                 x.Value.kurulum.ToString(Ed.Inv), x.Value.sokum.ToString(Ed.Inv), x.Value.gece.ToString(Ed.Inv), x.Value.hafta.ToString(Ed.Inv), maliyet ? Ed.Para(x.Value.hakedis) : "—",
             }), acki: i => Gezgin.Ac("personel", liste[i].Key), yoksa: "Dönemde görev yok.");
             return Ui.Dikey(16,
-                Filtre(b, baslangic, bitis, Excel(app, "ekip-is-yuku", "Ekip iş yükü", basliklar, anahtar)),
+                Filtre(b, baslangic, bitis, Excel(app, "ekip-is-yuku", "Ekip iş yükü", basliklar, dizi)),
                 Ui.Kart(Ui.GenisTablo(tablo, 820), "Personel bazında"),
                 Ui.Ipucu("Hakediş: yevmiyeli / sezonluk / taşeronda günlük ücret × mesai / günlük mesai + fazla mesai; kadroluda yalnız fazla mesai. Gece = 20:00–06:00 başlayan görevler."));
         }
@@ -1011,7 +1010,7 @@ namespace RaldaRix
             var (baslangic, bitis) = Donem(b);
             var araclar = app.Listele("arac", null, "plaka ASC");
             var satirlar = new List<IEnumerable<object?>>();
-            var anahtar = new List<IReadOnlyList<object?>>();
+            var dizi = new List<IReadOnlyList<object?>>();
             foreach (var a in araclar)
             {
                 // Distance counts only when both odometer readings exist and increase. Other tasks
@@ -1036,11 +1035,11 @@ namespace RaldaRix
                     Ui.IkiSatir(a.Metin("plaka"), a.Metin("marka_model")), (gorev.Tam("n") + sevk.Tam("n")).ToString(Ed.Inv), Tr.SayiBicim(gorev["km"]) + " km",
                     Ed.Para(maliyet), Ed.Yuzde(kg, 0) + " / " + Ed.Yuzde(m3, 0), kalan is { } k ? Ui.Rozet(Tr.SayiBicim(k) + " km", k <= 0 ? "kirmizi" : k < 1000 ? "sari" : "yesil") : "—",
                 });
-                anahtar.Add(new object?[] { a.Metin("plaka"), a.Metin("marka_model"), gorev.Tam("n"), sevk.Tam("n"), gorev.Tam("km"), maliyet, Ed.Yuvarla(kg, 1), Ed.Yuvarla(m3, 1), kalan });
+                dizi.Add(new object?[] { a.Metin("plaka"), a.Metin("marka_model"), gorev.Tam("n"), sevk.Tam("n"), gorev.Tam("km"), maliyet, Ed.Yuvarla(kg, 1), Ed.Yuvarla(m3, 1), kalan });
             }
             var basliklar = new[] { "Plaka", "Marka / model", "Görev", "Sevk", "Km", "Km maliyeti", "Ort. doluluk kg %", "Ort. doluluk m³ %", "Bakıma kalan km" };
             return Ui.Dikey(16,
-                Filtre(b, baslangic, bitis, Excel(app, "arac-kullanim", "Araç kullanım", basliklar, anahtar)),
+                Filtre(b, baslangic, bitis, Excel(app, "arac-kullanim", "Araç kullanım", basliklar, dizi)),
                 Ui.Kart(Ui.GenisTablo(Ui.Tablo(new[]
                 {
                     S("Araç", false, "2*"), S("Sefer", true), S("Km", true), S("Maliyet", true), S("Doluluk kg / m³", true), S("Bakıma kalan"),
@@ -1062,7 +1061,7 @@ namespace RaldaRix
             // Groups by the first seven characters, the year and month, which assumes etkinlik_bas
             // starts with yyyy-MM.
             var aylik = rows.GroupBy(r => Cevir.Metin(r["etkinlik_bas"])[..7]).OrderBy(g => g.Key, System.StringComparer.Ordinal)
-                .Select(g => ((string)(Tr.AyAdi(int.Parse(g.Key[5..], Ed.Inv))[..3] + " " + g.Key[2..4]), (double)g.Sum(r => r.Ondalik("ag")))).ToList();
+                .Select(g => (Tr.AyAdi(int.Parse(g.Key[5..], Ed.Inv))[..3] + " " + g.Key[2..4], (double)g.Sum(r => r.Ondalik("ag")))).ToList();
             // Seven bars, one per ISO weekday from 1 to 7. Rows with an unreadable start are left
             // out.
             var gunluk = Enumerable.Range(1, 7).Select(i => (Tr.GunAdi(i), (double)rows.Where(r => { var t = Cevir.Tarih(r["etkinlik_bas"]); return t != null && Tr.IsoGun(t.Value) == i; }).Sum(r => r.Ondalik("ag")))).ToList();
