@@ -866,7 +866,7 @@ public static class EdDemo
         Zaman(G(-36, 11), () => Ed.KiralamaKapat(app, q1, true));
 
         // kapanmış iş için fatura kesilmiş sayılır
-        Zaman(G(-30, 9), () => SistemFatura(app, q1, "EOE2026000000" + 412));
+        Zaman(G(-30, 9), () => SistemFatura(app, q1, "EOE2026000000412"));
 
         // ========================================================== TAMAMLANMIŞ GALA (eksik dönüşlü)
         EdDemo.Plan p2 = new(4, 4, "Gediz Enerji yıl sonu galası", "gala_yemegi", 300,
@@ -923,10 +923,10 @@ public static class EdDemo
         // alt kiralama iadesi yapıldı
         Zaman(G(-11, 15), () => app.Kaydet("alt_kiralama", new Kayit { ["durum"] = "iade_edildi" }, ak4));
         // alt kiralama bedeli ödendi ve kayıt kapatıldı
-        string t402 = T(-10);
+        string odemeTarihi = T(-10);
         Zaman(G(-10, 11), () => app.Kaydet("tahsilat", new Kayit
         {
-            ["tarih"] = t402,
+            ["tarih"] = odemeTarihi,
             ["cari_id"] = c.Musteri[9],
             ["alt_kiralama_id"] = ak4,
             ["tur"] = "alt_kiralama_odemesi",
@@ -1242,12 +1242,12 @@ public static class EdDemo
             durum: "taslak");
 
         // gönderilmiş, geçerliliği yarın dolan teklif
-        var e = Teklif(c, 1, 2, "Ege Davet · meydan iftar sofrası", "diger", 500, 15,
+        var t6 = Teklif(c, 1, 2, "Ege Davet · meydan iftar sofrası", "diger", 500, 15,
             [
                 U(c, "MSA-D180", 40), U(c, "SND-KON", 300), U(c, "SRV-BNM", 12)
             ], tarih: G(-6, 15));
         // Validity is set to tomorrow so the quote appears as expiring.
-        app.Db.Guncelle("teklif", new Kayit { ["gecerlilik_tarihi"] = T(1) }, e);
+        app.Db.Guncelle("teklif", new Kayit { ["gecerlilik_tarihi"] = T(1) }, t6);
     }
 
     static void Bakimlar(Baglam c)
@@ -1268,18 +1268,13 @@ public static class EdDemo
         long motor = app.Db.DegerTam("SELECT `id` FROM `ekipman_birim` WHERE `urun_id` = ? AND `durum` = 'depoda' ORDER BY `barkod` LIMIT 1", c.Urun["TRS-MTR"]);
         var testBit = T(-33);
         var testBas = T(-34);
-        var testTip = "periyodik_kontrol_test";
-        var testDurum = "bekliyor";
-        var testFirma = "Ege Kaldırma Test Ltd.";
-        var testMaliyet = 1800;
-        var testAciklama = "Yıllık yük testi (İş Ekipmanları Yönetmeliği periyodik kontrol).";
         var b2 = Zaman(G(-34, 9), () => app.Kaydet("bakim", new Kayit
         {
-            ["tur"] = testTip, ["urun_id"] = c.Urun["TRS-MTR"], ["ekipman_birim_id"] = motor, ["baslangic"] = testBas,
+            ["tur"] = "periyodik_kontrol_test", ["urun_id"] = c.Urun["TRS-MTR"], ["ekipman_birim_id"] = motor, ["baslangic"] = testBas,
             ["planlanan_bitis"] = testBit,
-            ["durum"] = testDurum, ["yapan"] = "dis_servis",
-            ["servis_firma"] = testFirma, ["maliyet"] = testMaliyet,
-            ["aciklama"] = testAciklama
+            ["durum"] = "bekliyor", ["yapan"] = "dis_servis",
+            ["servis_firma"] = "Ege Kaldırma Test Ltd.", ["maliyet"] = 1800,
+            ["aciklama"] = "Yıllık yük testi (İş Ekipmanları Yönetmeliği periyodik kontrol)."
         }));
         // The load test finishes the next day ready for use, so the motor's check is current.
         Zaman(G(-33, 16), () => app.Kaydet("bakim", new Kayit
@@ -1289,19 +1284,15 @@ public static class EdDemo
         // arıza onarımı iç ekipte bekliyor, planlanan bitiş geçmiş
         var arizaBas = T(-3);
         var arizaBit = T(-1);
-        var arizaTip = "ariza_onarim";
-        var arizaDurum = "bekliyor";
-        var arizaYapan = "ic_ekip";
-        var arizaAciklama = "DMX girişi arızalı; konnektör değişecek.";
         // This repair covers two LED pars with no unit id. Its planned end was yesterday and it is
         // still waiting.
         Zaman(G(-3, 10), () => app.Kaydet("bakim", new Kayit
         {
-            ["tur"] = arizaTip, ["urun_id"] = c.Urun["ISK-PAR"], ["adet"] = 2, ["baslangic"] = arizaBas,
+            ["tur"] = "ariza_onarim", ["urun_id"] = c.Urun["ISK-PAR"], ["adet"] = 2, ["baslangic"] = arizaBas,
             ["planlanan_bitis"] = arizaBit,
-            ["durum"] = arizaDurum, ["yapan"] = arizaYapan,
+            ["durum"] = "bekliyor", ["yapan"] = "ic_ekip",
             ["sorumlu_id"] = c.Personel["tolga"],
-            ["aciklama"] = arizaAciklama
+            ["aciklama"] = "DMX girişi arızalı; konnektör değişecek."
         }));
         // geçmiş temizlik/yıkama ve onarımlar tamamlanır
         foreach (Kayit y in app.Listele("bakim", new Kosul { ["tur"] = "temizlik_yikama", ["baslangic <"] = T(-20) }))

@@ -101,9 +101,9 @@ public sealed class RaldaRixSektoru : ArayuzSektoru
         d.SilOnce("kiralama", (k, app) => Ed.KiralamaSilOnce(k, app));
         d.DetayEk("kiralama", (k, app) => EdArayuz.KiralamaOzeti(k, app));
         d.SatirRengi("kiralama", (k, _) => KiralamaRengi(k));
-        // Action indexes 0–2 gate different kiralama actions by status. Index 1 reuses
-        // Ed.KesinDurumlar so it keeps step with that shared status set.
-        d.IslemKosulu("kiralama", 0, (k, _) => k.Metin("durum") is "kesin" or "hazirlaniyor" or "sevk_edildi" or "sahada" or "donus_bekleniyor");
+        // Action indexes 0–2 gate different kiralama actions by status. Indexes 0 and 1 reuse
+        // Ed.KesinDurumlar so they keep step with that shared status set.
+        d.IslemKosulu("kiralama", 0, (k, _) => Ed.KesinDurumlar.Contains(k.Metin("durum")));
         d.IslemKosulu("kiralama", 1, (k, _) => Ed.KesinDurumlar.Contains(k.Metin("durum")));
         d.IslemKosulu("kiralama", 2, (k, _) => k.Metin("durum") is "donus_tamam" or "kapandi");
 
@@ -359,8 +359,8 @@ public sealed class RaldaRixSektoru : ArayuzSektoru
         var donusSiparis = app.Listele("kiralama", new Kosul { ["durum"] = "donus_tamam" }, "etkinlik_bas DESC", 1).FirstOrDefault();
         if (donusSiparis != null) yield return new EkranSenaryosu("sayfa-kapanis-kiralama", "s:kiralama-kapanis", new { kiralama = donusSiparis.Id });
 
-        var tahsilat = app.Db.DegerTam("SELECT `cari_id` FROM `tahsilat` GROUP BY `cari_id` ORDER BY COUNT(*) DESC LIMIT 1");
+        var cariId = app.Db.DegerTam("SELECT `cari_id` FROM `tahsilat` GROUP BY `cari_id` ORDER BY COUNT(*) DESC LIMIT 1");
         // DegerTam returns 0 when there are no payments, which skips this scenario.
-        if (tahsilat != 0) yield return new EkranSenaryosu("rapor-tahsilat-yaslandirma", "r:tahsilat-yaslandirma", new { cari = tahsilat });
+        if (cariId != 0) yield return new EkranSenaryosu("rapor-tahsilat-yaslandirma", "r:tahsilat-yaslandirma", new { cari = cariId });
     }
 }
