@@ -33,10 +33,9 @@ public static class DepoOkutmaSayfasi
         {
             // Bu kiralamanın açık sevki aranır.
             var kir = app.Bul("kiralama", kid);
-            var dDurum = kir?.Metin("durum");
             // Only "kesin" and "hazirlaniyor" rentals look for an outgoing shipment. Every other
             // status, including a missing rental, looks for a return shipment.
-            string tur = dDurum is "kesin" or "hazirlaniyor" ? "depo_cikis" : "depo_donus";
+            string tur = kir?.Metin("durum") is "kesin" or "hazirlaniyor" ? "depo_cikis" : "depo_donus";
             istenen = app.Db.DegerTam(
                 "SELECT `id` FROM `sevk` WHERE `kiralama_id` = ? AND `tur` = ? " +
                 "AND `durum` NOT IN ('tamamlandi','iptal') ORDER BY `id` LIMIT 1",
@@ -89,13 +88,13 @@ public static class DepoOkutmaSayfasi
         // The cutoff is two days ahead and uses a strict less-than, so it covers today and
         // tomorrow. The selected id is also OR'ed in, so a completed or far-future shipment still
         // appears when chosen.
-        var yarin = Ed.GunEkle(Tr.Bugun(), 2);
+        var sinir = Ed.GunEkle(Tr.Bugun(), 2);
         var liste = app.Db.Satirlar(
             "SELECT s.*, (SELECT COALESCE(SUM(`planlanan_adet`),0) FROM `sevk_kalem` WHERE `sevk_id` = s.`id`) AS `plan`, "
             + "(SELECT COALESCE(SUM(`okutulan_adet`),0) FROM `sevk_kalem` WHERE `sevk_id` = s.`id`) AS `okut` "
             + "FROM `sevk` s WHERE s.`tur` IN ('depo_cikis','depo_donus') "
             + "AND (s.`durum` IN ('planlandi','hazirlaniyor','okutma_tamam') AND s.`plan_tarih_saat` < ? OR s.`id` = ?) "
-            + "ORDER BY s.`plan_tarih_saat` LIMIT 20", yarin, secili);
+            + "ORDER BY s.`plan_tarih_saat` LIMIT 20", sinir, secili);
 
         return Ui.Kart(Ui.Tablo(
             new[] { new TabloSutunu("Sevk", Esnek: "2*"), new TabloSutunu("Plan"),
@@ -223,7 +222,7 @@ public static class DepoOkutmaSayfasi
             if (!donus)
             {
                 // Çıkış sevki: miktarlar okutmadan gelir; sayı girilmez.
-                long ark = k.Tam("okutulan_adet") - plan;
+                long fark = k.Tam("okutulan_adet") - plan;
                 satirlar.Add(new object?[] {
                     Ui.IkiSatir(urun?.Metin("ad") ?? "—",
                         urun?.Metin("takip_tipi") == "seri_no" ? "seri numaralı · birim barkodu"
@@ -232,8 +231,8 @@ public static class DepoOkutmaSayfasi
                     (urun?.Metin("raf_yeri") is { Length: > 0 } r ? r : "—"),
                     Tr.SayiBicim(plan),
                     Ui.Kalin(Tr.SayiBicim(k.Tam("okutulan_adet"))),
-                    Ui.Rozet(ark == 0 ? "Tamam" : ark > 0 ? "+" + ark + " fazla" : ark + " eksik",
-                        ark == 0 ? "yesil" : ark > 0 ? "turuncu" : "sari"),
+                    Ui.Rozet(fark == 0 ? "Tamam" : fark > 0 ? "+" + fark + " fazla" : fark + " eksik",
+                        fark == 0 ? "yesil" : fark > 0 ? "turuncu" : "sari"),
                 });
                 continue;
             }
@@ -315,14 +314,14 @@ public static class DepoOkutmaSayfasi
             {
                 // These totals come from the items loaded when the page was drawn. The page
                 // refreshes after every scan, so they match the last refresh.
-                long bekleyen = kalemler.Sum(s => s.Tam("planlanan_adet")),
+                long planlanan = kalemler.Sum(s => s.Tam("planlanan_adet")),
                     okunan = kalemler.Sum(s => s.Tam("okutulan_adet"));
                 // Ed.SevkTamamla checks each line, so a short line needs the confirmation even
                 // when another line's surplus makes up the total.
                 bool eksikVar = kalemler.Any(s => s.Tam("okutulan_adet") < s.Tam("planlanan_adet"));
                 if (!Ileti.Sor(donus
                     ? "Dönüş sevki tamamlansın mı? Kayıp, hasarlı ve kirli adetler için kayıt ve iş emirleri açılır."
-                    : "Çıkış sevki tamamlansın mı? (" + okunan + " / " + bekleyen + " okutuldu)",
+                    : "Çıkış sevki tamamlansın mı? (" + okunan + " / " + planlanan + " okutuldu)",
                     "Sevki tamamla", "Tamamla"))
                 {
                     return;

@@ -192,7 +192,7 @@ public static partial class Ed
 			var eklenenAlanlar = KalemHesapAlanlari.ToList();
 			if (tarihDegisti && AktifDurumlar.Contains(k.Metin("durum")))
 			{
-				veri["musait_adet"] = KalemMusaitligi(app, k, veri, k.Id).Item1;
+				veri["musait_adet"] = KalemMusaitligi(app, k, veri, k.Id).musait;
 				eklenenAlanlar.Add("musait_adet");
 			}
 			KalemYaz(app, "kiralama_kalem", s, veri, eklenenAlanlar);

@@ -61,8 +61,8 @@ public static partial class Ed
         => UrunIhtiyaci(app, app.Kalemler("kiralama", kiralamaId))
             .Select(kv => (Urun: app.Bul("urun", kv.Key), kv.Value))
             .Where(x => x.Urun != null)
-            .Select(x => (x.Urun.Metin("ad"), x.Value, x.Urun.Metin("raf_yeri")))
-            .OrderBy(x => x.Item3, System.StringComparer.Ordinal).ThenBy(x => x.Item1, System.StringComparer.CurrentCulture).ToList();
+            .Select(x => (Ad: x.Urun.Metin("ad"), Adet: x.Value, RafYeri: x.Urun.Metin("raf_yeri")))
+            .OrderBy(x => x.RafYeri, System.StringComparer.Ordinal).ThenBy(x => x.Ad, System.StringComparer.CurrentCulture).ToList();
 
     /// <summary>Görev için iş emri metni: saat, etkinlik, mekan, araç, müşteri yetkilisi, malzeme ve not.</summary>
     public static string IsEmriMetni(Uygulama app, Kayit g)

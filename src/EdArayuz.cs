@@ -220,12 +220,12 @@ public static class EdArayuz
         // zero.
         if (Ed.MaliyetGorur(app) && k.Ondalik("alis_maliyeti") > decimal.Zero && kullanilabilir > 0)
         {
-            var geldi = EdRaporlar.UrunGeliri(app, k.Id, "0000-01-01", Ed.SonsuzTarih);
+            var gelir = EdRaporlar.UrunGeliri(app, k.Id, "0000-01-01", Ed.SonsuzTarih);
             // Worked example: income 15,000 with purchase cost 500 and 20 usable units gives
             // 15,000 / 10,000 × 100 = 150 %.
-            var oran = geldi / (k.Ondalik("alis_maliyeti") * kullanilabilir) * 100;
+            var oran = gelir / (k.Ondalik("alis_maliyeti") * kullanilabilir) * 100;
             maliyet = Ui.Dikey(4,
-                Ui.Yazi($"Amortisman: {Ed.Yuzde(oran, 1)} (gelir {Ed.Para(geldi)})"),
+                Ui.Yazi($"Amortisman: {Ed.Yuzde(oran, 1)} (gelir {Ed.Para(gelir)})"),
                 Ui.IlerlemeCubugu((double)Math.Min(1, oran / 100), oran >= 100 ? "yesil" : "turuncu"));
         }
 
@@ -481,9 +481,8 @@ public static class EdArayuz
         if (fiyatGorur && app.Kimlik.Izin("tahsilat", "yaz") && durum is not ("iptal" or "kapandi"))
             komutlar.Add(Ui.Buton("Tahsilat", "hayalet", "cuzdan",
                 () => Gezgin.YeniKayit("tahsilat", new { KiralamaId = id, CariId = k["musteri_id"], Tur = "kapora", Tutar = k.Ondalik("kapora_tutari") })));
-        // Because && binds tighter than or inside this pattern, the permission check applies only
-        // to "hazirlaniyor"; option and confirmed rentals show the cancel button whatever
-        // yazabilir is.
+        // The pattern is matched before &&, so the cancel button needs yazabilir in all three
+        // states.
         if (durum is "opsiyon" or "kesin" or "hazirlaniyor" && yazabilir)
             komutlar.Add(Ui.Buton("İptal et", "tehlike", "kapat", () =>
             {
@@ -552,17 +551,17 @@ public static class EdArayuz
         var durumlar = new List<UIElement>();
         if (app.Kimlik.Izin("alt_kiralama", "yaz"))
         {
-            void Ny(string yeni, string etiket, string tur) => durumlar.Add(Ui.Buton(etiket, tur, "onay",
+            void DurumDugmesi(string yeni, string etiket, string tur) => durumlar.Add(Ui.Buton(etiket, tur, "onay",
                 () => Dene(app, () => app.Kaydet("alt_kiralama", new Kayit { ["durum"] = yeni }, id),
                     "alt_kiralama", id, etiket + ": tamam")));
             // Each state offers only its single next step; closed or unknown states show no
             // button.
             switch (k.Metin("durum"))
             {
-                case "talep": Ny("onaylandi", "Onaylandı (müsaitliğe ekle)", "ana"); break;
-                case "onaylandi": Ny("teslim_alindi", "Teslim alındı", "ana"); break;
-                case "teslim_alindi" or "sahada": Ny("iade_edildi", "İade edildi", "ana"); break;
-                case "iade_edildi": Ny("kapandi", "Kapat", "ikincil"); break;
+                case "talep": DurumDugmesi("onaylandi", "Onaylandı (müsaitliğe ekle)", "ana"); break;
+                case "onaylandi": DurumDugmesi("teslim_alindi", "Teslim alındı", "ana"); break;
+                case "teslim_alindi" or "sahada": DurumDugmesi("iade_edildi", "İade edildi", "ana"); break;
+                case "iade_edildi": DurumDugmesi("kapandi", "Kapat", "ikincil"); break;
             }
         }
 
@@ -665,17 +664,17 @@ public static class EdArayuz
 
         // Staff with the warehouse role cannot take status actions here even if they hold write
         // permission.
-        var ata = app.Kimlik.Izin("hasar_kayip", "yaz") && !Ed.RolMu(app, "depo");
+        var durumDegistirebilir = app.Kimlik.Izin("hasar_kayip", "yaz") && !Ed.RolMu(app, "depo");
         var bildir = Ui.Buton("Bildirim yazısı", "ikincil", "belge",
             () => Gezgin.Yazdir("hasar_kayip", id, "hasar-bildirim"));
         var ilet = (musteri != null && musteri.Metin("telefon").Length > 0)
             ? Ui.Buton("WhatsApp", "hayalet", "whatsapp",
                 () => Ileti.Baglanti(Ed.WhatsApp(musteri.Metin("telefon"), bildirim))) : null!;
-        var bildirildiIsaretle = ata && k.Metin("durum") == "tespit"
+        var bildirildiIsaretle = durumDegistirebilir && k.Metin("durum") == "tespit"
             ? Ui.Buton("Müşteriye bildirildi", "ana", "gonder",
                 () => Dene(app, () => app.Kaydet("hasar_kayip", new Kayit { ["durum"] = "musteriye_bildirildi" }, id),
                     "hasar_kayip", id)) : null!;
-        var bulundu = ata && k.Metin("tur") == "kayip" && k.Metin("durum") is not ("bulundu_iptal" or "tahsil_edildi")
+        var bulundu = durumDegistirebilir && k.Metin("tur") == "kayip" && k.Metin("durum") is not ("bulundu_iptal" or "tahsil_edildi")
             ? Ui.Buton("Parça bulundu", "hayalet", "onay",
                 () =>
                 {
@@ -684,8 +683,8 @@ public static class EdArayuz
                             () => app.Kaydet("hasar_kayip", new Kayit { ["durum"] = "bulundu_iptal" }, id),
                             "hasar_kayip", id);
                 }) : null!;
-        // Because && binds tighter than or here, "faturalandi" alone shows the button without the
-        // price or permission checks.
+        // The pattern takes both states before &&, so the price and permission checks apply to
+        // each.
         var tahsilat = fiyatGorur && app.Kimlik.Izin("tahsilat", "yaz") && k.Metin("durum") is "kabul"
             or "faturalandi"
             ? Ui.Buton("Tahsilat", "hayalet", "cuzdan",
@@ -889,7 +888,6 @@ public static class EdArayuz
     /// <summary>Sahada / dönüşü gecikenler.</summary>
     public static object PanoSahadaki(Uygulama app)
     {
-        Tr.Bugun();
         var ozet = app.Db.Satir(
             "SELECT COALESCE(SUM(b.`adet`),0) AS `adet`, COALESCE(SUM(b.`adet` * u.`yenileme_bedeli`),0) AS `deger` " +
             "FROM `stok_blok` b JOIN `urun` u ON u.`id` = b.`urun_id` " +
@@ -1072,7 +1070,7 @@ public static class EdArayuz
         var sinir = Ed.GunEkle(bugun, 30);
         var satirlar = new List<(string Ad, string Alan, string Tarih, string Varlik, long Id)>();
 
-        void pv(string v, string ad, string[] alanlar, Kosul? kosul = null)
+        void BelgeTarihleriniTopla(string v, string ad, string[] alanlar, Kosul? kosul = null)
         {
             foreach (var k in app.Listele(v, kosul ?? new Kosul()))
                 foreach (var a in alanlar)
@@ -1085,11 +1083,11 @@ public static class EdArayuz
                 }
         }
 
-        pv("arac", "plaka", ["muayene_bitis", "trafik_sigortasi_bitis", "kasko_bitis",
+        BelgeTarihleriniTopla("arac", "plaka", ["muayene_bitis", "trafik_sigortasi_bitis", "kasko_bitis",
             "yetki_belgesi_bitis", "periyodik_kontrol_bitis"], new Kosul { ["aktif"] = 1 });
-        pv("personel", "ad_soyad", ["isg_egitim_bitis", "yuksekte_calisma_bitis", "src_bitis",
+        BelgeTarihleriniTopla("personel", "ad_soyad", ["isg_egitim_bitis", "yuksekte_calisma_bitis", "src_bitis",
             "ehliyet_bitis", "saglik_raporu_bitis"], new Kosul { ["aktif"] = 1 });
-        pv("urun", "ad", ["sertifika_bitis"], new Kosul { ["aktif"] = 1 });
+        BelgeTarihleriniTopla("urun", "ad", ["sertifika_bitis"], new Kosul { ["aktif"] = 1 });
 
         // Ordinal ordering of ISO dates puts the earliest expiry first.
         var liste = satirlar.OrderBy(s => s.Tarih, StringComparer.Ordinal).Take(10).ToList();
@@ -1146,8 +1144,8 @@ public static class EdArayuz
         var ay = Tr.AyBasi();
         // The first of the month, plus one month, minus one day gives the last day of the current
         // month.
-        var sonAyBitisi = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", Ed.Inv);
-        var kategoriler = EdRaporlar.KategoriKullanim(app, ay, sonAyBitisi);
+        var ayBitisi = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", Ed.Inv);
+        var kategoriler = EdRaporlar.KategoriKullanim(app, ay, ayBitisi);
         if (kategoriler.Count == 0)
             return Ui.Bos("Bu ay kiralama yok.", "grafik");
 

@@ -90,7 +90,7 @@ namespace RaldaRix
             b.Not("Yalnız " + Tr.Yaziyla(k.Ondalik("genel_toplam")) + ". Gün çarpanı: ilk gün tam, ek günler %" + Tr.SayiBicim(Ed.AyarD(app, "ek_gun_orani", 50), 0) + ", haftalık tavan " + Tr.SayiBicim(Ed.AyarD(app, "haftalik_carpan", 3), 1) + " gün.");
         }
 
-        // ════════════ 1. Teklif ════════════
+        // ════════════ Teklif ════════════
         public static void Teklif(BelgeYazici b, Kayit k, Uygulama app)
         {
             var m = Ed.Bul(app, "musteri", k["musteri_id"]);
@@ -126,7 +126,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("Teklifi veren", app.Ayar("firma_adi", "")?.ToString()), new Imza("Kabul eden", m?.Metin("unvan")));
         }
 
-        // ════════════ 2. Kamu birim fiyat cetveli ════════════
+        // ════════════ Kamu birim fiyat cetveli ════════════
         public static void KamuTeklifCetveli(BelgeYazici b, Kayit k, Uygulama app)
         {
             var m = Ed.Bul(app, "musteri", k["musteri_id"]);
@@ -144,7 +144,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("İstekli", app.Ayar("firma_adi", "")?.ToString(), "Kaşe / imza"));
         }
 
-        // ════════════ 3. Doğrudan temin teklif mektubu ════════════
+        // ════════════ Doğrudan temin teklif mektubu ════════════
         public static void DogrudanTeminMektubu(BelgeYazici b, Kayit k, Uygulama app)
         {
             var m = Ed.Bul(app, "musteri", k["musteri_id"]);
@@ -163,7 +163,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("Teklif sahibi", app.Ayar("firma_adi", "")?.ToString(), "Ad soyad / kaşe / imza"));
         }
 
-        // ════════════ 4. Kira sözleşmesi ════════════
+        // ════════════ Kira sözleşmesi ════════════
         public static void Sozlesme(BelgeYazici b, Kayit k, Uygulama app)
         {
             var m = Ed.Bul(app, "musteri", k["musteri_id"]);
@@ -207,7 +207,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("Kiraya veren", app.Ayar("firma_adi", "")?.ToString()), new Imza("Kiracı", m?.Metin("unvan")));
         }
 
-        // ════════════ 5. Proforma / ödeme talebi ════════════
+        // ════════════ Proforma / ödeme talebi ════════════
         public static void Proforma(BelgeYazici b, Kayit k, Uygulama app)
         {
             var m = Ed.Bul(app, "musteri", k["musteri_id"]);
@@ -225,7 +225,7 @@ namespace RaldaRix
             b.BilgiKutusu("Ödemelerinizi açıklamaya **" + K(k.Metin("kiralama_no")) + "** yazarak firma hesabımıza yapabilirsiniz. Bu belge fatura yerine geçmez.");
         }
 
-        // ════════════ 6. Tahsilat makbuzu ════════════
+        // ════════════ Tahsilat makbuzu ════════════
         public static void Makbuz(BelgeYazici b, Kayit k, Uygulama app)
         {
             var m = Ed.Bul(app, "musteri", k["cari_id"]);
@@ -240,7 +240,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("Ödeyen", m?.Metin("unvan")), new Imza("Tahsil eden", app.KullaniciAdi(k.Tam("kaydeden"))));
         }
 
-        // ════════════ 7. Teminat iade makbuzu ════════════
+        // ════════════ Teminat iade makbuzu ════════════
         public static void TeminatIade(BelgeYazici b, Kayit k, Uygulama app)
         {
             var m = Ed.Bul(app, "musteri", k["cari_id"]);
@@ -266,7 +266,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("Teslim alan", m?.Metin("unvan")), new Imza("İade eden", app.KullaniciAdi(k.Tam("kaydeden"))));
         }
 
-        // ════════════ 8. Cari ekstre ════════════
+        // ════════════ Cari ekstre ════════════
         public static void CariEkstre(BelgeYazici b, Kayit k, Uygulama app)
         {
             b.Kutu("Cari", MusteriSatirlari(app, k));
@@ -345,7 +345,7 @@ namespace RaldaRix
             return kodlar.Length == 0 ? "" : "\n" + Tr.Kisalt(kodlar.Replace(",", ", ", StringComparison.Ordinal), 160);
         }
 
-        // ════════════ 9. Toplama listesi ════════════
+        // ════════════ Toplama listesi ════════════
         public static void ToplamaListesi(BelgeYazici b, Kayit k, Uygulama app)
         {
             var (kir, _, mekan) = SevkBaglami(app, k);
@@ -387,7 +387,7 @@ namespace RaldaRix
             b.Imzalar(new[] { "Toplayan", "Kontrol eden" });
         }
 
-        // ════════════ 10. Sevk irsaliyesi ════════════
+        // ════════════ Sevk irsaliyesi ════════════
         public static void SevkIrsaliyesi(BelgeYazici b, Kayit k, Uygulama app)
         {
             SevkBasligi(b, app, k);
@@ -416,7 +416,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("Teslim eden", k.Metin("teslim_eden")), new Imza("Teslim alan", k.Metin("teslim_alan")));
         }
 
-        // ════════════ 11. Teslim tutanağı ════════════
+        // ════════════ Teslim tutanağı ════════════
         public static void TeslimTutanagi(BelgeYazici b, Kayit k, Uygulama app)
         {
             SevkBasligi(b, app, k);
@@ -445,7 +445,7 @@ namespace RaldaRix
                 new Imza("Teslim alan (müşteri yetkilisi)", k.Metin("teslim_alan").Length > 0 ? k.Metin("teslim_alan") : kir?.Metin("teslim_alacak_kisi")));
         }
 
-        // ════════════ 12. Dönüş tutanağı ════════════
+        // ════════════ Dönüş tutanağı ════════════
         public static void DonusTutanagi(BelgeYazici b, Kayit k, Uygulama app)
         {
             SevkBasligi(b, app, k);
@@ -466,7 +466,7 @@ namespace RaldaRix
             b.Imzalar(new[] { "Teslim eden (müşteri)", "Teslim alan (depo)" });
         }
 
-        // ════════════ 13. Hasar / kayıp bildirimi ════════════
+        // ════════════ Hasar / kayıp bildirimi ════════════
         public static void HasarBildirim(BelgeYazici b, Kayit k, Uygulama app)
         {
             var m = Ed.Bul(app, "musteri", k["musteri_id"]);
@@ -502,7 +502,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("Firma yetkilisi", app.Ayar("firma_adi", "")?.ToString()), new Imza("Müşteri", m?.Metin("unvan")));
         }
 
-        // ════════════ 14. İş emri ════════════
+        // ════════════ İş emri ════════════
         public static void IsEmri(BelgeYazici b, Kayit k, Uygulama app)
         {
             var kir = Ed.Bul(app, "kiralama", k["kiralama_id"]);
@@ -536,7 +536,7 @@ namespace RaldaRix
             {
                 b.Bolum("Malzeme listesi");
                 b.Tablo(new[] { "Raf", "Ürün", "Adet", "Yüklendi" },
-                    Ed.MalzemeListesi(app, kir.Id).Select(x => (IReadOnlyList<string>)new[] { x.Item3.Length > 0 ? x.Item3 : "—", K(x.Item1), Tr.SayiBicim(x.Item2, 0), "□" }).ToList(),
+                    Ed.MalzemeListesi(app, kir.Id).Select(x => (IReadOnlyList<string>)new[] { x.RafYeri.Length > 0 ? x.RafYeri : "—", K(x.Ad), Tr.SayiBicim(x.Adet, 0), "□" }).ToList(),
                     new[] { 2 }, null, null, 18f);
             }
             b.UzunMetin("Uyarılar", k.Metin("uyarilar"));
@@ -544,7 +544,7 @@ namespace RaldaRix
             b.Imzalar(new[] { "Ekip lideri", "Operasyon sorumlusu" });
         }
 
-        // ════════════ 15. Ekipman etiketleri ════════════
+        // ════════════ Ekipman etiketleri ════════════
         private static void Etiket(BelgeIcerigi b, Uygulama app, Kayit birim)
         {
             var urun = Ed.Bul(app, "urun", birim["urun_id"]);
@@ -579,7 +579,7 @@ namespace RaldaRix
             b.Not(birimler.Count + " birim etiketi · " + K(k.Metin("ad")) + (birimler.Count == 40 ? " (ilk 40 birim)" : ""));
         }
 
-        // ════════════ 16. Ekipman geçmişi ════════════
+        // ════════════ Ekipman geçmişi ════════════
         public static void EkipmanGecmisi(BelgeYazici b, Kayit k, Uygulama app)
         {
             var urun = Ed.Bul(app, "urun", k["urun_id"]);
@@ -619,7 +619,7 @@ namespace RaldaRix
                 null);
         }
 
-        // ════════════ 17. Alt kiralama formu ════════════
+        // ════════════ Alt kiralama formu ════════════
         public static void AltKiralamaFormu(BelgeYazici b, Kayit k, Uygulama app)
         {
             var ted = Ed.Bul(app, "musteri", k["tedarikci_id"]);
@@ -645,7 +645,7 @@ namespace RaldaRix
             b.Imzalar(new Imza("Sipariş veren", app.Ayar("firma_adi", "")?.ToString()), new Imza("Tedarikçi onayı", ted?.Metin("unvan")));
         }
 
-        // ════════════ 18. Bakım formu ════════════
+        // ════════════ Bakım formu ════════════
         public static void BakimFormu(BelgeYazici b, Kayit k, Uygulama app)
         {
             b.TanimTablosu(new[]

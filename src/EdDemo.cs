@@ -752,11 +752,11 @@ public static class EdDemo
 
     /// <summary>
     /// Opens a return shipment and enters returned, broken and missing counts for each line. The
-    /// fark tuple per product code is (broken, missing, held back). Products not listed in fark
+    /// fark tuple per product code is (broken, missing, dirty). Products not listed in fark
     /// return in full.
     /// </summary>
     static long Donus(Baglam c, long kid, DateTime ne,
-        Dictionary<string, (long bozuk, long eksik, long temiz)>? fark = null, bool tamamla = true)
+        Dictionary<string, (long bozuk, long eksik, long kirli)>? fark = null, bool tamamla = true)
     {
         var app = c.App;
         return Zaman(ne, () =>
@@ -765,23 +765,22 @@ public static class EdDemo
             foreach (Kayit kalem in app.Kalemler("sevk", s))
             {
                 var u = app.Bul("urun", kalem.Tam("urun_id"))!;
-                (long bozuk, long eksik, long temiz) f = fark is not null && fark.TryGetValue(u.Metin("kod")!, out var x) ? x : default;
+                (long bozuk, long eksik, long kirli) f = fark is not null && fark.TryGetValue(u.Metin("kod")!, out var x) ? x : default;
                 if (u.Metin("takip_tipi") == "seri_no")
                 {
                     // bu kiralamada sahaya çıkan tekil birimler okutulur
                     var barkodlar = KolonMetin(app, "SELECT `barkod` FROM `ekipman_birim` WHERE `urun_id` = ? " +
                         "AND `son_kiralama_id` = ? AND `durum` = 'sahada' AND `birim_tipi` = 'tekil' ORDER BY `barkod`", u.Id, kid);
                     // For serial-tracked products, only the units sent out on this rental and
-                    // still on site are scanned. The last `temiz` of them in barcode order are
+                    // still on site are scanned. The last `kirli` of them in barcode order are
                     // left unscanned, so they stay on site.
-                    foreach (var barkod in barkodlar.Take(Math.Max(0, barkodlar.Count - (int)f.temiz)))
+                    foreach (var barkod in barkodlar.Take(Math.Max(0, barkodlar.Count - (int)f.kirli)))
                         Ed.Okut(app, s, barkod, null, false);
                 }
                 // The returned count is the planned quantity minus all three differences. For
-                // example, 220 planned with (0, 30, 4) gives 186 returned, 30 missing and 4 held
-                // back.
-                var donus = kalem.Tam("planlanan_adet") - f.bozuk - f.eksik - f.temiz;
-                Ed.DonusGir(app, kalem.Id, donus, f.bozuk, f.temiz);
+                // example, 220 planned with (0, 30, 4) gives 186 returned, 30 missing and 4 dirty.
+                var donus = kalem.Tam("planlanan_adet") - f.bozuk - f.eksik - f.kirli;
+                Ed.DonusGir(app, kalem.Id, donus, f.bozuk, f.kirli);
             }
             if (tamamla) Ed.SevkTamamla(app, s, false);
             return s;

@@ -543,7 +543,7 @@ namespace RaldaRix
                 "SELECT * FROM `bakim` WHERE `durum` != 'iptal' AND `baslangic` >= ? AND `baslangic` <= ?", baslangic, bitis);
             var bugun = Tr.Bugun();
             // One row per maintenance type and product pair.
-            var gruplar = kayitlar.GroupBy(r => (r.Metin("tur"), urun: r.Tam("urun_id"))).Select(g =>
+            var gruplar = kayitlar.GroupBy(r => (tur: r.Metin("tur"), urun: r.Tam("urun_id"))).Select(g =>
             {
                 // Open means waiting or in progress. Other non-cancelled statuses are not counted
                 // as either open or closed.
@@ -554,7 +554,7 @@ namespace RaldaRix
                 // unit-days, and a negative span counts as 0.
                 var sure = g.Sum(r => (decimal)r.Tam("adet") * System.Math.Max(0, Tr.GunFarki(r.Metin("baslangic"),
                     (Ed.Gun(r["gercek_bitis"]).Length == 10 ? Ed.Gun(r["gercek_bitis"]) : bugun))));
-                return (tur: g.Key.Item1, urun: g.Key.urun,
+                return (tur: g.Key.tur, urun: g.Key.urun,
                     acik, kapanan,
                     sure, ic: g.Where(r => r.Metin("yapan") != "dis_servis").Sum(r => r.Ondalik("maliyet")),
                     dis: g.Where(r => r.Metin("yapan") == "dis_servis").Sum(r => r.Ondalik("maliyet")),
@@ -731,10 +731,10 @@ namespace RaldaRix
             {
                 // Rows are deduplicated by subrental id so header amounts are counted once per
                 // subrental. Quantities still sum over every line.
-                var kalemler = g.GroupBy(r => r.Id).Select(x => x.First()).ToList();
-                return (tedarikci: g.Key, sayi: kalemler.Count, adet: g.Sum(r => r.Tam("adet")), adetGun: g.Sum(r => r.Tam("adet") * r.Tam("gun")),
-                    maliyet: kalemler.Sum(r => r.Ondalik("toplam_maliyet")), odenen: kalemler.Sum(r => r.Ondalik("odenen")),
-                    kalan: kalemler.Sum(r => r.Ondalik("kalan_borc")));
+                var altKiralamalar = g.GroupBy(r => r.Id).Select(x => x.First()).ToList();
+                return (tedarikci: g.Key, sayi: altKiralamalar.Count, adet: g.Sum(r => r.Tam("adet")), adetGun: g.Sum(r => r.Tam("adet") * r.Tam("gun")),
+                    maliyet: altKiralamalar.Sum(r => r.Ondalik("toplam_maliyet")), odenen: altKiralamalar.Sum(r => r.Ondalik("odenen")),
+                    kalan: altKiralamalar.Sum(r => r.Ondalik("kalan_borc")));
             }).OrderByDescending(x => x.maliyet).ToList();
             // Product totals come from lines, so no deduplication is needed here.
             var urun = rows.GroupBy(r => r.Tam("urun_id")).Select(g => (urun: g.Key, adet: g.Sum(r => r.Tam("adet")), adetGun: g.Sum(r => r.Tam("adet") * r.Tam("gun")),

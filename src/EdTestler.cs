@@ -76,7 +76,7 @@ public static class EdTestler
         {
             ["kod"] = Benzersiz("TST-"), ["ad"] = Benzersiz("Test ürünü "), ["kategori"] = "diger", ["takip_tipi"] = takip, ["birim"] = "adet",
             ["stok_adet"] = stok, ["gunluk_fiyat"] = fiyat, ["ajans_fiyati"] = ajans, ["min_kira_bedeli"] = min, ["yenileme_bedeli"] = yenileme,
-            ["alis_maliyeti"] = 800, ["hazirlik_gun"] = hazirlik, ["temizlik_gun"] = temizlik, ["istif_adet"] = istif == 0 ? null : (object)istif,
+            ["alis_maliyeti"] = 800, ["hazirlik_gun"] = hazirlik, ["temizlik_gun"] = temizlik, ["istif_adet"] = istif == 0 ? null : istif,
             ["kurulum_dk"] = kurulumDk, ["sokum_dk"] = kurulumDk / 2, ["agirlik_kg"] = 5, ["hacim_m3"] = 0.05m, ["aktif"] = 1, ["kdv_orani"] = 20,
         });
 
@@ -139,7 +139,7 @@ public static class EdTestler
             var beklenen = new Dictionary<long, decimal> {[1] = 1.0m, [2] = 1.5m, [3] = 2.0m, [7] = 3.0m, [10] = 5.0m, [14] = 6.0m, [0] = 0m};
             foreach (var (gun, cp) in beklenen)
             {
-                var hesap = Ed.GunCarpani(gun, new decimal(50), new decimal(3));
+                var hesap = Ed.GunCarpani(gun, 50m, 3m);
                 app.Dogrula(hesap == cp, $"{gun} gün için çarpan {cp} olmalı, bulunan {hesap}");
             }
             app.Dogrula(Ed.GunCarpani(app, 2) == 1.5m, "Ayardaki varsayılan ek gün oranı %50 olmalı.");
@@ -299,19 +299,19 @@ public static class EdTestler
         d.Test("Okutma: yanlış ürün ve sahadaki birim reddedilir; konteyner bir kez sayılır", app =>
         {
             var birim = Urun(app, 0, 100, "seri_no");
-            var q = Urun(app, 50, 100, "adetli", istif: 10);
+            var konteynerUrunu = Urun(app, 50, 100, "adetli", istif: 10);
             var baska = Urun(app, 0, 100, "seri_no");
             long BirimUret(long urun, string tip = "tekil") => app.Kaydet("ekipman_birim",
-                new Kayit { ["urun_id"] = urun, ["birim_tipi"] = tip, ["durum"] = "depoda", ["icerik_adet"] = tip == "konteyner" ? (object)10 : null });
+                new Kayit { ["urun_id"] = urun, ["birim_tipi"] = tip, ["durum"] = "depoda", ["icerik_adet"] = tip == "konteyner" ? 10 : null });
             string Barkod(long id) => app.Bul("ekipman_birim", id).Metin("barkod");
             var birim1 = BirimUret(birim);
             var birim2 = BirimUret(birim);
             var baskaBirim = BirimUret(baska);
-            var konteyner = BirimUret(q, "konteyner");
+            var konteyner = BirimUret(konteynerUrunu, "konteyner");
             Ed.SeriStokYenile(app, birim);
             Ed.SeriStokYenile(app, baska);
             app.Dogrula(Ed.KullanilabilirStok(app, birim) == 2, "Seri numaralı ürünün stoğu birim sayısından gelmeli.");
-            var k = Kiralama(app, Musteri(app), 470, new[] { K(birim, 2), K(q, 20) }, durum: "kesin");
+            var k = Kiralama(app, Musteri(app), 470, new[] { K(birim, 2), K(konteynerUrunu, 20) }, durum: "kesin");
             var sevk = Ed.SevkOlustur(app, k, "depo_cikis");
             var msj = Ed.Okut(app, sevk, Barkod(baskaBirim));
             app.Dogrula(!msj.Basarili && msj.Mesaj.Contains("Yanlış ürün", StringComparison.Ordinal), $"Listede olmayan ürün reddedilmeli; bulunan: {msj.Mesaj}");
@@ -326,11 +326,11 @@ public static class EdTestler
             app.Dogrula(Ed.Okut(app, sevk, Barkod(konteyner)).Basarili, "Konteyner QR'ı okutulmalı.");
             var tekrar = Ed.Okut(app, sevk, Barkod(konteyner));
             app.Dogrula(!tekrar.Basarili && tekrar.Mesaj.Contains("zaten sayıldı", StringComparison.Ordinal), "Aynı konteyner ikinci kez sayılmamalı.");
-            var s = app.Kalemler("sevk", sevk).Single(x => x.Tam("urun_id") == q);
+            var s = app.Kalemler("sevk", sevk).Single(x => x.Tam("urun_id") == konteynerUrunu);
             // A container scan counts its content quantity of 10 in one go.
             app.Dogrula(s.Tam("okutulan_adet") == 10, $"Konteyner içerik adedi (10) kadar saymalı; bulunan {s.Tam("okutulan_adet")}");
             // Planı aşan okutma onay ister.
-            var fazla = Ed.Okut(app, sevk, app.Bul("urun", q).Metin("kod"), 15);
+            var fazla = Ed.Okut(app, sevk, app.Bul("urun", konteynerUrunu).Metin("kod"), 15);
             app.Dogrula(fazla.OnayGerekli, "Planı aşan okutma onay istemeli.");
             // The first scan moves the rental to 'hazirlaniyor'.
             app.Dogrula(app.Bul("kiralama", k).Metin("durum") == "hazirlaniyor", "İlk okutmada kiralama 'hazırlanıyor' olmalı.");
@@ -388,30 +388,28 @@ public static class EdTestler
         {
             var u = Urun(app, 20, 100, "adetli");
             var k = Kiralama(app, Musteri(app), 490, new[] { K(u, 5) });
-            // This local function is named Kayit like the record type, so later lines in this test
-            // spell out CY.Veri.Kayit for the type.
-            long Kayit(string tur, string yontem, decimal onarim = 0, decimal sabit = 0) => app.Kaydet("hasar_kayip", new Kayit
+            long HasarKaydi(string tur, string yontem, decimal onarim = 0, decimal sabit = 0) => app.Kaydet("hasar_kayip", new Kayit
             {
                 ["kiralama_id"] = k, ["urun_id"] = u, ["tur"] = tur, ["adet"] = 2, ["bedel_yontemi"] = yontem, ["onarim_maliyeti"] = onarim, ["sabit_tutar"] = sabit, ["musteriye_yansit"] = 1,
             });
             decimal Bedel(long id) => app.Bul("hasar_kayip", id).Ondalik("musteri_bedeli");
-            app.Dogrula(Bedel(Kayit("hasar", "yenileme_bedeli")) == 2000m, "Yenileme: 2 × 1.000 = 2.000 olmalı.");
+            app.Dogrula(Bedel(HasarKaydi("hasar", "yenileme_bedeli")) == 2000m, "Yenileme: 2 × 1.000 = 2.000 olmalı.");
             // The repair cost is charged with a 1.20 factor, so 300 × 1.20 = 360. The next case
             // shows the result capped at the replacement value of 2 × 1,000 = 2,000.
-            app.Dogrula(Bedel(Kayit("hasar", "onarim_maliyeti", onarim: 300)) == 360m, "Onarım: 300 × 1,20 = 360 olmalı.");
-            app.Dogrula(Bedel(Kayit("hasar", "onarim_maliyeti", onarim: 3000)) == 2000m, "Onarım bedeli yenileme bedelini (2.000) aşamaz.");
-            app.Dogrula(Bedel(Kayit("hasar", "sabit_tutar", sabit: 150)) == 150m, "Sabit tutar 150 olmalı.");
+            app.Dogrula(Bedel(HasarKaydi("hasar", "onarim_maliyeti", onarim: 300)) == 360m, "Onarım: 300 × 1,20 = 360 olmalı.");
+            app.Dogrula(Bedel(HasarKaydi("hasar", "onarim_maliyeti", onarim: 3000)) == 2000m, "Onarım bedeli yenileme bedelini (2.000) aşamaz.");
+            app.Dogrula(Bedel(HasarKaydi("hasar", "sabit_tutar", sabit: 150)) == 150m, "Sabit tutar 150 olmalı.");
             // Excessive dirt is charged at 150 per unit regardless of the replacement value, so 2
             // units come to 300.
-            app.Dogrula(Bedel(Kayit("asiri_kirlenme", "yenileme_bedeli")) == 300m, "Aşırı kirlenme: 2 × 150 = 300 olmalı.");
-            app.Dogrula(Bedel(Kayit("hasar", "yansitilmaz", onarim: 500)) == 0m, "Yansıtılmaz: 0 olmalı.");
-            var kayip = Kayit("kayip", "yenileme_bedeli");
+            app.Dogrula(Bedel(HasarKaydi("asiri_kirlenme", "yenileme_bedeli")) == 300m, "Aşırı kirlenme: 2 × 150 = 300 olmalı.");
+            app.Dogrula(Bedel(HasarKaydi("hasar", "yansitilmaz", onarim: 500)) == 0m, "Yansıtılmaz: 0 olmalı.");
+            var kayip = HasarKaydi("kayip", "yenileme_bedeli");
             app.Dogrula(BlokAdet(app, "`hasar_kayip_id` = ? AND `kaynak_turu` = 'kayip_supheli'", kayip) == 2, "Kayıp şüphesi bloğu açılmalı.");
-            app.Kaydet("hasar_kayip", new CY.Veri.Kayit { ["durum"] = "bulundu_iptal" }, kayip);
+            app.Kaydet("hasar_kayip", new Kayit { ["durum"] = "bulundu_iptal" }, kayip);
             app.Dogrula(Bedel(kayip) == 0m, "Bulunan kaydın bedeli 0 olmalı.");
             app.Dogrula(BlokAdet(app, "`hasar_kayip_id` = ?", kayip) == 0, "Bulunan kaydın bloğu kalkmalı.");
-            var hasarKaydi = Kayit("hasar", "yenileme_bedeli");
-            app.Dogrula(Engellendi(() => app.Kaydet("hasar_kayip", new CY.Veri.Kayit { ["durum"] = "bulundu_iptal" }, hasarKaydi)), "Yalnızca kayıp kaydı 'bulundu' olabilir.");
+            var hasarKaydi = HasarKaydi("hasar", "yenileme_bedeli");
+            app.Dogrula(Engellendi(() => app.Kaydet("hasar_kayip", new Kayit { ["durum"] = "bulundu_iptal" }, hasarKaydi)), "Yalnızca kayıp kaydı 'bulundu' olabilir.");
         });
 
         d.Test("Bakım tamamlanınca blok kalkar; hurda sonucu adetli stoğu düşürür", app =>
@@ -542,8 +540,7 @@ public static class EdTestler
         {
             var u = Urun(app, 50, 100, "adetli", kurulumDk: 60);
             var k = Kiralama(app, Musteri(app), 540, new[] { K(u, 20) }, "kesin");
-            var kayit = app.Bul("kiralama", k);
-            var tahmin = Ed.KurulumSuresi(app, kayit, "kurulum", TS(G(540, 14)), 1);
+            var tahmin = Ed.KurulumSuresi(app, app.Bul("kiralama", k), "kurulum", TS(G(540, 14)), 1);
             // 20 units × 60 minutes = 1,200 minutes = 20 hours, and 20 × 1.15 = 23 hours for one
             // worker.
             app.Dogrula(tahmin.IsDk == 1200 && tahmin.SureSaat == 23m, $"İş 1.200 dk; 1 kişiyle 20 × 1,15 = 23 saat olmalı; bulunan {tahmin.SureSaat}");

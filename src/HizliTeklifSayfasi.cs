@@ -56,8 +56,8 @@ public static class HizliTeklifSayfasi
     {
         // A new draft defaults to three weeks ahead, with teardown finishing early the next
         // morning.
-        var bugun = Ed.GunEkle(Tr.Bugun(), 21);
-        return new Taslak { KurulumBas = bugun + " 09:00:00", EtkinlikBas = bugun + " 19:00:00", EtkinlikBit = bugun + " 23:59:00", SokumBit = Ed.GunEkle(bugun, 1) + " 03:00:00" };
+        var gun = Ed.GunEkle(Tr.Bugun(), 21);
+        return new Taslak { KurulumBas = gun + " 09:00:00", EtkinlikBas = gun + " 19:00:00", EtkinlikBit = gun + " 23:59:00", SokumBit = Ed.GunEkle(gun, 1) + " 03:00:00" };
     }
 
     // ── Çağrılar ─────────────────────────────────────────────────────────
@@ -263,7 +263,7 @@ public static class HizliTeklifSayfasi
         if (b.Al("yeni") == "1") Durum = YeniTaslak();                     // yeni taslak talebi
         // The quote given in the parameters is reloaded only when it differs from the one in
         // session. This keeps unsaved edits from being overwritten on every redraw.
-        if (b.Al("teklif") is { } ack && Cevir.SayisalMi(ack) && Cevir.Tam(ack) != Durum.TeklifId) TeklifYukle(app, Cevir.Tam(ack));
+        if (b.Al("teklif") is { } teklifParametresi && Cevir.SayisalMi(teklifParametresi) && Cevir.Tam(teklifParametresi) != Durum.TeklifId) TeklifYukle(app, Cevir.Tam(teklifParametresi));
         if (b.Varlik == "teklif" && b.Id is { } tid && tid != Durum.TeklifId) TeklifYukle(app, tid);
         // A customer preset from the parameters applies only to an unsaved draft. It never changes
         // the customer of an existing quote.
@@ -305,9 +305,9 @@ public static class HizliTeklifSayfasi
         System.Windows.Controls.Grid.SetColumn(saat, 2);
         saat.VerticalAlignment = VerticalAlignment.Bottom;
         izgara.Children.Add(saat);
-        return (izgara, Gonder);
+        return (izgara, DegerUret);
 
-        string Gonder()
+        string DegerUret()
         {
             // With no date chosen, this returns null and Aktar does not write, so the stored value
             // is left unchanged.
@@ -319,7 +319,7 @@ public static class HizliTeklifSayfasi
 
         void Aktar()
         {
-            if (Gonder() is { } deger) yaz(deger);
+            if (DegerUret() is { } deger) yaz(deger);
         }
     }
 

@@ -208,24 +208,24 @@ public static class KapanisSayfasi
     static System.Windows.UIElement Finans(Uygulama app, SayfaBaglami b, Kayit kr)
     {
         var kid = kr.Id;
-        var sol = Ui.Dikey(10);
+        var icerik = Ui.Dikey(10);
 
         // Bakiye ve teminat (fiyat izni gerekir).
         if (Ed.FiyatGorur(app))
         {
             var t = Ed.TeminatIadeHesapla(app, kid);
-            sol.Children.Add(Ui.TanimListesi(("Genel toplam", Ed.Para(kr["genel_toplam"])),
+            icerik.Children.Add(Ui.TanimListesi(("Genel toplam", Ed.Para(kr["genel_toplam"])),
                 ("Hasar / kayıp (KDV'li)", Ed.Para(kr["hasar_kayip_toplam"])), ("Tahsil edilen", Ed.Para(kr["tahsil_edilen"])),
                 ("Kalan bakiye", Ui.Kalin(Ed.Para(kr["kalan"]))), ("Teminat bakiyesi", Ed.Para(t.Bakiye)),
                 ("Mahsup edilecek", Ed.Para(t.Mahsup)), ("İade edilecek teminat", Ed.Para(t.Iade))));
             // When the damage charge exceeds the deposit, the excess is not taken from the deposit
             // but added to the remaining balance.
             if (t.KalanFark > 0)
-                sol.Children.Add(Ui.Uyari("Hasar bedeli teminatı " + Ed.Para(t.KalanFark) + " aşıyor; fark kalan bakiyeye eklenir.", "uyari"));
+                icerik.Children.Add(Ui.Uyari("Hasar bedeli teminatı " + Ed.Para(t.KalanFark) + " aşıyor; fark kalan bakiyeye eklenir.", "uyari"));
             // Refund buttons appear only when deposit balance is left; sales-role users are
             // excluded even with tahsilat write permission.
             if (t.Bakiye > 0 && app.Kimlik.Izin("tahsilat", "yaz") && !Ed.RolMu(app, "satis"))
-                sol.Children.Add(Ui.Yatay(8,
+                icerik.Children.Add(Ui.Yatay(8,
                     t.Mahsup > 0 ? Ui.Buton("Mahsup et ve iade", "ikincil", "cuzdan", () =>
                     { if (KayitIslemleri.Dene(app, () => Ed.TeminatIadeYap(app, kid, true, "havale_eft"))) { KayitIslemleri.Duyur("tahsilat", 0); b.Yenile(); } }) : null,
                     Ui.Buton(t.Mahsup > 0 ? "Mahsupsuz iade" : "Teminatı iade et", "hayalet", "geri", () =>
@@ -236,8 +236,8 @@ public static class KapanisSayfasi
         if (Ed.MaliyetGorur(app))
         {
             var k = Ed.KiralamaKarliligi(app, kr);
-            sol.Children.Add(Ui.UstBaslik("Sipariş kârlılığı"));
-            sol.Children.Add(Ui.TanimListesi(
+            icerik.Children.Add(Ui.UstBaslik("Sipariş kârlılığı"));
+            icerik.Children.Add(Ui.TanimListesi(
                 ("Net kira (KDV hariç)", Ed.Para(k.NetKira)),
                 ("Hasar-kayıp geliri", Ed.Para(k.HasarGeliri)),
                 ("Alt kiralama", "−" + Ed.Para(k.AltKiralama)),
@@ -254,7 +254,7 @@ public static class KapanisSayfasi
         // return gets a notice instead, and already closed ones get neither.
         if (kr.Metin("durum") == "donus_tamam" && app.Kimlik.Izin("kiralama", "yaz"))
         {
-            sol.Children.Add(Ui.Buton("Kapat", "basari", "onay", () =>
+            icerik.Children.Add(Ui.Buton("Kapat", "basari", "onay", () =>
             {
                 // The loss approval is asked before the closing question, and declining it aborts
                 // the whole closing. kayipVar is passed on so that KiralamaKapat knows the
@@ -268,15 +268,15 @@ public static class KapanisSayfasi
             // The hint is shown alongside the button, while any check that only a manager may
             // approve is left to the closing call.
             if (kayipVar)
-                sol.Children.Add(Ui.Ipucu("Kayıp onayını yalnızca yönetici verebilir."));
+                icerik.Children.Add(Ui.Ipucu("Kayıp onayını yalnızca yönetici verebilir."));
         }
         else if (kr.Metin("durum") == "donus_bekleniyor")
-            sol.Children.Add(Ui.Uyari("Dönüş sevki tamamlanmadan kapanış yapılamaz.", "bilgi"));
+            icerik.Children.Add(Ui.Uyari("Dönüş sevki tamamlanmadan kapanış yapılamaz.", "bilgi"));
 
-        sol.Children.Add(Ui.Yatay(8,
+        icerik.Children.Add(Ui.Yatay(8,
             Ui.Buton("Proforma", "hayalet", "belge", () => Gezgin.Yazdir("kiralama", kid, "proforma")),
             Ui.Baglanti("Kiralamayı aç", () => Gezgin.Ac("kiralama", kid))));
 
-        return Ui.Kart(sol, "Bakiye, teminat ve kapanış");
+        return Ui.Kart(icerik, "Bakiye, teminat ve kapanış");
     }
 }

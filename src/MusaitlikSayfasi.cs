@@ -153,17 +153,17 @@ public static class MusaitlikSayfasi
         if (setId > 0 && app.Bul("set_paket", setId) is { } setKaydi)
             govde.Children.Add(SetKarti(app, setKaydi, bas, bit, kesin));
 
-        var seçenek = new Kosul { ["aktif"] = 1 };
-        if (kategori.Length > 0) seçenek["kategori"] = kategori;
+        var kosul = new Kosul { ["aktif"] = 1 };
+        if (kategori.Length > 0) kosul["kategori"] = kategori;
         // Only the set's component products are listed. DefaultIfEmpty(0) keeps the id condition
         // from being an empty array when the set has no items.
-        if (setId > 0) seçenek["id"] = app.Kalemler("set_paket", setId)
+        if (setId > 0) kosul["id"] = app.Kalemler("set_paket", setId)
             .Select(x => x.Tam("urun_id")).DefaultIfEmpty(0).ToArray();
         // Choosing a single product replaces every other condition, including "aktif" and the
         // category. That product is shown even when inactive.
-        if (urunId > 0) seçenek = new Kosul { ["id"] = urunId };
+        if (urunId > 0) kosul = new Kosul { ["id"] = urunId };
         // At most 60 products are drawn, sorted by category and then name.
-        var urunler = app.Listele("urun", seçenek, "kategori ASC, ad ASC", 60);
+        var urunler = app.Listele("urun", kosul, "kategori ASC, ad ASC", 60);
 
         // Hücre ayrıntısı (tıklanmışsa).
         if (urunId > 0 && gun is not null && urunler.Count > 0)
@@ -276,24 +276,24 @@ public static class MusaitlikSayfasi
                         b.Yenile();
                     })));
             }
-            else if (s.Set is { } ku)
+            else if (s.Set is { } setKaydi)
             {
-                var mu = Ed.SetMusait(app, ku.Id, s.Bas, s.Bit, false);
+                var mu = Ed.SetMusait(app, setKaydi.Id, s.Bas, s.Bit, false);
                 // The shortage is counted in whole sets, limited by the component reported as the
                 // limiting one.
-                var setMiktari = Math.Max(0, s.Adet - mu.Musait);
-                sutun.Children.Add(Ui.Uyari($"{s.Adet} × {ku.Metin("ad")}: müsait {mu.Musait} set; sınırlayan bileşen "
-                    + $"{Ed.Ad(app, "urun", mu.SinirlayanUrun)}" + (setMiktari > 0 ? $" · EKSİK {setMiktari} set" : " · yeterli"),
-                    setMiktari > 0 ? "hata" : "basari"));
+                var eksikSet = Math.Max(0, s.Adet - mu.Musait);
+                sutun.Children.Add(Ui.Uyari($"{s.Adet} × {setKaydi.Metin("ad")}: müsait {mu.Musait} set; sınırlayan bileşen "
+                    + $"{Ed.Ad(app, "urun", mu.SinirlayanUrun)}" + (eksikSet > 0 ? $" · EKSİK {eksikSet} set" : " · yeterli"),
+                    eksikSet > 0 ? "hata" : "basari"));
                 sutun.Children.Add(Ui.Yatay(8,
                     app.Kimlik.Izin("teklif", "yaz")
-                        ? Ui.Buton("Teklife ekle", "hayalet", "ekle", () => HizliTeklifSayfasi.KalemEkle(app, "set", ku.Id, s.Adet, s.Bas, s.Bit)) : null,
+                        ? Ui.Buton("Teklife ekle", "hayalet", "ekle", () => HizliTeklifSayfasi.KalemEkle(app, "set", setKaydi.Id, s.Adet, s.Bas, s.Bit)) : null,
                     Ui.Baglanti("Bileşenleri göster", () =>
                     {
                         // Only the start is passed, so the grid uses its default 14-day window and
                         // the set card covers that window, not the queried period.
                         b.Parametreler.Clear();
-                        b.Parametreler["set"] = ku.Id.ToString(Ed.Inv);
+                        b.Parametreler["set"] = setKaydi.Id.ToString(Ed.Inv);
                         b.Parametreler["bas"] = s.Bas;
                         b.Yenile();
                     })));

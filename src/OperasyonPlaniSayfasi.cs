@@ -21,12 +21,12 @@ public static class OperasyonPlaniSayfasi
         long secili = Cevir.SayisalMi(b.Al("gorev")) ? Cevir.Tam(b.Al("gorev")) : 0;
         // A non-numeric or missing "gorev" parameter becomes 0, which means no task is selected
         // everywhere below.
-        if (b.Varlik == "kiralama" && b.Id is { } kid && app.Bul("kiralama", kid) is { } km && b.Al("gun") == null)
+        if (b.Varlik == "kiralama" && b.Id is { } kid && app.Bul("kiralama", kid) is { } kr && b.Al("gun") == null)
         {
             // The setup start is used only when the rental is opened without an explicit "gun" and
             // its setup date is a full 10-character yyyy-MM-dd day. Otherwise the resolved day
             // stays.
-            gun = Ed.Gun(km["kurulum_bas"]).Length == 10 ? Ed.Gun(km["kurulum_bas"]) : gun;
+            gun = Ed.Gun(kr["kurulum_bas"]).Length == 10 ? Ed.Gun(kr["kurulum_bas"]) : gun;
         }
         bool yaz = app.Kimlik.Izin("gorev_plani", "yaz");
 
@@ -380,22 +380,22 @@ public static class OperasyonPlaniSayfasi
         Kayit? kiralama = Ed.Bul(app, "kiralama", g["kiralama_id"]);
         Kayit? lider = Ed.Bul(app, "personel", g["ekip_lideri_id"]);
         // Only the first shipment linked to this task is considered.
-        Kayit? sefer = app.Listele("sevk", new Kosul { ["gorev_plani_id"] = g.Id }, null, 1).FirstOrDefault();
+        Kayit? sevk = app.Listele("sevk", new Kosul { ["gorev_plani_id"] = g.Id }, null, 1).FirstOrDefault();
 
         Yigin icerik = Ui.Dikey(8,
             Ui.TanimListesi(
-                ("Tür", app.Goster("gorev_plani", "tur", g["tur"]) as object),
-                ("Saat", Tr.TarihSaatBicim(g["baslangic"]) + " – " + Tr.TarihSaatBicim(g["bitis"]) as object),
-                ("Kiralama", kiralama?.Metin("kiralama_no") ?? "—" as object),
-                ("Mekan", Ed.Ad(app, "mekan", g["mekan_id"]) as object),
-                ("Araç", Ed.Ad(app, "arac", g["arac_id"]) as object),
-                ("Ekip lideri", Ed.Ad(app, "personel", g["ekip_lideri_id"]) as object),
+                ("Tür", app.Goster("gorev_plani", "tur", g["tur"])),
+                ("Saat", Tr.TarihSaatBicim(g["baslangic"]) + " – " + Tr.TarihSaatBicim(g["bitis"])),
+                ("Kiralama", kiralama?.Metin("kiralama_no") ?? "—"),
+                ("Mekan", Ed.Ad(app, "mekan", g["mekan_id"])),
+                ("Araç", Ed.Ad(app, "arac", g["arac_id"])),
+                ("Ekip lideri", Ed.Ad(app, "personel", g["ekip_lideri_id"])),
                 ("Ekip", g.Tam("ekip_sayisi").ToString() + " kişi"),
                 ("Tahmini süre", Tr.SayiBicim(g.Ondalik("tahmini_sure_saat"), 1) + " saat")));
         if (g.Metin("uyarilar").Length > 0) icerik.Children.Add(Ui.Uyari(g.Metin("uyarilar"), "uyari"));
         // The multi-trip warning appears only when more than one trip is needed.
-        if (sefer != null && sefer.Tam("gerekli_sefer") > 1)
-            icerik.Children.Add(Ui.Uyari("Yük " + Ed.Kg(sefer["toplam_kg"]) + "; seçili araçla " + sefer.Tam("gerekli_sefer").ToString() + " sefer gerekiyor.", "uyari"));
+        if (sevk != null && sevk.Tam("gerekli_sefer") > 1)
+            icerik.Children.Add(Ui.Uyari("Yük " + Ed.Kg(sevk["toplam_kg"]) + "; seçili araçla " + sevk.Tam("gerekli_sefer").ToString() + " sefer gerekiyor.", "uyari"));
 
         long id = g.Id;
         icerik.Children.Add(Ui.Yatay(6,

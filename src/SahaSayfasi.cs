@@ -64,30 +64,30 @@ public static class SahaSayfasi
         var id = g.Id;
         var kr = Ed.Bul(app, "kiralama", g["kiralama_id"]);
         var mekan = Ed.Bul(app, "mekan", g["mekan_id"]);
-        var k = Ui.Dikey(10);
-        k.Children.Add(Ui.Yatay(8,
+        var icerik = Ui.Dikey(10);
+        icerik.Children.Add(Ui.Yatay(8,
             Ui.SecimRozeti(app, "gorev_plani", "durum", g["durum"]),
             Ui.Kalin(Tr.TarihSaatBicim(g["baslangic"]) + " – " + Tr.TarihSaatBicim(g["bitis"])),
             Ui.Yazi(Ed.Ad(app, "arac", g["arac_id"]), true, 13, false, false)));
         if (mekan != null)
         {
-            k.Children.Add(Ui.TanimListesi(("Mekan", mekan.Metin("ad")), ("Adres", mekan.Metin("adres")),
+            icerik.Children.Add(Ui.TanimListesi(("Mekan", mekan.Metin("ad")), ("Adres", mekan.Metin("adres")),
                 ("Saat kısıtı", mekan.Metin("kurulum_saat_kisiti")),
                 ("Araç erişimi", app.Goster("mekan", "arac_erisimi", mekan["arac_erisimi"]) +
                     (mekan.Bool("yuk_asansoru") ? " · yük asansörü var" : "")),
                 ("Elektrik", app.Goster("mekan", "elektrik", mekan["elektrik"])),
                 ("Zemin", app.Goster("mekan", "zemin", mekan["zemin"]))));
-            if (mekan.Metin("erisim_notu").Length > 0) k.Children.Add(Ui.Uyari(mekan.Metin("erisim_notu"), "bilgi", "Erişim notu"));
+            if (mekan.Metin("erisim_notu").Length > 0) icerik.Children.Add(Ui.Uyari(mekan.Metin("erisim_notu"), "bilgi", "Erişim notu"));
         }
         if (kr != null && kr.Metin("teslim_alacak_kisi").Length > 0)
-            k.Children.Add(Ui.Yazi("Müşteri yetkilisi: " + kr.Metin("teslim_alacak_kisi") + " · " + Tr.TelefonBicim(kr.Metin("teslim_alacak_tel")), false, 13, false, true));
-        if (g.Metin("uyarilar").Length > 0) k.Children.Add(Ui.Uyari(g.Metin("uyarilar")));
+            icerik.Children.Add(Ui.Yazi("Müşteri yetkilisi: " + kr.Metin("teslim_alacak_kisi") + " · " + Tr.TelefonBicim(kr.Metin("teslim_alacak_tel")), false, 13, false, true));
+        if (g.Metin("uyarilar").Length > 0) icerik.Children.Add(Ui.Uyari(g.Metin("uyarilar")));
 
         if (kr != null)
         {
             var malzeme = Ed.MalzemeListesi(app, kr.Id);
-            k.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Malzeme"), new TabloSutunu("Adet", true, "Auto") },
-                malzeme.Select(m => new object[] { m.Item1, Tr.SayiBicim(m.Item2, 0) })));
+            icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Malzeme"), new TabloSutunu("Adet", true, "Auto") },
+                malzeme.Select(m => new object[] { m.Ad, Tr.SayiBicim(m.Adet, 0) })));
         }
 
         // işlemler
@@ -127,16 +127,16 @@ public static class SahaSayfasi
                 new Kayit { ["saha_fotograflari"] = string.Join("\n", new[] { Ed.Metin(app.Bul("gorev_plani", id)?["saha_fotograflari"]), app.DosyaKaydet(dlg.FileName, "saha") }.Where(x => x.Length > 0)) }, id)))
                 app.Bildir("basari", "Fotoğraf eklendi.");
         }));
-        k.Children.Add(Ui.Yatay(8, eylemler.ToArray()));
+        icerik.Children.Add(Ui.Yatay(8, eylemler.ToArray()));
 
         // teslim tutanağı — depo çıkış sevki tamamlandıktan sonra
         if (duzenle && kr != null && g.Metin("tur") is "kurulum" or "nakliye_teslim")
-            k.Children.Add(TeslimTutanagi(app, b, g, kr));
+            icerik.Children.Add(TeslimTutanagi(app, b, g, kr));
 
         // sahada hasar notu
-        if (duzenle && kr != null) k.Children.Add(HasarNotu(app, b, g, kr, personel));
+        if (duzenle && kr != null) icerik.Children.Add(HasarNotu(app, b, g, kr, personel));
 
-        return Ui.Kart(k, app.Goster("gorev_plani", "tur", g["tur"]) + " · " + g.Metin("gorev_no"),
+        return Ui.Kart(icerik, app.Goster("gorev_plani", "tur", g["tur"]) + " · " + g.Metin("gorev_no"),
             null, kr == null ? null : kr.Metin("kiralama_no") + " · " + kr.Metin("etkinlik_adi"));
     }
 
